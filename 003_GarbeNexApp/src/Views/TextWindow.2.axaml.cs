@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace GarbeNex.App.Views;
+
+public partial class TextWindow : Window
+{
+}
