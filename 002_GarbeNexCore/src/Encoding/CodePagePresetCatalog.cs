@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace GarbeNex.Core.Encoding;
+namespace GarbeNex.Core.IO;
 
 /// <summary>
 /// 言語バリアント自動選択の順序付きテーブルと解決ロジック(制作仕様.md §7.11)。

@@ -1,4 +1,4 @@
-namespace GarbeNex.Core.Encoding;
+namespace GarbeNex.Core.IO;
 
 /// <summary>
 /// エンコーディング言語プリセット選択肢の 1 件(制作仕様.md §7.11)。

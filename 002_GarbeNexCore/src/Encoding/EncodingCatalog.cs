@@ -1,7 +1,7 @@
 using System.Text;
 using GarbeNex.Core.Localization;
 
-namespace GarbeNex.Core.Encoding;
+namespace GarbeNex.Core.IO;
 
 /// <summary>
 /// 利用可能なエンコーディング一覧を提供します。

@@ -1,4 +1,4 @@
-namespace GarbeNex.Core.Encoding;
+namespace GarbeNex.Core.IO;
 
 /// <summary>
 /// エンコーディング選択肢 1 件。

@@ -11,7 +11,7 @@ public static class DocumentKindDetector
     /// Only the OOXML extensions are checked against the header; macro-enabled files are always
     /// rejected, and every other extension counts as text.
     /// </summary>
-    public static DocumentKind Detect(string path, bool verifyZipSignature)
+    public static DocumentKind Detect(string path, bool verifyZipSignature = true)
     {
         string ext = Path.GetExtension(path);
         if (ext.Equals(".docx", StringComparison.OrdinalIgnoreCase))

@@ -448,7 +448,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         {
             // TunedReplace T-145 v9.10.0: zip-based Office documents (supported, unsupported or
             // encrypted) are skipped before binary bytes are read.
-            var docKindEarly = DocumentKindDetector.Detect(file, replaceHiddenFiles: true);
+            var docKindEarly = DocumentKindDetector.Detect(file, verifyZipSignature: true);
             if (docKindEarly is DocumentKind.Docx or DocumentKind.Xlsx or DocumentKind.Pptx or DocumentKind.UnsupportedOffice or DocumentKind.EncryptedOffice)
             {
                 return BuildOfficeSkippedResult(file, [], binaryPatterns, OfficeInteractiveSkipMessage(docKindEarly));
@@ -661,7 +661,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         try
         {
             // TunedReplace T-145 v9.10.0: office documents are skipped before text decode (see binary sibling).
-            var docKindEarly = DocumentKindDetector.Detect(file, replaceHiddenFiles: true);
+            var docKindEarly = DocumentKindDetector.Detect(file, verifyZipSignature: true);
             if (docKindEarly is DocumentKind.Docx or DocumentKind.Xlsx or DocumentKind.Pptx or DocumentKind.UnsupportedOffice or DocumentKind.EncryptedOffice)
             {
                 return BuildOfficeSkippedResult(file, patterns, [], OfficeInteractiveSkipMessage(docKindEarly));
@@ -875,7 +875,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
 
             // v18.0.0 E-36K-4 / v23.1.0: Docx/Xlsx wired in coordinator via DocxReplacer / XlsxReplacer.
             // v24.0.0 C-51: Pptx wired to PptxReplacer. DI null = falls through to the normal pipeline.
-            var docKind = DocumentKindDetector.Detect(file, replaceHiddenFiles: true);
+            var docKind = DocumentKindDetector.Detect(file, verifyZipSignature: true);
             // Each Office kind goes to its replacer only when that replacer was injected. With no
             // replacer a Docx, Xlsx or Pptx file falls through and is handled as ordinary text or
             // bytes.

@@ -263,7 +263,7 @@ namespace GarbeNex.Core.Engine
             {
                 if (Regex.IsMatch(string.Empty, pattern, context.RegOpt))
                 {
-                    return WildcardConverter.Convert(context.SearchString, savant: true);
+                    return WildcardConverter.Convert(context.SearchString, longest: true);
                 }
             }
             catch (RegexParseException)

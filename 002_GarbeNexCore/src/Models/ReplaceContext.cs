@@ -34,11 +34,3 @@ public sealed record ReplaceContext
     public TimeSpan MatchTimeout { get; init; } = Regex.InfiniteMatchTimeout;
 }
 
-/// <summary>
-/// Skip is the default value of Mode.
-/// </summary>
-public enum MatchEvaluatorMode
-{
-    Skip,
-    Replace,
-}

@@ -14,6 +14,8 @@ namespace GarbeNex.Core.Engine.Media
         None,
         Encrypted,
         Signed,
-        Unknown
+        Unknown,
+        /// <summary>コンテナに保護方式 (DRM) の印がある。</summary>
+        Protected
     }
 }

@@ -226,7 +226,7 @@ public sealed class XlsxReplacer(ReplaceEngine engine) : IDocumentReplacer
         {
             MatchTimeout = options.ResolveTextMatchTimeout(),
         };
-        var result = _engine.ReplaceText(ctx, pattern.Type, cancel: CancellationToken.None);
+        var result = _engine.ReplaceText(ctx, pattern.Type, ct: CancellationToken.None);
         return (result.Output, result.ReplaceCount, result.Changed);
     }
 
@@ -236,7 +236,7 @@ public sealed class XlsxReplacer(ReplaceEngine engine) : IDocumentReplacer
         {
             MatchTimeout = options.ResolveTextMatchTimeout(),
         };
-        var result = _engine.ReplaceText(ctx, PatternType.Enhance, cancel: CancellationToken.None);
+        var result = _engine.ReplaceText(ctx, PatternType.Enhance, ct: CancellationToken.None);
         // An enhance pass counts as one replacement per changed string, however many edits it
         // made.
         return (result.Output, result.Changed ? 1 : 0, result.Changed);

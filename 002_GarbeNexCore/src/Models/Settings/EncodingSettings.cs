@@ -10,7 +10,7 @@ public sealed class EncodingSettings
     /// object is built, so CaptureOsUiCulture must run before settings are created or loaded.
     /// </summary>
     public DetectionEngineKind DetectionEngine { get; set; } =
-        UiLocaleHelper.IsJapaneseOsLocale() ? DetectionEngineKind.SimplifiedIceD : DetectionEngineKind.Legacy;
+        UiLocaleHelper.IsJapaneseOsLocale() ? DetectionEngineKind.DobonExtended : DetectionEngineKind.UtfUnknown;
 
     public DetectionMode DetectionMode { get; set; }
 
