@@ -16,6 +16,8 @@ namespace GarbeNex.Core.Engine.Media
         Signed,
         Unknown,
         /// <summary>コンテナに保護方式 (DRM) の印がある。</summary>
-        Protected
+        Protected,
+        // 別名 (画面側の呼び名)。
+        Drm = Protected,
     }
 }
