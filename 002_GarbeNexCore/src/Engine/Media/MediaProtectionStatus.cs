@@ -14,6 +14,8 @@ namespace GarbeNex.Core.Engine.Media
         None,
         Encrypted,
         Signed,
-        Unknown
+        Unknown,
+        /// <summary>DRM / 暗号化の目印が見つかった (ISOBMFF の保護ボックスなど)。</summary>
+        Protected
     }
 }
