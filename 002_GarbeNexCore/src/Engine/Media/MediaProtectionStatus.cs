@@ -15,7 +15,7 @@ namespace GarbeNex.Core.Engine.Media
         Encrypted,
         Signed,
         Unknown,
-        /// <summary>DRM / 暗号化の目印が見つかった (ISOBMFF の保護ボックスなど)。</summary>
+        /// <summary>コンテナに保護方式 (DRM) の印がある。</summary>
         Protected
     }
 }
