@@ -1,6 +1,9 @@
+global using Xunit;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.Engine.Media;
-using Xunit;
+using GarbeNex.Core.Engine.Office;
+using GarbeNex.Core.Models;
+using GarbeNex.Core.Models.Settings;
 
 namespace GarbeNex.Tests.Media;
 
@@ -64,5 +67,76 @@ public sealed class MediaMetadataTests : IDisposable
         }
         Assert.True(Contains(File.ReadAllBytes(path), data), "media data changed");
         Assert.Single(Directory.GetFiles(_dir));
+    }
+
+    /// <summary>
+    /// A batch run with media handling on, wired as the start screen wires it, replaces a word in
+    /// the metadata of a JPEG and an MP3 and leaves their media data alone.
+    /// </summary>
+    [Fact]
+    public async Task Replace_run_changes_a_word_in_jpeg_and_mp3_metadata()
+    {
+        var files = new List<string>();
+        var data = new List<byte[]>();
+        foreach (var (ext, container) in new[] { ("jpg", MediaContainerType.Jpeg), ("mp3", MediaContainerType.Mp3) })
+        {
+            var (bytes, payload) = MediaSamples.Build(ext);
+            var path = WriteSample(ext, bytes);
+            MediaReplacer.WriteWithVbCompat(path, container, new MediaMetadata { Title = "old title", Comment = "an old note" }, ReplaceOptions.Default);
+            files.Add(path);
+            data.Add(payload);
+        }
+        var engine = new ReplaceEngine();
+        var coordinator = new ReplaceCoordinator(engine, new DocxReplacer(engine), new XlsxReplacer(engine), new MediaReplacer(engine));
+        var options = ReplaceOptions.Default with { Media = new MediaReplaceSettings() };
+
+        var result = await coordinator.RunAsync(files, [new PatternEntry { Type = PatternType.Normal, Search = "old", Subst = "new" }], options);
+
+        Assert.All(result.FileResults, r => { Assert.Null(r.ErrorMessage); Assert.True(r.Changed); Assert.Equal(2, r.ReplaceCount); });
+        for (int i = 0; i < files.Count; i++)
+        {
+            var read = new MediaMetadataService().Read(files[i]);
+            Assert.Equal("new title", read.Title);
+            Assert.Equal("an new note", read.Comment);
+            Assert.True(Contains(File.ReadAllBytes(files[i]), data[i]), "media data changed");
+        }
+    }
+
+    /// <summary>
+    /// Protected media and camera RAW disguised as TIFF are reported not editable, and a save
+    /// attempt is refused with the file untouched.
+    /// </summary>
+    [Theory]
+    [InlineData("drm.mp4", MediaContainerType.Mp4)]
+    [InlineData("dng.tif", MediaContainerType.Tiff)]
+    public void Protected_and_disguised_raw_files_are_not_editable(string ext, MediaContainerType container)
+    {
+        var (bytes, _) = MediaSamples.Build(ext);
+        var path = WriteSample(ext, bytes);
+
+        var editability = new MediaMetadataService().InspectEditability(path);
+
+        Assert.False(editability.CanEditFile);
+        Assert.False(string.IsNullOrEmpty(editability.FileReason));
+        var ex = Assert.ThrowsAny<MediaEditException>(() => MediaReplacer.WriteWithVbCompat(path, container, new MediaMetadata { Comment = "x" }, ReplaceOptions.Default));
+        Assert.False(string.IsNullOrEmpty(MediaReplacer.ToUserMessage(ex)));
+        Assert.Equal(bytes, File.ReadAllBytes(path));
+    }
+
+    /// <summary>
+    /// MPEG is recognised but has no metadata support: reading reports it as unsupported, and a
+    /// replace run skips it with the MPEG message.
+    /// </summary>
+    [Fact]
+    public void Unsupported_container_is_refused_with_its_message()
+    {
+        var (bytes, _) = MediaSamples.Build("mpg");
+        var path = WriteSample("mpg", bytes);
+
+        Assert.Throws<UnsupportedMediaContainerException>(() => new MediaMetadataService().Read(path));
+        var result = new MediaReplacer(new ReplaceEngine()).Replace(path, [new PatternEntry { Search = "a", Subst = "b" }], [],
+            ReplaceOptions.Default with { Media = new MediaReplaceSettings() });
+        Assert.Equal(MediaReplacer.MpegUnsupportedMessage, result.ErrorMessage);
+        Assert.Equal(bytes, File.ReadAllBytes(path));
     }
 }

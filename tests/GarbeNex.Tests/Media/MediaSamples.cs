@@ -16,15 +16,18 @@ internal static class MediaSamples
     {
         "jpg" => Jpeg(),
         "png" => Png(),
-        "tif" => Tiff(),
+        "tif" => Tiff(dng: false),
+        "dng.tif" => Tiff(dng: true),
         "gif" => Gif(),
         "mp3" => Mp3(),
         "wav" => Wav(),
         "mp4" => Isobmff("isom"),
         "mov" => Isobmff("qt  "),
+        "drm.mp4" => Isobmff("isom", protectedBox: true),
         "avi" => Avi(),
         "mkv" => Matroska("matroska"),
         "webm" => Matroska("webm"),
+        "mpg" => (Cat([0, 0, 1, 0xBA], Mark), Mark),
         _ => throw new ArgumentOutOfRangeException(nameof(ext)),
     };
 
@@ -69,12 +72,14 @@ internal static class MediaSamples
         return (bytes, idat);
     }
 
-    private static (byte[], byte[]) Tiff()
+    private static (byte[], byte[]) Tiff(bool dng)
     {
-        // IFD0 at 8 with 9 entries (2 + 108 + 4 bytes), strip data right after it at 122.
-        byte[] E(int tag, int type, long value) => Cat(LE16(tag), LE16(type), LE32(1), type == 3 ? Cat(LE16((int)value), [0, 0]) : LE32(value));
-        var ifd = Cat(LE16(9), E(256, 3, 1), E(257, 3, 1), E(258, 3, 8), E(259, 3, 1), E(262, 3, 1),
-            E(273, 4, 122), E(277, 3, 1), E(278, 3, 1), E(279, 4, Mark.Length), LE32(0));
+        // IFD0 at 8 with 9 entries (2 + 108 + 4 bytes), strip data right after it; a DNG also
+        // carries DNGVersion (0xC612), one entry more.
+        byte[] E(int tag, int type, long value) => Cat(LE16(tag), LE16(type), LE32(type == 1 ? 4 : 1), type == 3 ? Cat(LE16((int)value), [0, 0]) : LE32(value));
+        int strip = dng ? 134 : 122;
+        var ifd = Cat(LE16(dng ? 10 : 9), E(256, 3, 1), E(257, 3, 1), E(258, 3, 8), E(259, 3, 1), E(262, 3, 1),
+            E(273, 4, strip), E(277, 3, 1), E(278, 3, 1), E(279, 4, Mark.Length), dng ? E(0xC612, 1, 0x0401) : [], LE32(0));
         return (Cat(A("II"), LE16(42), LE32(8), ifd, Mark), Mark);
     }
 
@@ -114,12 +119,14 @@ internal static class MediaSamples
         return Cat(BE32(body.Length + 8), A(type), body);
     }
 
-    private static (byte[], byte[]) Isobmff(string brand)
+    private static (byte[], byte[]) Isobmff(string brand, bool protectedBox = false)
     {
         var identity = Cat(BE32(0x10000), BE32(0), BE32(0), BE32(0), BE32(0x10000), BE32(0), BE32(0), BE32(0), BE32(0x40000000));
         var mvhd = Box("mvhd", BE32(0), BE32(0), BE32(0), BE32(1000), BE32(1000), BE32(0x10000), BE16(0x100), new byte[10], identity, new byte[24], BE32(2));
         var mdat = Box("mdat", Mark);
-        var bytes = Cat(Box("ftyp", A(brand), BE32(0x200), A(brand), A("mp41")), Box("moov", mvhd), mdat);
+        // A protected file carries a protection-system header (pssh) in its moov.
+        var moov = protectedBox ? Box("moov", mvhd, Box("pssh", new byte[20])) : Box("moov", mvhd);
+        var bytes = Cat(Box("ftyp", A(brand), BE32(0x200), A(brand), A("mp41")), moov, mdat);
         return (bytes, mdat);
     }
 

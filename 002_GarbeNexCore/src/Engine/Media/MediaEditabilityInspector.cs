@@ -11,13 +11,18 @@ namespace GarbeNex.Core.Engine.Media;
 internal static class MediaEditabilityInspector
 {
     /// <summary>
-    /// Only PNG, MP3 and WAV get a format-specific check; every other container is reported
-    /// editable here.
+    /// Protected files and disguised RAW are not editable; beyond that only PNG, MP3 and WAV get a
+    /// format-specific check, and every other container is reported editable here.
     /// </summary>
     public static MediaEditability Inspect(string path, MediaContainerType container)
     {
         try
         {
+            // 保護 (DRM 等) と TIFF 偽装のカメラ RAW はファイル単位で編集不可。
+            if (MediaProtectionDetector.Detect(path, container) is not (MediaProtectionStatus.None or MediaProtectionStatus.Signed))
+                return new MediaEditability(false, Localization.UiLocaleHelper.Pick("このファイルは保護されている (または保護状態を確認できない) ため、メタデータを保存できません。", "This file is protected (or its protection could not be checked), so its metadata cannot be saved."), new Dictionary<MediaField, string>());
+            if (container == MediaContainerType.Tiff && CameraRawDetector.IsDisguisedRaw(path))
+                return new MediaEditability(false, Localization.UiLocaleHelper.Pick("このファイルはカメラ RAW (TIFF 形式) のため、メタデータを保存できません。", "This file is a camera RAW file in TIFF form, so its metadata cannot be saved."), new Dictionary<MediaField, string>());
             return container switch
             {
                 MediaContainerType.Png => InspectPng(path),
