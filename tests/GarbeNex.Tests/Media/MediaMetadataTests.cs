@@ -70,6 +70,27 @@ public sealed class MediaMetadataTests : IDisposable
     }
 
     /// <summary>
+    /// Matroska tags are rewritten at the end of the Segment; the SeekHead entry that players use
+    /// to find them is pointed at the new Tags element.
+    /// </summary>
+    [Fact]
+    public void Matroska_seek_head_points_at_the_rewritten_tags()
+    {
+        var (bytes, data) = MediaSamples.Build("seek.mkv");
+        var path = WriteSample("mkv", bytes);
+
+        MediaReplacer.WriteWithVbCompat(path, MediaContainerType.Mkv, new MediaMetadata { Title = "a new and longer title" }, ReplaceOptions.Default);
+
+        var output = File.ReadAllBytes(path);
+        int dataStart = output.AsSpan().IndexOf(new byte[] { 0x18, 0x53, 0x80, 0x67 }) + 12;
+        int seekPosition = output.AsSpan().IndexOf(new byte[] { 0x53, 0xAC, 1, 0, 0, 0, 0, 0, 0, 4 }) + 10;
+        int tagsAt = dataStart + (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(output.AsSpan(seekPosition));
+        Assert.Equal(new byte[] { 0x12, 0x54, 0xC3, 0x67 }, output.AsSpan(tagsAt, 4).ToArray());
+        Assert.Equal("a new and longer title", new MediaMetadataService().Read(path).Title);
+        Assert.True(Contains(output, data), "media data changed");
+    }
+
+    /// <summary>
     /// A batch run with media handling on, wired as the start screen wires it, replaces a word in
     /// the metadata of a JPEG and an MP3 and leaves their media data alone.
     /// </summary>

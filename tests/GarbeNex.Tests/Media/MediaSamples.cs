@@ -27,6 +27,7 @@ internal static class MediaSamples
         "avi" => Avi(),
         "mkv" => Matroska("matroska"),
         "webm" => Matroska("webm"),
+        "seek.mkv" => Matroska("matroska", seekHead: true),
         "mpg" => (Cat([0, 0, 1, 0xBA], Mark), Mark),
         _ => throw new ArgumentOutOfRangeException(nameof(ext)),
     };
@@ -148,12 +149,18 @@ internal static class MediaSamples
         return Cat(idBytes, size, body);
     }
 
-    private static (byte[], byte[]) Matroska(string docType)
+    private static (byte[], byte[]) Matroska(string docType, bool seekHead = false)
     {
         var header = El(0x1A45DFA3, El(0x4286, [1]), El(0x42F7, [1]), El(0x42F2, [4]), El(0x42F3, [8]), El(0x4282, A(docType)), El(0x4287, [4]), El(0x4285, [2]));
         var info = El(0x1549A966, El(0x2AD7B1, BE32(1000000).Skip(1).ToArray()), El(0x4D80, A("garbenex")), El(0x5741, A("garbenex")));
         var tracks = El(0x1654AE6B, El(0xAE, El(0xD7, [1]), El(0x73C5, [1]), El(0x83, [2]), El(0x86, A("A_PCM/INT/LIT"))));
         var cluster = El(0x1F43B675, El(0xE7, [0]), El(0xA3, Cat([0x81, 0, 0, 0x80], Mark)));
-        return (Cat(header, El(0x18538067, info, tracks, cluster)), cluster);
+        if (!seekHead) return (Cat(header, El(0x18538067, info, tracks, cluster)), cluster);
+        // A SeekHead whose Tags entry (a 4-byte SeekPosition) points at a Tags element holding a title.
+        var tags = El(0x1254C367, El(0x7373, El(0x63C0), El(0x67C8, El(0x45A3, A("TITLE")), El(0x4487, A("old")))));
+        byte[] Head(long tagsAt) => El(0x114D9B74, El(0x4DBB, El(0x53AB, [0x12, 0x54, 0xC3, 0x67]), El(0x53AC, BE32(tagsAt))));
+        var head = Head(0);
+        head = Head(head.Length + info.Length + tracks.Length);
+        return (Cat(header, El(0x18538067, head, info, tracks, tags, cluster)), cluster);
     }
 }

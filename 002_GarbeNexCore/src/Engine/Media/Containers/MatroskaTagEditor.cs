@@ -24,6 +24,10 @@ internal static class MatroskaTagEditor
     private const ulong IdTagString = 0x4487;
     private const ulong IdLanguage = 0x447A;
     private const ulong IdVoid = 0xEC;
+    private const ulong IdSeekHead = 0x114D9B74;
+    private const ulong IdSeek = 0x4DBB;
+    private const ulong IdSeekId = 0x53AB;
+    private const ulong IdSeekPosition = 0x53AC;
 
     public static List<(string Name, string Value)> ReadTags(Stream input)
     {
@@ -68,7 +72,8 @@ internal static class MatroskaTagEditor
         foreach (var (name, _) in changes) changedNames.Add(name);
         var keptTags = new List<byte[]>();
         var oldTagsRanges = new List<(long Start, long Total)>();
-        foreach (var child in ScanChildrenStream(input, headers.DataStart, headers.SegmentEnd))
+        var children = ScanChildrenStream(input, headers.DataStart, headers.SegmentEnd);
+        foreach (var child in children)
         {
             if (child.Id != IdTags) continue;
             // Each old Tags range is recorded so it can be overwritten in place with a Void of
@@ -114,6 +119,7 @@ internal static class MatroskaTagEditor
         // A fixed 8-byte size is written so the header width does not depend on the new size.
         if (headers.SizeKnown) WriteSizeVintFixed8(output, newDataSize);
         else output.WriteByte(0xFF); // 不明サイズのまま
+        long outputDataStart = output.Position;
         long pos = headers.DataStart;
         foreach (var (start, total) in oldTagsRanges)
         {
@@ -127,7 +133,45 @@ internal static class MatroskaTagEditor
         // The new Tags block goes after all existing Segment data, so appending never moves
         // earlier elements.
         IsobmffMetaEditor.CopyRange(input, pos, headers.SegmentEnd - pos, output);
-        if (newTags != null) output.Write(newTags, 0, newTags.Length);
+        if (newTags != null)
+        {
+            output.Write(newTags, 0, newTags.Length);
+            RepointSeekHead(input, output, children, headers.DataStart, outputDataStart, headers.SegmentEnd - headers.DataStart);
+        }
+    }
+
+    /// <summary>
+    /// SeekHead の Tags 参照 (Segment データ先頭からの位置) を末尾に追記した Tags へ向け直す。
+    /// 元の SeekPosition の桁に収まらなければ、その Seek を同じ長さの Void にして古い位置を指さないようにする。
+    /// </summary>
+    private static void RepointSeekHead(Stream input, Stream output, List<ChildPos> children, long inputDataStart, long outputDataStart, long newTagsPosition)
+    {
+        long resume = output.Position;
+        foreach (var head in children)
+        {
+            if (head.Id != IdSeekHead || head.Total > 1 << 20) continue;
+            var bytes = new byte[head.Total];
+            input.Position = head.Start;
+            input.ReadExactly(bytes);
+            foreach (var seek in EnumerateElements(bytes, (int)(head.DataStart - head.Start), head.Total))
+            {
+                if (seek.Id != IdSeek) continue;
+                Element? seekId = null, seekPosition = null;
+                foreach (var e in EnumerateElements(bytes, seek.DataStart, seek.DataStart + seek.DataLength))
+                {
+                    if (e.Id == IdSeekId) seekId = e;
+                    else if (e.Id == IdSeekPosition) seekPosition = e;
+                }
+                if (seekId is null || seekPosition is null || !bytes.AsSpan(seekId.DataStart, (int)seekId.DataLength).SequenceEqual(new byte[] { 0x12, 0x54, 0xC3, 0x67 })) continue;
+                int width = (int)seekPosition.DataLength;
+                bool fits = width is > 0 and <= 8 && (width == 8 || newTagsPosition >> (8 * width) == 0);
+                var patch = fits ? new byte[width] : BuildVoid(seek.Total);
+                if (fits) for (int i = 0; i < width; i++) patch[i] = (byte)(newTagsPosition >> (8 * (width - 1 - i)));
+                output.Position = outputDataStart + (head.Start - inputDataStart) + (fits ? seekPosition.DataStart : seek.Start);
+                output.Write(patch);
+            }
+        }
+        output.Position = resume;
     }
 
     private static (long SegmentStart, long DataStart, long SegmentEnd, bool SizeKnown) ParseHeadersStream(Stream input)
