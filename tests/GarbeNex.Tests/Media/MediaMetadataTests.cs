@@ -23,22 +23,22 @@ public sealed class MediaMetadataTests : IDisposable
     private static bool Contains(byte[] haystack, byte[] needle) => haystack.AsSpan().IndexOf(needle) >= 0;
 
     /// <summary>
-    /// Each container gets the fields it can hold written through the save path the media editor
-    /// uses, read back through MediaMetadataService.Read, and keeps its media data unchanged.
+    /// Each container gets the fields it can hold (GIF: the comment only) written through the save
+    /// path the media editor uses, read back through MediaMetadataService.Read, and keeps its media data unchanged.
     /// </summary>
     [Theory]
-    [InlineData("jpg", MediaContainerType.Jpeg, true, true, true, true)]
-    [InlineData("png", MediaContainerType.Png, true, true, true, false)]
-    [InlineData("tif", MediaContainerType.Tiff, true, true, true, true)]
-    [InlineData("gif", MediaContainerType.Gif, false, false, false, false)]
-    [InlineData("mp3", MediaContainerType.Mp3, true, true, true, false)]
-    [InlineData("wav", MediaContainerType.Wav, true, true, true, false)]
-    [InlineData("mp4", MediaContainerType.Mp4, true, true, true, true)]
-    [InlineData("mov", MediaContainerType.Mov, true, true, true, true)]
-    [InlineData("avi", MediaContainerType.Avi, true, true, true, false)]
-    [InlineData("mkv", MediaContainerType.Mkv, true, true, true, false)]
-    [InlineData("webm", MediaContainerType.Webm, true, true, true, false)]
-    public void Write_then_Read_round_trips_fields_and_keeps_media_data(string ext, MediaContainerType container, bool title, bool author, bool date, bool gps)
+    [InlineData("jpg", MediaContainerType.Jpeg, true, true)]
+    [InlineData("png", MediaContainerType.Png, true, false)]
+    [InlineData("tif", MediaContainerType.Tiff, true, true)]
+    [InlineData("gif", MediaContainerType.Gif, false, false)]
+    [InlineData("mp3", MediaContainerType.Mp3, true, false)]
+    [InlineData("wav", MediaContainerType.Wav, true, false)]
+    [InlineData("mp4", MediaContainerType.Mp4, true, true)]
+    [InlineData("mov", MediaContainerType.Mov, true, true)]
+    [InlineData("avi", MediaContainerType.Avi, true, false)]
+    [InlineData("mkv", MediaContainerType.Mkv, true, false)]
+    [InlineData("webm", MediaContainerType.Webm, true, false)]
+    public void Write_then_Read_round_trips_fields_and_keeps_media_data(string ext, MediaContainerType container, bool allText, bool gps)
     {
         var (bytes, data) = MediaSamples.Build(ext);
         var path = WriteSample(ext, bytes);
@@ -46,9 +46,9 @@ public sealed class MediaMetadataTests : IDisposable
         var patch = new MediaMetadata
         {
             Comment = "Comment é 夕日",
-            Title = title ? "Title é 夕日" : null,
-            Author = author ? "Author Name" : null,
-            DateTaken = date ? when : null,
+            Title = allText ? "Title é 夕日" : null,
+            Author = allText ? "Author Name" : null,
+            DateTaken = allText ? when : null,
             Location = gps ? new MediaGeoLocation(35.6895, -139.6917) : null,
         };
 
