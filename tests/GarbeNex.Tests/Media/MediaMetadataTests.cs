@@ -1,4 +1,4 @@
-global using Xunit;
+using Xunit;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.Engine.Media;
 using GarbeNex.Core.Engine.Office;
