@@ -1,3 +1,4 @@
+using Xunit;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;

@@ -1,3 +1,4 @@
+using Xunit;
 using System.IO.Compression;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -21,8 +22,9 @@ public sealed class OfficeReplaceTests : IDisposable
     private static ReplaceCoordinator NewCoordinator()
     {
         var engine = new ReplaceEngine();
+        // Same slots as BeginningViewModel; the media slot stays empty (media replace is not part of these jobs).
         return new ReplaceCoordinator(engine, new DocxReplacer(engine), new XlsxReplacer(engine),
-            new MediaReplacer(engine), new PptxReplacer(engine));
+            null, new PptxReplacer(engine));
     }
 
     private static Task<ReplaceResult> ReplaceWorld(string path) =>
