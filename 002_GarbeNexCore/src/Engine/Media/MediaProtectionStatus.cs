@@ -14,6 +14,10 @@ namespace GarbeNex.Core.Engine.Media
         None,
         Encrypted,
         Signed,
-        Unknown
+        Unknown,
+        /// <summary>コンテナに保護方式 (DRM) の印がある。</summary>
+        Protected,
+        // 別名 (画面側の呼び名)。
+        Drm = Protected,
     }
 }
