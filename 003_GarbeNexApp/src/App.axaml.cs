@@ -215,7 +215,7 @@ namespace GarbeNex.App
                     // left as it is.
                     if (RequestedThemeVariant == ThemeVariant.Default)
                         GarbeNex.App.Theming.ColorThemeResolver.Apply(this,
-                            GarbeNex.Core.Models.Settings.ColorTheme.Default, null);
+                            GarbeNex.Core.Models.Settings.ColorTheme.Auto, null);
                 };
 
                 // Also catch gsettings/KDE changes that don't always trigger ActualThemeVariantChanged.
@@ -223,7 +223,7 @@ namespace GarbeNex.App
                 {
                     if (RequestedThemeVariant == ThemeVariant.Default)
                         GarbeNex.App.Theming.ColorThemeResolver.Apply(this,
-                            GarbeNex.Core.Models.Settings.ColorTheme.Default, null);
+                            GarbeNex.Core.Models.Settings.ColorTheme.Auto, null);
                 });
 
                 RegisterWindowOpenedToolTipHook();
@@ -541,6 +541,16 @@ namespace GarbeNex.App
         /// <summary>Resolved OS integration.</summary>
         public static GarbeNex.Core.Platform.IPlatformService? Platform { get; set; }
         public static IPlatformInfo? PlatformInfo { set => _platformInfo = value; }
+
+        /// <summary>Version shown in the splash and about text, "X.YY" from the assembly version.</summary>
+        public static string DisplayVersion
+        {
+            get
+            {
+                var v = typeof(AppServices).Assembly.GetName().Version;
+                return v is null ? "0.00" : $"{v.Major}.{v.Minor:00}";
+            }
+        }
 
         /// <summary>Cross-platform BGM player.</summary>
         public static GarbeNex.Core.Platform.IBgmPlayer? BgmPlayer { get; set; }

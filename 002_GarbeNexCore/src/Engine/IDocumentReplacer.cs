@@ -3,12 +3,7 @@ using System.Collections.Generic;
 
 namespace GarbeNex.Core.Engine
 {
-    public enum DocumentKind
-    {
-        Text, Docx, Xlsx, UnsupportedOffice, EncryptedOffice, Pptx, Pdf, UnreadableBinary,
-        // 別名 (画面側の呼び名)。
-        Word = Docx, Excel = Xlsx, PowerPoint = Pptx,
-    }
+    public enum DocumentKind { Text, Docx, Xlsx, UnsupportedOffice, EncryptedOffice, Pptx, Pdf, UnreadableBinary }
     /// <summary>v6.2 per-document replacer. Text delegates to TextFileReplacer; .docx uses textual zip-entry replacement;
     /// .xlsx/encrypted offices are detected but not byte-replaced (no binary patterns ever match .docx raw bytes).</summary>
     public interface IDocumentReplacer

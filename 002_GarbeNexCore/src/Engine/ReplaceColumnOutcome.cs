@@ -12,7 +12,5 @@ namespace GarbeNex.Core.Engine
         Error,
         Cancelled,
         CodePageUnknown,
-        // 別名 (画面側の呼び名)。
-        SearchOnly = UnsavedSuccess,
     }
 }

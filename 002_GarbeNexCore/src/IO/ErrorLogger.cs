@@ -35,11 +35,19 @@ public static class ErrorLogger
     public static string GetLogFilePath(DateTime date)
         => Path.Combine(GetLogDirectory(), $"Error_{date:yyyyMMdd}.log");
 
-    public static void SaveDebugOnly(Exception ex, string source, string detail = "")
-        => Append("DEBUG", source, detail, ex.ToString());
+    /// <summary>例外を記録し、その文言 (画面の詳細欄に出す短い説明) を返す。</summary>
+    public static string SaveDebugOnly(Exception ex, string source, string detail = "")
+    {
+        Append("DEBUG", source, detail, ex.ToString());
+        return ex.Message;
+    }
 
-    public static void SaveDebugOnly(string message, string source, string detail = "")
-        => Append("DEBUG", source, detail, message);
+    /// <summary>文言を記録し、そのまま返す。</summary>
+    public static string SaveDebugOnly(string message, string source, string detail = "")
+    {
+        Append("DEBUG", source, detail, message);
+        return message;
+    }
 
     /// <summary>利用者に表示したダイアログの内容を残す。</summary>
     public static void SaveShownDialog(string title, string message, string category)

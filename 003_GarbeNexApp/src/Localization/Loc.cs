@@ -19,11 +19,11 @@ namespace GarbeNex.App.Localization;
 /// </summary>
 public sealed class Loc : INotifyPropertyChanged
 {
-    /// <summary>シングルトンアクセサ。</summary>
-    public static Loc Instance { get; } = new();
-
     /// <summary>サポート済み CultureInfo.Name のリスト。</summary>
     public static readonly IReadOnlyList<string> SupportedCultures = ["ja-JP", "en-US"];
+
+    /// <summary>シングルトンアクセサ。</summary>
+    public static Loc Instance { get; } = new();
 
     private string _currentCulture;
     private Dictionary<string, string> _strings = new();

@@ -101,6 +101,9 @@ namespace GarbeNex.App.Services
             _editors.RemoveAll(e => !e.EditorRef.TryGetTarget(out var t) || ReferenceEquals(t, editor));
         }
 
+        /// <summary>全エディタの登録を解除する (メインウインドウを閉じる時)。弱参照表は編集器と共に消えるので触らない。</summary>
+        public static void FullReset() => _editors.Clear();
+
         /// <summary>現在の <see cref="AppServices.ShowHalfWidthSpacesEnabled"/> 等のフラグに基づき、全登録エディタへマーカーオプションを再適用し再描画する。</summary>
         public static void NotifyAllEditorsRedraw()
         {

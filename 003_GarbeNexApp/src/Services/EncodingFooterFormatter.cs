@@ -36,9 +36,9 @@ public static class EncodingFooterFormatter
     {
         return engine switch
         {
-            DetectionEngineKind.Nkf => "NKF",
-            DetectionEngineKind.Jcode => "Jcode",
-            DetectionEngineKind.Utf => "UTF",
+            DetectionEngineKind.NkfManaged => "NKF",
+            DetectionEngineKind.DobonExtended => "Jcode",
+            DetectionEngineKind.UtfUnknown => "UTF",
             _ => "UTF",
         };
     }
@@ -47,9 +47,9 @@ public static class EncodingFooterFormatter
     {
         return resolution switch
         {
-            MetaConflictResolution.MetaFirst => "Meta > GarbeNex",
+            MetaConflictResolution.MetaThenGarbeNex => "Meta > GarbeNex",
             MetaConflictResolution.MetaOnly => "Meta",
-            MetaConflictResolution.GarbeNexFirst => "GarbeNex > Meta",
+            MetaConflictResolution.GarbeNexThenMeta => "GarbeNex > Meta",
             MetaConflictResolution.GarbeNexOnly => "GarbeNex",
             MetaConflictResolution.MetaEqualsGarbeNex => "GarbeNex = Meta",
             _ => "Meta > GarbeNex",

@@ -29,7 +29,7 @@ public static class MediaThumbnailHelper
     {
         string container = MediaMetadataFormatter.GetContainerShortName(probe.Container);
         // Encrypted or DRM media are never opened; only the lock placeholder is returned.
-        if (probe.Protection is MediaProtectionStatus.Encrypted or MediaProtectionStatus.Drm)
+        if (probe.Protection is MediaProtectionStatus.Encrypted or MediaProtectionStatus.Protected)
         {
             return new MediaThumbnailResult(null, "Media.Thumb.CaptionProtected.Text", "🔒");
         }

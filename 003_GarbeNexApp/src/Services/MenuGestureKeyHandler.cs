@@ -19,7 +19,7 @@ internal static class MenuGestureKeyHandler
     {
         ArgumentNullException.ThrowIfNull(menu);
         menu.AddHandler(InputElement.KeyDownEvent, (_, e) =>
-            HandleKey(e, menu.IsOpen, menu.Items, () => menu.IsOpen = false),
+            HandleKey(e, menu.IsOpen, menu.Items, menu.Close),
             RoutingStrategies.Tunnel);
     }
 

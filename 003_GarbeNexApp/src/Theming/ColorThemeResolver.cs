@@ -69,7 +69,7 @@ public static class ColorThemeResolver
                 ["RulerFg"] = "#B4B4B4",
                 ["CoordAccent"] = "#FFB300",
             },
-            ColorTheme.HighContrastBlack => new Dictionary<string, string>
+            ColorTheme.HcDark => new Dictionary<string, string>
             {
                 ["Bg"] = "#000000",
                 ["Surface"] = "#000000",
@@ -100,7 +100,7 @@ public static class ColorThemeResolver
                 ["RulerFg"] = "#FFFFFF",
                 ["CoordAccent"] = "#FFFF00",
             },
-            ColorTheme.HighContrastWhite => new Dictionary<string, string>
+            ColorTheme.HcLight => new Dictionary<string, string>
             {
                 ["Bg"] = "#FFFFFF",
                 ["Surface"] = "#FFFFFF",
@@ -132,7 +132,7 @@ public static class ColorThemeResolver
                 ["RulerFg"] = "#000000",
                 ["CoordAccent"] = "#CC0000",
             },
-            ColorTheme.Custom or ColorTheme.Sepia or ColorTheme.Graphite or ColorTheme.Forest
+            ColorTheme.Custom or ColorTheme.Custom1 or ColorTheme.Custom2 or ColorTheme.Custom3
             when custom != null => new Dictionary<string, string>
             {
                 ["Bg"] = custom.Background,
@@ -296,23 +296,23 @@ public static class ColorThemeResolver
     {
         switch (theme)
         {
-            // System is the only input that depends on the OS. Every other value, including
-            // unknown ones, is returned unchanged, so GetColorTokens never receives System and
+            // Auto is the only input that depends on the OS. Every other value, including
+            // unknown ones, is returned unchanged, so GetColorTokens never receives Auto and
             // would otherwise give it the light palette.
-            case ColorTheme.System:
+            case ColorTheme.Auto:
                 return osIsDark ? ColorTheme.Dark : ColorTheme.Light;
             case ColorTheme.Light:
                 return ColorTheme.Light;
             case ColorTheme.Dark:
                 return ColorTheme.Dark;
-            case ColorTheme.HighContrastBlack:
-                return ColorTheme.HighContrastBlack;
-            case ColorTheme.HighContrastWhite:
-                return ColorTheme.HighContrastWhite;
+            case ColorTheme.HcDark:
+                return ColorTheme.HcDark;
+            case ColorTheme.HcLight:
+                return ColorTheme.HcLight;
             case ColorTheme.Custom:
-            case ColorTheme.Sepia:
-            case ColorTheme.Graphite:
-            case ColorTheme.Forest:
+            case ColorTheme.Custom1:
+            case ColorTheme.Custom2:
+            case ColorTheme.Custom3:
                 return theme;
             default:
                 return theme;
@@ -320,7 +320,7 @@ public static class ColorThemeResolver
     }
 
     /// <summary>
-    /// Dark and HighContrastBlack request the dark variant, and HighContrastWhite and Light request
+    /// Dark and HcDark request the dark variant, and HcLight and Light request
     /// the light one. A custom family with a null custom requests light, which matches the light
     /// palette GetColorTokens falls back to.
     /// </summary>
@@ -328,10 +328,10 @@ public static class ColorThemeResolver
         => theme switch
         {
             ColorTheme.Dark => ThemeVariant.Dark,
-            ColorTheme.HighContrastBlack => ThemeVariant.Dark,
-            ColorTheme.HighContrastWhite => ThemeVariant.Light,
+            ColorTheme.HcDark => ThemeVariant.Dark,
+            ColorTheme.HcLight => ThemeVariant.Light,
             ColorTheme.Light => ThemeVariant.Light,
-            ColorTheme.Custom or ColorTheme.Sepia or ColorTheme.Graphite or ColorTheme.Forest => custom != null
+            ColorTheme.Custom or ColorTheme.Custom1 or ColorTheme.Custom2 or ColorTheme.Custom3 => custom != null
                             && ContrastFgHex(custom.Background) == "#FFFFFF"
                     ? ThemeVariant.Dark
                     : ThemeVariant.Light,
@@ -647,7 +647,7 @@ public static class ColorThemeResolver
     {
         // Only the custom families are adjusted, because the built-in palettes pair these colours
         // with their own backgrounds.
-        if (effectiveTheme is not (ColorTheme.Custom or ColorTheme.Sepia or ColorTheme.Graphite or ColorTheme.Forest))
+        if (effectiveTheme is not (ColorTheme.Custom or ColorTheme.Custom1 or ColorTheme.Custom2 or ColorTheme.Custom3))
             return fgHex;
 
         // The line-number colour is checked against Surface and the ruler text against RulerBg.

@@ -397,6 +397,10 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
     /// <summary>「左右スクロールを表示」が OFF の時に折り返し表示を有効にする。</summary>
     public bool EffectiveBeginningWordWrap => !BeginningHorizontalScroll;
 
+    /// <summary>「左右スクロールを表示」が OFF の時は折り返す。</summary>
+    public Avalonia.Media.TextWrapping EffectiveBeginningTextWrapping =>
+        BeginningHorizontalScroll ? Avalonia.Media.TextWrapping.NoWrap : Avalonia.Media.TextWrapping.Wrap;
+
     public bool IsNotRunning => !IsRunning;
 
     /// <summary>処理中でも照会中でもない時にプレースホルダーを表示する。</summary>
@@ -1058,7 +1062,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
 
         IsInquiryActive = false;
         ShowWaitWindowAfterInquiry();
-        _pendingTcs?.TrySetResult(new InquiryAnswer(InquiryAction.ReplaceAll, SubstText));
+        _pendingTcs?.TrySetResult(new InquiryAnswer(InquiryAction.AllReplace, SubstText));
     }
 
     [RelayCommand]
@@ -1080,7 +1084,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
 
         IsInquiryActive = false;
         ShowWaitWindowAfterInquiry();
-        _pendingTcs?.TrySetResult(new InquiryAnswer(InquiryAction.ReplaceAll, SubstText));
+        _pendingTcs?.TrySetResult(new InquiryAnswer(InquiryAction.AllReplace, SubstText));
     }
 
     [RelayCommand]

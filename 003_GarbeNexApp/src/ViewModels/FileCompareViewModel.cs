@@ -371,8 +371,8 @@ public sealed partial class FileCompareViewModel : ObservableObject
 
         // The kind is detected with isBinary false, so Word, Excel and PDF always compare as
         // Office. This holds even when the caller marked the file binary or media.
-        var kind = DocumentKindDetector.Detect(filePath, isBinary: false);
-        if (kind is DocumentKind.Word or DocumentKind.Excel or DocumentKind.Pdf)
+        var kind = DocumentKindDetector.Detect(filePath, verifyZipSignature: false);
+        if (kind is DocumentKind.Docx or DocumentKind.Xlsx or DocumentKind.Pdf)
             Mode = CompareMode.Office; // テキスト化した上で行差分比較する
         else if (editTarget == EditTargetKind.Media)
             Mode = CompareMode.Media; // メディアタグの項目比較

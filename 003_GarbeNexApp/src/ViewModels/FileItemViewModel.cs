@@ -21,6 +21,8 @@ public sealed partial class FileItemViewModel : ObservableObject
     [ObservableProperty] private bool _encodingWarning;
     [ObservableProperty] private string _backupTime = "";
     [ObservableProperty] private string _crLf = "";
+    // The last backup of this file failed.
+    [ObservableProperty] private bool _isFailed;
 
     public EncodingLabelOrigin EncodingOrigin { get; set; }
     public bool IsBinary { get; set; }

@@ -33,5 +33,7 @@ public enum StatusLevel
 {
     Normal,
     Warning,
-    Error
+    Error,
+    Info,
+    Success
 }

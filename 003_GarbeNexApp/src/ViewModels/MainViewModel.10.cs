@@ -34,18 +34,6 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The get-only redeclarations below follow the same rule as OfficePreviewResult. Judgement is
-    /// nullable, so a redetect can travel without a snapshot.
-    /// </summary>
-    private readonly record struct PrecomputedRedetect(
-        (string Text, string Encoding, bool HadBom, EncodingLabelOrigin Origin) Redetect,
-        FileJudgementSnapshot? Judgement)
-    {
-        public (string Text, string Encoding, bool HadBom, EncodingLabelOrigin Origin) Redetect { get; } = Redetect;
-        public FileJudgementSnapshot? Judgement { get; } = Judgement;
-    }
-
-    /// <summary>
     /// Value equality compares all nine fields, so two snapshots that differ only in
     /// EncodingWarning are unequal.
     /// </summary>

@@ -18,74 +18,6 @@ public sealed partial class MainViewModel : ObservableObject
     #region File Operations - Backup
 
     /// <summary>
-    /// ファイル一覧をクリアする。指定時はクリア前に全バックアップを削除する。
-    /// </summary>
-    /// <param name="endBackupDelete">クリア前に全バックアップを削除する場合は true。</param>
-    private async Task ClearFilesAsync(bool endBackupDelete = false)
-    {
-        // Clearing is abandoned entirely if the user declines the confirmation.
-        if (!await ConfirmWaitFileResultAsync())
-        {
-            return;
-        }
-
-        var useMultiThread = IsFixedPolling();
-        var deleted = 0;
-        var failed = 0;
-
-        using var cts = new CancellationTokenSource();
-        var waitVm = new WaitViewModel(() => cts.Cancel());
-        var progress = CreateThrottledProgress(waitVm, applyProgress: false);
-
-        var ownerWindow = ResolveOwnerWindow();
-
-        var win = new WaitWindow
-        {
-            DataContext = waitVm
-        };
-
-        if (ownerWindow is not null)
-        {
-            // The dialog task is discarded on purpose: the work below must run while the window is
-            // open, and RequestComplete closes it.
-            _ = win.ShowDialog(ownerWindow);
-        }
-        else
-        {
-            win.Show();
-        }
-
-        await Task.Run(async () =>
-        {
-            try
-            {
-                if (endBackupDelete)
-                {
-                    waitVm.Message = Loc.Instance["MainWindow.OnClose.BackupDelete.WaitMessage.Text"];
-                    (deleted, failed) = await EraseAllBackupsAsync(useMultiThread, progress, cts.Token, waitVm.PauseToken);
-                }
-
-                // After a cancel during the backup deletion, the list is left as it is, so items
-                // whose backups remain are still shown.
-                if (!cts.IsCancellationRequested)
-                {
-                    waitVm.Message = Loc.Instance["MainWindow.ClearFiles.WaitMsg.UpdatingUI.Text"];
-                    await UiDispatch.InvokeAsync(() =>
-                    {
-                        Files.Clear();
-                        SelectedFile = null;
-                    });
-                }
-            }
-            finally
-            {
-                // This runs even when deletion throws, so the wait window is always released.
-                waitVm.RequestComplete();
-            }
-        });
-    }
-
-    /// <summary>
     /// 対象ファイルのバックアップを作成し、結果を各項目へ反映する。
     /// </summary>
     /// <param name="targets">バックアップ対象のファイル。</param>
@@ -556,7 +488,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <param name="token">キャンセルトークン。</param>
     /// <param name="pauseToken">一時停止トークン。</param>
     /// <returns>削除件数と失敗件数。</returns>
-    private async Task<(int Deleted, int Failed)> EraseAllBackupsAsync(
+    internal async Task<(int Deleted, int Failed)> EraseAllBackupsAsync(
         bool useMultiThread,
         IProgress<ReplaceProgress>? progress,
         CancellationToken token,

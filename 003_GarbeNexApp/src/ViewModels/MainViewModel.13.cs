@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GarbeNex.App.Localization;
-using GarbeNex.App.Models;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.IO;
 
@@ -16,13 +15,6 @@ namespace GarbeNex.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    internal enum OpenFileRoute
-    {
-        EditWindow,
-        TextViewerHiddenFallback,
-        TextViewer,
-    }
-
     internal enum MediaTextKind
     {
         Metadata,
@@ -111,9 +103,9 @@ public sealed partial class MainViewModel : ObservableObject
 
             var item = BuildFileItem(filePath);
             item.No = existingCount + items.Count + 1;
-            // The CSV selection flag is applied only to files in the Waiting state. Other states
+            // The CSV selection flag is applied only to files in the Before state. Other states
             // keep whatever selection BuildFileItem gave them.
-            if (item.State == FileState.Waiting && !isSelected)
+            if (item.State == FileItemState.Before && !isSelected)
                 item.IsSelected = false;
 
             items.Add(item);

@@ -16,16 +16,10 @@ using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
 using GarbeNex.App.Views;
-using GarbeNex.Core.Checks;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.Engine.Media;
-using GarbeNex.Core.Engine.Search;
-using GarbeNex.Core.Engine.Replace;
-using GarbeNex.Core.Engine.Tags;
-using GarbeNex.Core.Engine.Versions;
 using GarbeNex.Core.Models;
 using GarbeNex.Core.Models.Settings;
-using GarbeNex.Core.Utilities;
 using GarbeNex.Core.Validation;
 using DiffPlex.DiffBuilder.Model;
 
@@ -194,7 +188,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
             else if (File.Exists(path))
             {
-                AddFilesInternal([path], includeSubFolders: false);
+                AddFilesInternal([path]);
             }
         }
         catch (Exception ex)
@@ -291,8 +285,8 @@ public sealed partial class MainViewModel : ObservableObject
             var result = resolver.Resolve(path);
             switch (result.Kind)
             {
-                case GarbeNex.Core.Platform.ShortcutResolveKind.IsShortcut:
-                case GarbeNex.Core.Platform.ShortcutResolveKind.ResolvedShortcut:
+                case GarbeNex.Core.Platform.ShortcutResolveKind.ResolvedFile:
+                case GarbeNex.Core.Platform.ShortcutResolveKind.ResolvedDirectory:
                     return result.TargetPath;
                 case GarbeNex.Core.Platform.ShortcutResolveKind.Broken:
                     // Broken shortcuts are counted with Interlocked because registration may run
@@ -440,7 +434,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         probeOrNull = probe;
         // A null result means the caller should show the file as ordinary, non-media content.
-        if (probe.Container is MediaContainerType.Unknown or MediaContainerType.NotMedia)
+        if (probe.Container is MediaContainerType.Unknown or MediaContainerType.Unknown)
         {
             return null;
         }

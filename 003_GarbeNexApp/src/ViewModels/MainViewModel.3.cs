@@ -11,9 +11,7 @@ using GarbeNex.App.Services;
 using GarbeNex.App.Views;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.IO;
-using GarbeNex.Core.IO.Encoding;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Search;
 using GarbeNex.Core.Validation;
 
 namespace GarbeNex.App.ViewModels;
@@ -127,14 +125,14 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Cancelling is reported at Warn level or higher, even when every finished item is
                 // fine.
-                var cancelLevel = errorCount > 0 ? StatusLevel.Error : StatusLevel.Warn;
+                var cancelLevel = errorCount > 0 ? StatusLevel.Error : StatusLevel.Warning;
                 SetStatusLocLevel(cancelLevel, "MainWindow.AddFolder.Status.Cancelled.Format", added, BuildProblemSuffix() + BuildShortcutSkipSuffix());
             }
             else
             {
                 // Severity goes from highest to lowest: any Error item wins over Warn, and Done is
                 // shown only when neither is present.
-                var doneLevel = errorCount > 0 ? StatusLevel.Error : warnCount > 0 ? StatusLevel.Warn : StatusLevel.Done;
+                var doneLevel = errorCount > 0 ? StatusLevel.Error : warnCount > 0 ? StatusLevel.Warning : StatusLevel.Success;
                 SetStatusLocLevel(doneLevel, "MainWindow.AddFolder.Status.Done.Format", added, BuildProblemSuffix() + BuildShortcutSkipSuffix());
             }
         }
@@ -244,12 +242,12 @@ public sealed partial class MainViewModel : ObservableObject
             var added = builtItems.Count;
             if (waitVm.IsCancelRequested)
             {
-                var cancelLevel = errorCount > 0 ? StatusLevel.Error : StatusLevel.Warn;
+                var cancelLevel = errorCount > 0 ? StatusLevel.Error : StatusLevel.Warning;
                 SetStatusLocLevel(cancelLevel, "MainWindow.AddFiles.Status.Cancelled.Format", added, BuildProblemSuffix() + BuildShortcutSkipSuffix());
             }
             else
             {
-                var doneLevel = errorCount > 0 ? StatusLevel.Error : warnCount > 0 ? StatusLevel.Warn : StatusLevel.Done;
+                var doneLevel = errorCount > 0 ? StatusLevel.Error : warnCount > 0 ? StatusLevel.Warning : StatusLevel.Success;
                 SetStatusLocLevel(doneLevel, "MainWindow.AddFiles.Status.Done.Format", added, BuildProblemSuffix() + BuildShortcutSkipSuffix());
             }
         }
@@ -264,7 +262,7 @@ public sealed partial class MainViewModel : ObservableObject
                path.EndsWith(".bak", StringComparison.OrdinalIgnoreCase);
     }
 
-    public int AddFolderInternal(string folderPath, bool useMultiThread = false)
+    public int AddFolderInternal(string folderPath, bool useMultiThread = false, bool? includeSubFolders = null)
     {
         if (string.IsNullOrEmpty(folderPath) || !Directory.Exists(folderPath))
             return 0;
@@ -280,7 +278,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         var folderOptions = new FileEnumerator.EnumOptions
         {
-            IncludeSubFolders = IncludeSubFolders,
+            IncludeSubFolders = includeSubFolders ?? IncludeSubFolders,
             ExcludedFolderNames = Array.Empty<string>()
         };
         var added = 0;

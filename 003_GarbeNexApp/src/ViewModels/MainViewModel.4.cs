@@ -6,7 +6,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GarbeNex.App.Configuration;
 using GarbeNex.App.Services;
 using GarbeNex.Core.Engine;
 using GarbeNex.App.Views;
@@ -34,7 +33,7 @@ public sealed partial class MainViewModel : ObservableObject
         // 前回の拡張子入力を復元
         var saved = Task.Run(async () =>
         {
-            var repo = Configuration.AppServices.SettingsRepository;
+            var repo = AppServices.SettingsRepository;
             return repo != null
                 ? await repo.LoadAsync().ConfigureAwait(false)
                 : null;
@@ -58,7 +57,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 try
                 {
-                    var repo = Configuration.AppServices.SettingsRepository;
+                    var repo = AppServices.SettingsRepository;
                     if (repo == null) return;
                     // The settings are reloaded right before saving, so only the two extension
                     // fields change and any other settings written meanwhile are kept. A save
@@ -80,7 +79,7 @@ public sealed partial class MainViewModel : ObservableObject
                     Localization.Loc.Instance["MsgBox.ExtReplace.MissingExtensions.Text"],
                     Localization.Loc.Instance["MsgBox.Main.ExtReplace.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
 
@@ -98,7 +97,7 @@ public sealed partial class MainViewModel : ObservableObject
                     Localization.Loc.Instance["MainWindow.ExtReplace.MsgBox.SpaceRemoved.Text"],
                     Localization.Loc.Instance["MainWindow.ExtReplace.Title.Text"],
                     MessageDialogIcon.Information,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
             // From here on, src and dst are known to be normalized. The checks that follow
@@ -113,7 +112,7 @@ public sealed partial class MainViewModel : ObservableObject
                     Localization.Loc.Instance["MainWindow.ExtReplace.MsgBox.InvalidChars.Text"],
                     Localization.Loc.Instance["MainWindow.ExtReplace.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
             // The equality check runs after normalization, so inputs that differ only in removed
@@ -124,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject
                     Localization.Loc.Instance["MsgBox.ExtReplace.SameExtensions.Text"],
                     Localization.Loc.Instance["MsgBox.Main.ExtReplace.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
 
@@ -134,7 +133,7 @@ public sealed partial class MainViewModel : ObservableObject
                     Localization.Loc.Instance["MsgBox.ExtReplace.NoFiles.Text"],
                     Localization.Loc.Instance["MsgBox.Main.ExtReplace.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
 
@@ -146,7 +145,7 @@ public sealed partial class MainViewModel : ObservableObject
                     string.Format(Localization.Loc.Instance["MainWindow.ExtReplace.MsgBox.TestFileError.Format"], src, srcTestReason),
                     Localization.Loc.Instance["MainWindow.ExtReplace.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
             var (dstTestOk, dstTestReason) = ExtensionValidator.TryWriteTestFile(dst);
@@ -156,14 +155,14 @@ public sealed partial class MainViewModel : ObservableObject
                     string.Format(Localization.Loc.Instance["MainWindow.ExtReplace.MsgBox.TestFileError.Format"], dst, dstTestReason),
                     Localization.Loc.Instance["MainWindow.ExtReplace.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
 
             // 実行前の確認ダイアログ（設定 ON のときのみ表示します）
             var settings = await Task.Run(async () =>
             {
-                var repo = Configuration.AppServices.SettingsRepository;
+                var repo = AppServices.SettingsRepository;
                 return repo != null ? await repo.LoadAsync().ConfigureAwait(false) : null;
             });
             // A missing repository gives null settings, and then the confirmation is skipped.
@@ -201,7 +200,7 @@ public sealed partial class MainViewModel : ObservableObject
                 {
                     // This runs on a pool thread. The finally block always calls RequestComplete,
                     // which lets ShowDialog below return even when the rename throws.
-                    stats = await ApplyExtensionRenameAsync(src, dst, useMultiThread, progress, cts.Token, waitVm.PauseToken);
+                    stats = await ExtensionReplaceFilesOffUiThreadAsync(src, dst, cts.Token, waitVm.PauseToken, progress, useMultiThread);
                 }
                 finally
                 {
@@ -229,7 +228,7 @@ public sealed partial class MainViewModel : ObservableObject
                     string.Format(Localization.Loc.Instance["MainWindow.ExtReplace.MsgBox.Cancelled.Format"], stats.ok, stats.fail, stats.renamed),
                     Localization.Loc.Instance["MainWindow.ExtReplace.Title.Text"],
                     MessageDialogIcon.Information,
-                    isBinaryFile: false);
+                    showCancel: false);
             }
             else
             {
@@ -245,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject
                     resultMsg += string.Format(Localization.Loc.Instance["MainWindow.ExtReplace.BakWarningSuffix.Format"], stats.bak);
                 await MessageDialog.ShowAsync(window,
                     resultMsg,
-                    Localization.Loc.Instance["MsgBox.Main.ExtReplace.Title.Text"], dialogIcon, isBinaryFile: false);
+                    Localization.Loc.Instance["MsgBox.Main.ExtReplace.Title.Text"], dialogIcon, showCancel: false);
             }
         };
 
@@ -258,13 +257,13 @@ public sealed partial class MainViewModel : ObservableObject
                     Localization.Loc.Instance["MsgBox.BackupDelete.NoFolders.Text"],
                     Localization.Loc.Instance["MsgBox.Main.BackupDelete.Title.Text"],
                     MessageDialogIcon.Warning,
-                    isBinaryFile: false);
+                    showCancel: false);
                 return;
             }
 
             var bakSettings = await Task.Run(async () =>
             {
-                var repository = Configuration.AppServices.SettingsRepository;
+                var repository = AppServices.SettingsRepository;
                 return repository != null
                     ? await repository.LoadAsync().ConfigureAwait(false)
                     : null;
@@ -326,7 +325,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 try
                 {
-                    deleted = await ApplyBackupDeleteAsync(folders, includeSub, sendTrash, excludes, fileExcludes, useMtBak, bakProgress, bakCts.Token, bakWaitVm.PauseToken, bakResults).ConfigureAwait(false);
+                    deleted = await RunBackupDeleteFolderAsync(bakCts.Token, bakWaitVm.PauseToken, sendTrash, bakResults, bakProgress, useMtBak, includeSub, excludes, fileExcludes, folders).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) { }
                 catch (Exception ex) { ErrorLogger.SaveDebugOnly(ex, "BackupDelete_Worker", string.Empty); }
@@ -396,7 +395,7 @@ public sealed partial class MainViewModel : ObservableObject
             // ViewModel から View への結果表示責務: メッセージ構築は ViewModel、表示は View
             await MessageDialog.ShowAsync(window, builtMsg,
                 Localization.Loc.Instance[titleKey], iconType,
-                isBinaryFile: false);
+                showCancel: false);
         };
 
         // F.2: フォルダ追加ウィンドウの [...] ボタンリクエスト
@@ -419,7 +418,7 @@ public sealed partial class MainViewModel : ObservableObject
                 await MessageDialog.ShowAsync(window,
                     string.Format(Localization.Loc.Instance["Status.Common.AlreadyRegistered.Format"], path),
                     Localization.Loc.Instance["SpecialOperationWindow.Title.Text"],
-                    MessageDialogIcon.Warning, isBinaryFile: false);
+                    MessageDialogIcon.Warning, showCancel: false);
                 return;
             }
 
@@ -548,7 +547,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
-            var repository = Configuration.AppServices.SettingsRepository;
+            var repository = AppServices.SettingsRepository;
             if (repository == null)
                 return null;
             return await repository.LoadAsync().ConfigureAwait(false);

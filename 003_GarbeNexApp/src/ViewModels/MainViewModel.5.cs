@@ -12,19 +12,11 @@ using GarbeNex.App.Localization;
 using GarbeNex.App.Views;
 using GarbeNex.Core.Constants;
 using GarbeNex.Core.Engine;
-using GarbeNex.Core.Encoding;
 using GarbeNex.Core.IO;
-using GarbeNex.Core.Matching;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Models.BeginningWindow;
-using GarbeNex.Core.Models.FileList;
-using GarbeNex.Core.Models.PatternSettings;
 using GarbeNex.Core.Models.Settings;
-using GarbeNex.Core.Models.StringSet;
-using GarbeNex.Core.Search;
 using GarbeNex.Core.Settings;
 using GarbeNex.Core.Validation;
-using static GarbeNex.Core.Models.PatternSettings.PatternParser;
 
 namespace GarbeNex.App.ViewModels;
 
@@ -199,7 +191,7 @@ public sealed partial class MainViewModel : ObservableObject
             item.State = FileItemState.Before;
             // 判定結果系（Issue #180 / #207）も判定前に戻す。
             item.Encoding       = string.Empty;
-            item.EncodingOrigin = EncodingLabelOrigin.Unknown;
+            item.EncodingOrigin = default;
             item.StateErrorDetail = string.Empty;
         }
     }
@@ -280,8 +272,8 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             // Issue #249: 事前計算済みの detectionResult を使って判定を行う。
-            var detectionResult = DetectFileKindAndLabel(fileResult.FilePath, updateWindowEncodings: true);
-            var redetect = (detectionResult.Encoding, detectionResult.CrLf, detectionResult.EncodingWarning, detectionResult.EncodingOrigin);
+            var detectionResult = DetectFileKindAndLabel(fileResult.FilePath, needLabel: true);
+            var redetect = (Encoding: detectionResult.encoding, CrLf: detectionResult.lineEnding, EncodingWarning: detectionResult.warning, EncodingOrigin: detectionResult.origin);
             FileJudgementSnapshot? judgement = null;
             if (!fileResult.HiddenFileSkipped && !fileResult.CodePageUnknown)
             {
@@ -290,8 +282,8 @@ public sealed partial class MainViewModel : ObservableObject
                 // runs without touching the row state.
                 var useEncodeFreeRead = hadLabelBefore || !string.IsNullOrEmpty(redetect.Encoding);
                 judgement = useEncodeFreeRead
-                    ? ComputeFileJudgementFromDetection(fileResult.FilePath, updateTextState: true, detectionResult)
-                    : ComputeFileJudgement(fileResult.FilePath, updateState: false);
+                    ? ComputeFileJudgementFromDetection(fileResult.FilePath, hadLabel: true, detectionResult)
+                    : ComputeFileJudgement(fileResult.FilePath, hadLabel: false);
             }
             return new PrecomputedRedetect(redetect, judgement);
         }

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
-using GarbeNex.App.Services.Update;
 using GarbeNex.App.Views;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.Engine.Media;
@@ -112,7 +111,7 @@ public sealed partial class MainViewModel : ObservableObject
             var editTarget = EditTargetKind.Binary;
             // Archives are reported as binary but are given no edit target, so they are not opened
             // for binary editing.
-            if (DocumentKindDetector.Detect(path) == DocumentKind.Archive)
+            if (DocumentKindDetector.Detect(path) == DocumentKind.UnsupportedOffice)
             {
                 editTarget = EditTargetKind.None;
             }
@@ -174,9 +173,9 @@ public sealed partial class MainViewModel : ObservableObject
         // ladder moves on.
         var locKey = DocumentKindDetector.Detect(path) switch
         {
-            DocumentKind.Word => "FileItem.CodePage.WordFormat.Text",
-            DocumentKind.Excel => "FileItem.CodePage.ExcelFormat.Text",
-            DocumentKind.PowerPoint => "FileItem.CodePage.PowerPointFormat.Text",
+            DocumentKind.Docx => "FileItem.CodePage.WordFormat.Text",
+            DocumentKind.Xlsx => "FileItem.CodePage.ExcelFormat.Text",
+            DocumentKind.Pptx => "FileItem.CodePage.PowerPointFormat.Text",
             _ => null,
         };
 
@@ -233,8 +232,8 @@ public sealed partial class MainViewModel : ObservableObject
 
             // Probe results of generic binary or plain text are shown as unrecognized media rather
             // than as unsupported containers.
-            if (probe.Container == MediaContainerType.GenericBinary
-                || probe.Container == MediaContainerType.PlainText)
+            if (probe.Container == MediaContainerType.Unknown
+                || probe.Container == MediaContainerType.Unknown)
             {
                 origin = EncodingLabelOrigin.FromLocKey("FileItem.CodePage.MediaUnrecognized.Text");
                 return ResolveEncodingLabel(origin);
@@ -242,7 +241,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             if (probe.Protection
                 is MediaProtectionStatus.Encrypted
-                or MediaProtectionStatus.AdobeProtected)
+                or MediaProtectionStatus.Protected)
             {
                 origin = EncodingLabelOrigin.FromLocKey("FileItem.CodePage.MediaProtected.Format", containerName);
                 return ResolveEncodingLabel(origin);
@@ -445,7 +444,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Hits that were not written to disk are shown as search-only with their count.
         if (!savedToDisk)
         {
-            return (ResolveReplaceColumnText(ReplaceColumnOutcome.SearchOnly, count), ReplaceColumnOutcome.SearchOnly);
+            return (ResolveReplaceColumnText(ReplaceColumnOutcome.UnsavedSuccess, count), ReplaceColumnOutcome.UnsavedSuccess);
         }
 
         return (ResolveReplaceColumnText(ReplaceColumnOutcome.Success, count), ReplaceColumnOutcome.Success);
@@ -467,7 +466,7 @@ public sealed partial class MainViewModel : ObservableObject
             ReplaceColumnOutcome.Success => count == 0
                 ? loc["MainWindow.Outcome.Success.Text"]
                 : string.Format(loc["MainWindow.Outcome.HitCount.Format"], count),
-            ReplaceColumnOutcome.SearchOnly => string.Format(loc["MainWindow.Outcome.HitCountSearchOnly.Format"], count),
+            ReplaceColumnOutcome.UnsavedSuccess => string.Format(loc["MainWindow.Outcome.HitCountSearchOnly.Format"], count),
             _ => string.Empty,
         };
     }
@@ -668,13 +667,13 @@ public sealed partial class MainViewModel : ObservableObject
         {
             switch (action)
             {
-                case DoubleClickAction.OpenInApp:
+                case DoubleClickAction.OpenInGarbeNex:
                 // 内蔵ビューア／エディタ系は ContextOpenFileInGarbeNex に委ねる。
-                case DoubleClickAction.OpenInViewEditor:
+                case DoubleClickAction.EditBinaryMedia:
                     await ContextOpenFileInGarbeNex(target);
                     break;
 
-                case DoubleClickAction.OpenInAssociatedApp:
+                case DoubleClickAction.OpenWithAssociatedApp:
                     if (AppServices.Platform is null)
                     { SetStatusLoc("Status.Common.PlatformUnavailable.Text"); break; }
 
@@ -682,7 +681,7 @@ public sealed partial class MainViewModel : ObservableObject
                     SetStatusLoc("Status.Main.OpenedWithAssociated.Format", Path.GetFileName(filePath));
                     break;
 
-                case DoubleClickAction.OpenInNotepad:
+                case DoubleClickAction.OpenWithNotepad:
                     if (AppServices.Platform is null)
                     { SetStatusLoc("Status.Common.PlatformUnavailable.Text"); break; }
 
@@ -690,58 +689,58 @@ public sealed partial class MainViewModel : ObservableObject
                     SetStatusLoc("Status.Main.OpenedWithNotepad.Format", Path.GetFileName(filePath));
                     break;
 
-                case DoubleClickAction.OpenInCustomApp1:
+                case DoubleClickAction.OpenWithCustomApp1:
                     await LaunchCustomAppAsync(settings.ExternalApps.CustomApp1Path, filePath, Loc.Instance["MainWindow.CustomApp.Label1.Text"]);
                     break;
 
-                case DoubleClickAction.OpenInCustomApp2:
+                case DoubleClickAction.OpenWithCustomApp2:
                     await LaunchCustomAppAsync(settings.ExternalApps.CustomApp2Path, filePath, Loc.Instance["MainWindow.CustomApp.Label2.Text"]);
                     break;
 
-                case DoubleClickAction.OpenInExplorer:
+                case DoubleClickAction.OpenContainingFolder:
                     // 「ダブルクリックしたファイルの場所を開く」= コンテキストメニューの「選択ファイルの場所を開く」と同等。
                     ContextOpenContainingFolderCommand.Execute(target);
                     break;
 
-                case DoubleClickAction.OpenBackupInApp:
+                case DoubleClickAction.OpenBackupInGarbeNex:
                     await ContextOpenBackupInGarbeNex(target);
                     break;
 
-                case DoubleClickAction.OpenBackupInNotepad:
+                case DoubleClickAction.OpenBackupWithNotepad:
                     await ContextOpenBackupWithNotepad(target);
                     break;
 
-                case DoubleClickAction.OpenBackupInAssociatedApp:
+                case DoubleClickAction.OpenBackupWithAssociatedApp:
                     await ContextOpenBackupWithAssociated(target);
                     break;
 
-                case DoubleClickAction.OpenBackupInCustomApp1:
+                case DoubleClickAction.OpenBackupWithCustomApp1:
                     await ContextOpenBackupWithCustomApp1(target);
                     break;
 
-                case DoubleClickAction.OpenBackupInCustomApp2:
+                case DoubleClickAction.OpenBackupWithCustomApp2:
                     await ContextOpenBackupWithCustomApp2(target);
                     break;
 
-                case DoubleClickAction.CompareWithBackup:
+                case DoubleClickAction.CompareWithBackupByWinMerge:
                     await CompareWithBackup(target);
                     break;
 
-                case DoubleClickAction.CompareWithBackupInViewer:
+                case DoubleClickAction.CompareWithBackupInGarbeNex:
                     await CompareWithBackupInGarbeNex(target);
                     break;
 
-                case DoubleClickAction.CreateBackup:
+                case DoubleClickAction.BackupSelectedFile:
                     // バックアップ作成
                     await ContextBackupSelected(target);
                     break;
 
-                case DoubleClickAction.RestoreFromLatestBackup:
+                case DoubleClickAction.RestoreSelectedFile:
                     // 最新バックアップから復元
                     await ContextRestoreSelected(target);
                     break;
 
-                case DoubleClickAction.RemoveFromList:
+                case DoubleClickAction.RemoveSelectedFromList:
                     // 一覧からの除外（ファイル本体は不変）
                     ContextRemoveSelectedCommand.Execute(target);
                     break;
@@ -767,13 +766,13 @@ public sealed partial class MainViewModel : ObservableObject
         reason = string.Empty;
         switch (action)
         {
-            case DoubleClickAction.OpenInApp:
-            case DoubleClickAction.OpenInViewEditor:
+            case DoubleClickAction.OpenInGarbeNex:
+            case DoubleClickAction.EditBinaryMedia:
                 if (CanContextOpenFileInGarbeNex(target)) return true;
                 reason = Loc.Instance["Status.Main.DoubleClickBlockedUnviewable.Text"];
                 return false;
 
-            case DoubleClickAction.CompareWithBackupInViewer:
+            case DoubleClickAction.CompareWithBackupInGarbeNex:
                 // The compare check falls back to the current selection when no target row is
                 // given.
                 var compareTarget = target ?? SelectedFile;

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Services;
 using GarbeNex.App.Views;
-using GarbeNex.Core.Engine.Diff;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;
 

@@ -15,18 +15,9 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media.Imaging;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
-using GarbeNex.Core.Audio;
-using GarbeNex.Core.Collections;
-using GarbeNex.Core.Bookmarks;
 using GarbeNex.Core.Engine;
-using GarbeNex.Core.Image;
 using GarbeNex.Core.IO;
-using GarbeNex.Core.Markdown.Models;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Pattern;
-using GarbeNex.Core.Profile;
-using GarbeNex.Core.Project;
-using GarbeNex.Core.Security;
 using GarbeNex.App.Views;
 
 namespace GarbeNex.App.ViewModels;
@@ -106,7 +97,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             SetStatusLoc("MainWindow.SingleRestore.Status.Done.Text");
             UpdatePreview();
-            RequestDynamicColumns([], refreshColumnWidths: true);
+            RequestDynamicColumns([], true);
         }
     }
 
@@ -259,58 +250,14 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    internal async Task<int> WriteFileListCsvAsync(
+    // The file list CSV is written by WriteFileListCsvCoreAsync: the columns of the list, then one per pattern.
+    internal Task<int> WriteFileListCsvAsync(
         string path,
         IList<FileItemViewModel> snapshot,
         IProgress<ReplaceProgress>? progress = null,
         CancellationToken token = default,
         PauseToken? pauseToken = null)
-    {
-        return await Task.Run(() =>
-        {
-            int total = snapshot.Count;
-            // An empty list reports "0%" instead of "0/0".
-            progress?.Report(new ReplaceProgress(0, total, total == 0 ? "0%" : $"0/{total}"));
-
-            var sb = new System.Text.StringBuilder();
-            AppendCsvLine(sb, "有効", "No", "パス", "行数", "文字数", "サイズ", "時刻", "更新日", "エンコード");
-            int idSeq = 0;
-            foreach (var item in snapshot)
-            {
-                // The number is incremented before the cancel check, so the No column always runs
-                // 1..N in snapshot order and ignores each item's own No.
-                idSeq++;
-                token.ThrowIfCancellationRequested();
-                // This wait blocks the worker thread while the operation is paused. It runs inside
-                // Task.Run, so the UI thread is never held.
-                if (pauseToken != null) pauseToken.WaitIfPausedAsync(token).GetAwaiter().GetResult();
-                AppendCsvLine(sb,
-                    item.IsSelected ? "ON" : "OFF",
-                    idSeq.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    item.FilePath,
-                    item.LineCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    item.CharCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    item.SizeLabel,
-                    item.Time,
-                    item.UpdatedAt,
-                    item.Encoding);
-                progress?.Report(new ReplaceProgress(idSeq, total, $"{idSeq}/{total}"));
-            }
-
-            // GetDirectoryName returns null for a root path. In that case the current directory is
-            // used, and creating it is skipped because it already exists.
-            string directory = System.IO.Path.GetDirectoryName(path) ?? ".";
-            if (!Directory.Exists(directory))
-            {
-                Directory.CreateDirectory(directory);
-            }
-
-            // UTF-8 is written with a BOM so that spreadsheet programs recognise the encoding of
-            // the non-ASCII header and paths.
-            File.WriteAllText(path, sb.ToString(), new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
-            return total;
-        }, token);
-    }
+        => WriteFileListCsvCoreAsync(snapshot, path, pauseToken, token, progress);
 
     [RelayCommand]
     private async Task ContextImportFileListCsv()
@@ -423,75 +370,15 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    // The rows are read by ReadCsvFilesCore, which skips excluded, backup and already listed files.
     internal async Task<(List<FileItemViewModel> Items, int RowsTotal)> ImportFileListCsvAsync(
         string path,
         IProgress<ReplaceProgress>? progress = null,
         CancellationToken token = default,
         PauseToken? pauseToken = null)
     {
-        return await Task.Run(() =>
-        {
-            int total = Files.Count;
-            var items = new List<FileItemViewModel>(total);
-            var rowsParsed = 0;
-
-            progress?.Report(new ReplaceProgress(0, total, total == 0 ? "0%" : $"0/{total}"));
-
-            if (!File.Exists(path))
-            {
-                return (items, rowsParsed);
-            }
-
-            var lines = File.ReadAllLines(path);
-            var idToPath = new ConcurrentDictionary<int, string>();
-
-            // 並列度・キャンセル対応の並列化
-            System.Threading.Tasks.Parallel.For(0, lines.Length, new System.Threading.Tasks.ParallelOptions
-            {
-                CancellationToken = token,
-                MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2)
-            }, i =>
-            {
-                var line = lines[i];
-                // Line 0 is the header that WriteFileListCsvAsync writes, so it is skipped without
-                // being parsed. Blank lines, such as the one after the final CRLF, are skipped
-                // too.
-                if (i == 0 || string.IsNullOrWhiteSpace(line)) return;
-
-                var cells = ParseCsvLine(line);
-                if (cells.Count < 3) return;
-                // This counts every row with at least three cells, including rows whose path cell
-                // is blank. A RowsTotal of 0 therefore means the file had no data rows of that
-                // shape at all, not merely no usable paths.
-                Interlocked.Increment(ref rowsParsed);
-
-                // The path is read from the third column only, so the export must keep "パス" as the
-                // third cell of each row.
-                var filePath = cells[2];
-                if (string.IsNullOrWhiteSpace(filePath)) return;
-
-                // Rows are keyed by their line index because Parallel.For visits lines in no fixed
-                // order. The index is the key that restores file order when the items are built
-                // afterwards.
-                if (idToPath.TryAdd(i, filePath))
-                {
-                    progress?.Report(new ReplaceProgress(i, total, $"{i}/{total}"));
-                }
-            });
-
-            // When cancellation is seen here, no items are built, and the caller receives an empty
-            // list along with the parsed row count.
-            if (token.IsCancellationRequested) return (items, rowsParsed);
-
-            // Sorting by line index makes the imported items follow the CSV's row order, whatever
-            // order the parallel workers finished in.
-            foreach (var kvp in idToPath.OrderBy(k => k.Key))
-            {
-                items.Add(BuildInitialFileItem(kvp.Value));
-            }
-
-            return (items, rowsParsed);
-        }, token);
+        var (items, total) = await ReadCsvFilesCore(path, token, pauseToken, progress);
+        return (items, total);
     }
     /// <summary>
     /// CSV ファイルリストの行を (path, checked) のペアにパースする。

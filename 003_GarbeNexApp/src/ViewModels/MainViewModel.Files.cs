@@ -14,7 +14,6 @@ using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
 using GarbeNex.App.Views;
 using GarbeNex.Core.Engine;
-using GarbeNex.Core.FindReplace;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;
 using GarbeNex.Core.Models.Settings;
@@ -163,7 +162,7 @@ public sealed partial class MainViewModel
         }
 
         var encoding = string.Empty;
-        var encodingOrigin = EncodingLabelOrigin.None;
+        var encodingOrigin = default(EncodingLabelOrigin);
         string crLf = string.Empty;
         var isBinary = false;
         var isMedia = false;
@@ -173,9 +172,9 @@ public sealed partial class MainViewModel
 
         if (officeKind.HasValue)
         {
-            encoding = officeKind.Value.Label;
-            crLf = officeKind.Value.CrLf;
-            encodingWarning = officeKind.Value.EncodingWarning;
+            encoding = officeKind.Value.displayText;
+            crLf = officeKind.Value.newline;
+            encodingWarning = officeKind.Value.warning;
             encodingOrigin = officeOrigin;
         }
         else
@@ -202,7 +201,7 @@ public sealed partial class MainViewModel
                     isBinary = true;
                     editTarget = EditTargetKind.Binary;
                     // PDF は編集ウィンドウの対象外にする。
-                    if (DocumentKindDetector.Detect(path, isBinary: false) == DocumentKind.Pdf)
+                    if (DocumentKindDetector.Detect(path, verifyZipSignature: false) == DocumentKind.Pdf)
                         editTarget = EditTargetKind.None;
                 }
                 else if (AppServices.ShowFileCodePageEnabled && detection is not null)
@@ -294,15 +293,15 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// 「Warning」を表示するのは、検出結果に警告があり、かつ検出モードが全件検出でないときのみ。
+    /// 「Warning」を表示するのは、検出結果に警告があり、かつ検出モードが手動指定でないときのみ。
     /// </summary>
     private static bool ComputeEncodingWarning(EncodingDetectionResult detection)
     {
         var settings = AppServices.EncodingSettingsSnapshot;
-        // With no settings snapshot, no warning is shown. In Exhaustive mode, detector warnings
+        // With no settings snapshot, no warning is shown. In Manual mode, detector warnings
         // are suppressed.
         return detection.Warning && settings is not null
-            && settings.DetectionMode != DetectionMode.Exhaustive;
+            && settings.DetectionMode != DetectionMode.Manual;
     }
 
     /// <summary>
@@ -474,7 +473,7 @@ public sealed partial class MainViewModel
 
             if (endBackupDelete)
             {
-                (deleted, failed) = await EraseAllBackupsAsync();
+                (deleted, failed) = await EraseAllBackupsAsync(useMultiThread, null, CancellationToken.None, null);
                 // Without a window, the status reports .bak deletion only when at least one file
                 // was deleted.
                 if (deleted > 0) SetStatusLoc("Status.Main.BakDeletedBeforeClear.Format", deleted);
@@ -489,7 +488,7 @@ public sealed partial class MainViewModel
     /// </summary>
     private void ClearReplaceResultColumns()
     {
-        RequestDynamicColumns(Array.Empty<PatternEntry>(), force: true);
+        RequestDynamicColumns(Array.Empty<PatternEntry>(), true);
     }
 
     // バックアップ (Backup ボタン)
@@ -552,8 +551,8 @@ public sealed partial class MainViewModel
                 {
                     try
                     {
-                        (success, failed) = await ApplyBackupAsync(
-                            targets, now, useMultiThread, progress, cts.Token, waitVm.PauseToken, failures);
+                        (success, failed) = await RunBackupPerTargetAsync(
+                            cts.Token, waitVm.PauseToken, useMultiThread, progress, failures, targets, now);
                     }
                     finally
                     {
@@ -591,7 +590,7 @@ public sealed partial class MainViewModel
         }
         else
         {
-            (success, failed) = await ApplyBackupAsync(targets, now, failures: failures);
+            (success, failed) = await RunBackupPerTargetAsync(CancellationToken.None, null, false, null, failures, targets, now);
             ErrorReporter.ReportAggregated(success, failed, Loc.Instance["MainWindow.Operation.Backup.Label"], failures: failures);
             if (failed == 0)
                 SetStatusLoc("MainWindow.Backup.Status.AllSuccess.Format", success);
@@ -683,7 +682,7 @@ public sealed partial class MainViewModel
                 {
                     try
                     {
-                        (success, missing, failed) = await ApplyRestoreAsync(
+                        (success, missing, failed) = await RestoreFilesAsync(
                             targets, useMultiThread, progress, cts.Token, waitVm.PauseToken, failures);
                     }
                     finally
@@ -704,7 +703,7 @@ public sealed partial class MainViewModel
                 UpdatePreview();
 
                 // Restore 後は置換結果の動的列を消す。
-                RequestDynamicColumns(Array.Empty<PatternEntry>(), force: true);
+                RequestDynamicColumns(Array.Empty<PatternEntry>(), true);
 
                 ErrorReporter.ReportAggregated(success, failed, Loc.Instance["MainWindow.Operation.Restore.Label"], failures: failures);
                 // Level priority is failed, then missing, then info. A single failure gives Error
@@ -734,11 +733,11 @@ public sealed partial class MainViewModel
         }
         else
         {
-            (success, missing, failed) = await ApplyRestoreAsync(targets, failures: failures);
+            (success, missing, failed) = await RestoreFilesAsync(targets, false, null, CancellationToken.None, null, failures);
             UpdatePreview();
 
             // Restore 後は置換結果の動的列を消す。
-            RequestDynamicColumns(Array.Empty<PatternEntry>(), force: true);
+            RequestDynamicColumns(Array.Empty<PatternEntry>(), true);
 
             ErrorReporter.ReportAggregated(success, failed, Loc.Instance["MainWindow.Operation.Restore.Label"], failures: failures);
             SetStatusLoc("Status.Main.RestoreComplete.Format", success, missing, failed);

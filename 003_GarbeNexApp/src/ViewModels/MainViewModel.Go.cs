@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GarbeNex.Core.Engine;
-using GarbeNex.Core.History;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;
 using GarbeNex.App.Services;

@@ -113,8 +113,8 @@ public sealed partial class MainViewModel
                     {
                         success++;
                         file.Encoding = r.newEncoding;
-                        file.LineEnding = r.newCrLf;
-                        file.EncodingWarn = r.newEncWarn;
+                        file.CrLf = r.newCrLf;
+                        file.EncodingWarning = r.newEncWarn;
                         file.EncodingOrigin = r.newOrigin;
                         RefreshFileJudgement(file);
                     }
@@ -192,8 +192,8 @@ public sealed partial class MainViewModel
                 if (localSuccess)
                 {
                     f.Encoding = encoding;
-                    f.LineEnding = lineEnding;
-                    f.EncodingWarn = encWarn;
+                    f.CrLf = lineEnding;
+                    f.EncodingWarning = encWarn;
                     f.EncodingOrigin = origin;
                     RefreshFileJudgement(f);
                 }

@@ -101,7 +101,7 @@ namespace GarbeNex.App.ViewModels
         internal StringSetViewModel? LastCreatedStringSetVmForTest;
         internal TextViewModel? LastCreatedTextVmForTest;
         private int _pendingNoReplacementRemovedCount;
-        private (IReadOnlyList<PatternEntry>? Patterns, bool UserEntryCp0)? _lastDynamicColumns;
+        private (IReadOnlyList<PatternEntry> patterns, bool showDetails)? _lastDynamicColumns;
         private string? _lastUiCulture;
         internal static int DetectLadderCallCountForTest;
 
@@ -512,6 +512,10 @@ namespace GarbeNex.App.ViewModels
 
         public string AppTitle => "GarbeNex Ver 6 for " + "Windows";
         public bool PreviewWordWrap => !PreviewTextScrolling;
+        public Avalonia.Media.TextWrapping PreviewTextWrapping =>
+            PreviewTextScrolling ? Avalonia.Media.TextWrapping.NoWrap : Avalonia.Media.TextWrapping.Wrap;
+        public Avalonia.Controls.Primitives.ScrollBarVisibility PreviewHorizontalScrollBarVisibility =>
+            PreviewTextScrolling ? Avalonia.Controls.Primitives.ScrollBarVisibility.Auto : Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled;
 
         public void ApplyFontsSettings(AppFontsSettings fonts)
         {

@@ -136,19 +136,11 @@ public sealed class MediaOptionFieldRow
         }
         else
         {
-            // The shared-resolution note takes precedence over the Matroska location note, so a
-            // field matching both gets only the shared text.
-            var isShared = field == MediaField.Resolution
-                && (container is MediaContainerType.Webm
-                    or MediaContainerType.Mka or MediaContainerType.Mkva);
-            // The pattern "Mkv or Mka" binds to container as one pattern, so this holds for the
-            // Name field in either container.
-            var isMkvLocation = field == MediaField.Name && container is MediaContainerType.Mkv or MediaContainerType.Mka;
-            NaNote = isShared
-                ? Loc.Instance["OptionWindow.TabMediaFieldNaShared.Text"]
-                : isMkvLocation
-                    ? Loc.Instance["OptionWindow.TabMediaFieldNaMkvLocation.Text"]
-                    : Loc.Instance["OptionWindow.TabMediaFieldNaDefault.Text"];
+            // Matroska has no place for the location field, which gets its own note.
+            var isMkvLocation = field == MediaField.Location && container is MediaContainerType.Mkv;
+            NaNote = isMkvLocation
+                ? Loc.Instance["OptionWindow.TabMediaFieldNaMkvLocation.Text"]
+                : Loc.Instance["OptionWindow.TabMediaFieldNaDefault.Text"];
         }
     }
 

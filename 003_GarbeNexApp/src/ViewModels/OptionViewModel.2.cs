@@ -436,8 +436,8 @@ public sealed partial class OptionViewModel : ObservableObject
     public bool IsThemeAuto => Settings.Appearance.ColorTheme == ColorTheme.Auto;
     public bool IsThemeLight => Settings.Appearance.ColorTheme == ColorTheme.Light;
     public bool IsThemeDark => Settings.Appearance.ColorTheme == ColorTheme.Dark;
-    public bool IsThemeHcLight => Settings.Appearance.ColorTheme == ColorTheme.HighContrastLight;
-    public bool IsThemeHcDark => Settings.Appearance.ColorTheme == ColorTheme.HighContrastDark;
+    public bool IsThemeHcLight => Settings.Appearance.ColorTheme == ColorTheme.HcLight;
+    public bool IsThemeHcDark => Settings.Appearance.ColorTheme == ColorTheme.HcDark;
     public bool IsDetectionModeAuto => Settings.Encoding.DetectionMode == DetectionMode.Auto;
     public bool IsDetectionModeManual => Settings.Encoding.DetectionMode == DetectionMode.Manual;
 

@@ -8,15 +8,9 @@ using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Controls;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
-using GarbeNex.App.Services.FileDialog;
-using GarbeNex.App.Services.UnsavedChanges;
 using GarbeNex.App.Theming;
-using GarbeNex.App.Views.Dialogs;
-using GarbeNex.Core.Engine.Restorable;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models.Settings;
-using GarbeNex.Core.Restores;
-using Restore = GarbeNex.Core.Restores;
 
 namespace GarbeNex.App.ViewModels;
 
@@ -377,60 +371,4 @@ public sealed partial class OptionViewModel : ObservableObject
 
     public string SyntaxSampleMarkdown =>
         Loc.Instance["OptionWindow.SyntaxColorSampleMarkdown.Text"];
-
-    // --- User color tab coupling ---
-
-    [ObservableProperty]
-    private Color _customBg;
-
-    [ObservableProperty]
-    private Color _customPanel;
-
-    [ObservableProperty]
-    private Color _customTextUi;
-
-    [ObservableProperty]
-    private Color _customTextMono;
-
-    [ObservableProperty]
-    private Color _customTextSearchReplace;
-
-    [ObservableProperty]
-    private Color _customTextSecondary;
-
-    [ObservableProperty]
-    private Color _customBorder;
-
-    [ObservableProperty]
-    private Color _customBorderEmphasis;
-
-    [ObservableProperty]
-    private Color _customAccent;
-
-    [ObservableProperty]
-    private Color _customSelectionBackground;
-
-    [ObservableProperty]
-    private Color _customLink;
-
-    [ObservableProperty]
-    private Color _customSaved;
-
-    [ObservableProperty]
-    private Color _customUnsaved;
-
-    [ObservableProperty]
-    private Color _customWarning;
-
-    [ObservableProperty]
-    private Color _customError;
-
-    [ObservableProperty]
-    private Color _customNeutral;
-
-    [ObservableProperty]
-    private Color _customStatusBarBg;
-
-    [ObservableProperty]
-    private Color _customStatusBarBtnFg;
 }

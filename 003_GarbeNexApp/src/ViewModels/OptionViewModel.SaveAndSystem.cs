@@ -324,8 +324,8 @@ public sealed partial class OptionViewModel : ObservableObject
     [RelayCommand] public void SetColorThemeAuto() => ApplyTheme(ColorTheme.Auto);
     [RelayCommand] public void SetColorThemeLight() => ApplyTheme(ColorTheme.Light);
     [RelayCommand] public void SetColorThemeDark() => ApplyTheme(ColorTheme.Dark);
-    [RelayCommand] public void SetColorThemeHcLight() => ApplyTheme(ColorTheme.HighContrastLight);
-    [RelayCommand] public void SetColorThemeHcDark() => ApplyTheme(ColorTheme.HighContrastDark);
+    [RelayCommand] public void SetColorThemeHcLight() => ApplyTheme(ColorTheme.HcLight);
+    [RelayCommand] public void SetColorThemeHcDark() => ApplyTheme(ColorTheme.HcDark);
 
     private void NotifyAllThemeProps()
     {
@@ -608,8 +608,8 @@ public sealed partial class OptionViewModel : ObservableObject
         // than 1 or 2 to Dobon, so the two directions match.
         get => Settings.Encoding.DetectionEngine switch
         {
-            DetectionEngineKind.Dobon => 0,
-            DetectionEngineKind.Nkf => 1,
+            DetectionEngineKind.DobonExtended => 0,
+            DetectionEngineKind.NkfManaged => 1,
             DetectionEngineKind.UtfUnknown => 2,
             _ => 0,
         };
@@ -617,9 +617,9 @@ public sealed partial class OptionViewModel : ObservableObject
         {
             DetectionEngineKind engine = value switch
             {
-                1 => DetectionEngineKind.Nkf,
+                1 => DetectionEngineKind.NkfManaged,
                 2 => DetectionEngineKind.UtfUnknown,
-                _ => DetectionEngineKind.Dobon,
+                _ => DetectionEngineKind.DobonExtended,
             };
             // Only a real change is saved. Re-selecting the current engine does not schedule a
             // save.

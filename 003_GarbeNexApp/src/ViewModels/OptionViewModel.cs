@@ -190,6 +190,12 @@ public sealed partial class OptionViewModel : ObservableObject
     [ObservableProperty] private Color _markerColorFullWidthSpace;
     [ObservableProperty] private Color _markerColorHalfWidthTab;
     [ObservableProperty] private Color _markerColorAll;
+    [ObservableProperty] private Color _markerColor;
+
+    // バイナリ置換範囲(開始/終了)の入力文字列と、その検証結果の警告文。
+    private string _binaryRangeStartText = "";
+    private string _binaryRangeEndText = "";
+    [ObservableProperty] private string _binaryRangeWarning = "";
 
     // マーカー色プロパティ変更時のライブ適用の抑止フラグ。
     private bool _suppressMarkerApply;

@@ -119,6 +119,17 @@ namespace GarbeNex.App.ViewModels
         }
 
         // 置換種別の短い名前
+        public string TypeDisplayName => Type switch
+        {
+            PatternType.Normal => Loc.Instance["PatternEntry.TypeDisplayName.Normal.Text"],
+            PatternType.Wildcard => Loc.Instance["PatternEntry.TypeDisplayName.Wildcard.Text"],
+            PatternType.Regex => Loc.Instance["PatternEntry.TypeDisplayName.Regex.Text"],
+            PatternType.Enhance => Loc.Instance["PatternEntry.TypeDisplayName.Enhance.Text"],
+            PatternType.Binary => Loc.Instance["PatternEntry.TypeDisplayName.Binary.Text"],
+            PatternType.Grep => Loc.Instance["PatternEntry.TypeDisplayName.Grep.Text"],
+            _ => "",
+        };
+
         public string TypeShortName => Type switch
         {
             PatternType.Normal => Loc.Instance["PatternEntry.TypeShortName.Normal.Text"],

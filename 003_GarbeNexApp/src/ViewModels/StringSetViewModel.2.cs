@@ -315,7 +315,7 @@ public sealed partial class StringSetViewModel : ObservableObject
             return;
         }
         var entry = SelectedPattern.ToEntry();
-        string csv = PatternCsvSerializer.Serialize(new[] { entry }, resultFile: null, noteRequired: true);
+        string csv = PatternCsvSerializer.Serialize(new[] { entry }, lineEnding: null, includeHeader: true);
         await RequestSetClipboardText(csv);
         // The warning comes after the clipboard is already written. It informs the user but does
         // not cancel the copy.
@@ -441,7 +441,7 @@ public sealed partial class StringSetViewModel : ObservableObject
             return;
         }
         var entries = Patterns.Select(p => p.ToEntry()).ToList();
-        string csv = PatternCsvSerializer.Serialize(entries, resultFile: null, noteRequired: true);
+        string csv = PatternCsvSerializer.Serialize(entries, lineEnding: null, includeHeader: true);
         await RequestSetClipboardText(csv);
         if (entries.Any(ContainsTabInPatternFields) && RequestWarnAsync != null)
             await RequestWarnAsync(Loc.Instance["StringSet.MsgBox.WarnTabInClipboard.Text"]);
@@ -607,7 +607,7 @@ public sealed partial class StringSetViewModel : ObservableObject
         try
         {
             var entries = Patterns.Select(p => p.ToEntry()).ToList();
-            string csv = PatternCsvSerializer.Serialize(entries, resultFile: null, noteRequired: true);
+            string csv = PatternCsvSerializer.Serialize(entries, lineEnding: null, includeHeader: true);
             // UTF-8 の場合は BOM 設定に従い、それ以外は GetEncodingSafe を用いる
             var encoding = AppServices.DefaultCodePage == 65001
                 ? new UTF8Encoding(AppServices.DefaultCodePageWithBom)

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
-using GarbeNex.App.Themes;
 using GarbeNex.App.ViewModels.Helpers;
 using GarbeNex.App.Views;
 using GarbeNex.Core.Engine;
@@ -181,7 +180,7 @@ public sealed partial class StringSetViewModel : ObservableObject
             bool anyAutoCrlf = enabledPatterns.Any(ReplaceContextBuilder.HasAutoCrlfOpt);
             // The line ending is detected once, from the original test text, and only if some
             // enabled pattern has the auto CRLF option. Every text pattern in the chain gets this
-            // same value until a PartialLine pattern causes it to be re-detected.
+            // same value until an Enhance pattern causes it to be re-detected.
             LineEndingHelper.LineEndingKind autoCrlfEol = anyAutoCrlf
                 ? LineEndingHelper.DetectDominantForAutoCrlf(TestInput)
                 : LineEndingHelper.LineEndingKind.None;
@@ -220,7 +219,7 @@ public sealed partial class StringSetViewModel : ObservableObject
                     result = r.Output;
                     totalRep += r.ReplaceCount;
                     // 行の一部を置換するパターンの後は、置換後のテキストから改行コードを再判定する。
-                    if (anyAutoCrlf && p.Type == ModelPatternType.PartialLine)
+                    if (anyAutoCrlf && p.Type == ModelPatternType.Enhance)
                     {
                         autoCrlfEol = LineEndingHelper.DetectDominantForAutoCrlf(result);
                     }
@@ -381,10 +380,10 @@ public sealed partial class StringSetViewModel : ObservableObject
             bool isSubst = target == "Subst";
             var meta = AssistMetaViewModel.Create(
                 SelectedPattern.IsWildcard
-                    ? (isSubst ? AssistMetaViewModel.MetaMode.WildcardSubst : AssistMetaViewModel.MetaMode.WildcardSearch)
+                    ? (isSubst ? AssistMetaViewModel.MetaMode.WildcardReplace : AssistMetaViewModel.MetaMode.WildcardSearch)
                     : SelectedPattern.IsGrep
-                        ? (isSubst ? AssistMetaViewModel.MetaMode.GrepSubst : AssistMetaViewModel.MetaMode.GrepSearch)
-                        : (isSubst ? AssistMetaViewModel.MetaMode.RegexSubst : AssistMetaViewModel.MetaMode.RegexSearch));
+                        ? (isSubst ? AssistMetaViewModel.MetaMode.GrepReplace : AssistMetaViewModel.MetaMode.GrepSearch)
+                        : (isSubst ? AssistMetaViewModel.MetaMode.RegexReplace : AssistMetaViewModel.MetaMode.RegexSearch));
             meta.MonoFontFamily = MonoFontFamily;
             // Recipes from the meta helper go through ApplyRecipeToSelectedPattern, not the paste
             // handler below.
@@ -651,8 +650,8 @@ public sealed partial class StringSetViewModel : ObservableObject
                 // An entry matching both the code page and the BOM state of the file is preferred.
                 // If there is none, any entry with the same code page is used.
                 var item = textVm.CodePages.FirstOrDefault(
-                               c => c.Value == writtenCodePage && c.HasBom == readHasBom)
-                           ?? textVm.CodePages.FirstOrDefault(c => c.Value == writtenCodePage);
+                               c => c.CodePage == writtenCodePage && c.WithBom == readHasBom)
+                           ?? textVm.CodePages.FirstOrDefault(c => c.CodePage == writtenCodePage);
                 if (item != null)
                     textVm.SelectedCodePage = item;
             }
@@ -664,18 +663,18 @@ public sealed partial class StringSetViewModel : ObservableObject
                 // A reload runs only for a real change to another code page. -1 is ignored, as is
                 // a change back to the code page already applied.
                 if (newCp == null || lastAppliedCpTest == null) return;
-                if (newCp.Value == lastAppliedCpTest.Value) return;
-                if (newCp.Value == -1) return;
+                if (newCp.CodePage == lastAppliedCpTest.CodePage) return;
+                if (newCp.CodePage == -1) return;
                 if (reloadPath == null) return;
                 try
                 {
-                    // IsReadOnly is cleared around SetText and then set back to its earlier value,
+                    // ForceReadOnly is cleared around SetText and then set back to its earlier value,
                     // so the window stays read-only after a reload.
-                    var old = textVm.IsReadOnly;
-                    var res = FileReader.ReadWithCodePage(reloadPath, newCp.Value);
-                    textVm.IsReadOnly = false;
+                    var old = textVm.ForceReadOnly;
+                    var res = FileReader.ReadWithCodePage(reloadPath, newCp.CodePage);
+                    textVm.ForceReadOnly = false;
                     textVm.SetText(res.Text, reloadPath, (uint)res.Bom != 0);
-                    textVm.IsReadOnly = old;
+                    textVm.ForceReadOnly = old;
                     // The applied code page is recorded only after a successful read. A failed
                     // reload is swallowed, and choosing the same code page again retries it.
                     lastAppliedCpTest = newCp;

@@ -19,7 +19,6 @@ using GarbeNex.Core.Localization;
 using GarbeNex.Core.Models;
 using GarbeNex.Core.Platform;
 using GarbeNex.Core.Settings;
-using GarbeNex.Core.Text;
 using GarbeNex.Core.Tss;
 
 namespace GarbeNex.App.ViewModels;
@@ -113,7 +112,7 @@ public sealed partial class StringSetViewModel : ObservableObject
             SetStatusLoc("Status.StringSet.CustomAppLaunchFailed.Format", label, ex.Message);
         }
     }
-    internal TextListService? TextListServiceForTest => cza;
+    internal TextListService? TextListServiceForTest => _textListService;
     public Func<string, Task>? RequestWarnAsync { get; set; }
 
     /// <summary>

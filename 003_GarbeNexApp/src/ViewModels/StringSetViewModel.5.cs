@@ -5,12 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Views;
-using GarbeNex.Core.Comparing;
-using GarbeNex.Core.Encoding;
-using GarbeNex.Core.Matching;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Rendering;
-using GarbeNex.Core.Replacing;
 using GarbeNex.Core.Validation;
 
 namespace GarbeNex.App.ViewModels;
@@ -18,25 +13,10 @@ namespace GarbeNex.App.ViewModels;
 public sealed partial class StringSetViewModel : ObservableObject
 {
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SearchCountText))]
-    [NotifyPropertyChangedFor(nameof(SubstCountText))]
-    private PatternEntryViewModel? _selectedPattern;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveTestTextWrapping))]
     [NotifyPropertyChangedFor(nameof(EffectiveTestScrollVisibility))]
     [NotifyPropertyChangedFor(nameof(EffectiveTestWordWrap))]
     private bool _textTestHorizontalScroll;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveSearchWordWrap))]
-    [NotifyPropertyChangedFor(nameof(EffectiveSearchScrollVisibility))]
-    private bool _searchHorizontalScroll;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EffectiveSubstWordWrap))]
-    [NotifyPropertyChangedFor(nameof(EffectiveSubstScrollVisibility))]
-    private bool _substHorizontalScroll;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TestCountText))]
@@ -53,16 +33,10 @@ public sealed partial class StringSetViewModel : ObservableObject
     private string _statusMessage;
 
     [ObservableProperty]
-    private StatusLevel _statusLevel;
-
-    [ObservableProperty]
     private string _encodingMessage;
 
     [ObservableProperty]
     private string _encodingMode;
-
-    [ObservableProperty]
-    private int _historyCount;
 
     [ObservableProperty]
     private string _monoFontFamily;

@@ -11,12 +11,10 @@ using DiffPlex;
 using DiffPlex.DiffBuilder;
 using DiffPlex.DiffBuilder.Model;
 using GarbeNex.App.ViewModels.Helpers;
-using GarbeNex.App.Validation;
 using GarbeNex.Core.Constants;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Resources;
 using GarbeNex.Core.Tss;
 using GarbeNex.Core.Validation;
 using UtfUnknown.Core.Models;
@@ -52,7 +50,7 @@ public sealed partial class StringSetViewModel : ObservableObject
         {
             // Live diff comparison was turned on, so a new diff is generated right away instead of
             // waiting for the next edit to the test text or result.
-            RecomputeTestDiff(forceGeneration: true);
+            RecomputeTestDiff(force: true);
             return;
         }
         ClearTestDiff();

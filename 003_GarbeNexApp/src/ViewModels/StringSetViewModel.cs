@@ -63,6 +63,21 @@ public sealed partial class StringSetViewModel : ObservableObject
 
     public bool EffectiveTestWordWrap => !TextTestHorizontalScroll;
 
+    public Avalonia.Media.TextWrapping EffectiveTestTextWrapping =>
+        TextTestHorizontalScroll ? Avalonia.Media.TextWrapping.NoWrap : Avalonia.Media.TextWrapping.Wrap;
+
+    /// <summary>Character counts shown under the search, replace, test and result boxes.</summary>
+    public string SearchCountText => FormatCharCount(SelectedPattern?.Search);
+
+    public string SubstCountText => FormatCharCount(SelectedPattern?.Subst);
+
+    public string TestCountText => FormatCharCount(TestInput);
+
+    public string TestAnsCountText => FormatCharCount(TestOutput);
+
+    private static string FormatCharCount(string? text) =>
+        string.Format(Loc.Instance["StringSetWindow.CharCount.Format"], text?.Length ?? 0);
+
     public bool EffectiveSearchWordWrap => !SearchHorizontalScroll;
 
     public ScrollBarVisibility EffectiveSearchScrollVisibility =>
@@ -330,32 +345,11 @@ public sealed partial class StringSetViewModel : ObservableObject
         encoding.LastBinaryTestCodePage = PatternOptionTagHelper.ExtractCodePageFromDisplayLabel(SelectedBinaryTestEncoding);
     }
 
-    [ObservableProperty]
-    private string? _selectedEnhanceEncoding;
-
-    [ObservableProperty]
-    private string? _selectedBinarySearchEncoding;
-
-    [ObservableProperty]
-    private string? _selectedBinarySubstEncoding;
-
-    [ObservableProperty]
-    private string? _selectedBinaryTestEncoding;
-
-    [ObservableProperty]
-    private string? _selectedTestAnsEncoding;
-
-    [ObservableProperty]
-    private string? _selectedTextListFile;
-
     private bool _suppressAutoSaveOnTextListChange;
 
     private int _currentBeginningOption1;
     private int _currentBeginningOption2;
     private int _currentBeginningOption3;
-
-    [ObservableProperty]
-    private bool _hasVisibleMarks;
 
     private PatternEntryViewModel? _subscribedPattern;
 
@@ -366,7 +360,7 @@ public sealed partial class StringSetViewModel : ObservableObject
 
     private bool _suppressPatternEncodingWrite;
 
-    private TextListService _textListService;
+    private TextListService? _textListService;
 
     private readonly IReadOnlyList<string> _upstreamFiles;
 
@@ -466,8 +460,8 @@ public sealed partial class StringSetViewModel : ObservableObject
         catch (Exception ex)
         {
             // 差分表示は画面補助なので、失敗しても報告して差分を消すだけにする。
-            ErrorReporter.Report(ex, source: "RecomputeTestDiff",
-                detail: $"left={input.Length} right={output.Length}");
+            ErrorReporter.Report(ex, "RecomputeTestDiff",
+                $"left={input.Length} right={output.Length}");
             // On failure both lists are cleared, so the overlay never shows a partial result.
             ClearTestDiff();
         }

@@ -277,6 +277,9 @@ public sealed partial class TextViewModel : ObservableObject, IDisposable
     /// </summary>
     public bool EffectiveWordWrap => !IsHorizontalScrollEnabled;
 
+    public Avalonia.Media.TextWrapping EffectiveTextWrapping =>
+        IsHorizontalScrollEnabled ? Avalonia.Media.TextWrapping.NoWrap : Avalonia.Media.TextWrapping.Wrap;
+
     /// <summary>
     /// 編碼改變時用、設定 SelectedCodePage 但不觸發 CodePageChanged(避免「reload」自己觸發「reload」死循環)
     /// </summary>

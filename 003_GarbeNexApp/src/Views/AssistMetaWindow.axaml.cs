@@ -90,12 +90,12 @@ public partial class AssistMetaWindow : Window
             return;
         }
 
-        // A null view model or any other mode falls back to the line-mode help page.
+        // A null view model or any other mode falls back to the line-mode (Grep) help page.
         var type = vm?.Mode switch
             {
-                AssistMetaViewModel.MetaMode.ReplaceNormal or AssistMetaViewModel.MetaMode.ReplaceEscape => PatternType.Literal,
-                AssistMetaViewModel.MetaMode.ReplaceRegex or AssistMetaViewModel.MetaMode.ReplaceRegexTest => PatternType.Regex,
-                _ => PatternType.LineMode
+                AssistMetaViewModel.MetaMode.WildcardSearch or AssistMetaViewModel.MetaMode.WildcardReplace => PatternType.Wildcard,
+                AssistMetaViewModel.MetaMode.RegexSearch or AssistMetaViewModel.MetaMode.RegexReplace => PatternType.Regex,
+                _ => PatternType.Grep
             };
         AppServices.Platform?.OpenUrl(HelpUrls.ReplaceMethod(type));
     }

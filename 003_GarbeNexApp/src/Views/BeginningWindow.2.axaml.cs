@@ -13,16 +13,11 @@ using Avalonia.Threading;
 using AvaloniaEdit;
 using AvaloniaEdit.Rendering;
 using AvaloniaHex.Editing;
-using SkiaSharp;
 using GarbeNex.App.Controls;
 using GarbeNex.App.Services;
 using GarbeNex.App.ViewModels;
-using GarbeNex.App.Views.Shared;
-using GarbeNex.App.Views.Shared.HexView;
-using GarbeNex.Core.Api.UtilityWindow;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Search;
 
 namespace GarbeNex.App.Views;
 

@@ -42,6 +42,19 @@ public partial class BeginningWindow : Window
     private readonly LeadingPadHider _fwdPadHider = new();
     private readonly LeadingPadHider _backPadHider = new();
 
+    public BeginningWindow()
+    {
+        InitializeComponent();
+        // 保存済みの分割位置を戻してから最小サイズを掛ける (StringSetWindow と同じ順)。
+        TryRestoreSplitterPositions();
+        ApplySplitterMinSizes();
+        // vm に触れる処理は DataContext 設定後の Loaded で行う。
+        Loaded += OnLoaded;
+        Closing += OnClosing;
+        Closed += OnClosed;
+        KeyDown += OnKeyDown;
+    }
+
     private void OnClosed(object? sender, EventArgs e)
     {
         try { AppServices.BgmPlayer?.Stop(); } catch { /* 再生エンジン無効時 */ }

@@ -113,7 +113,7 @@ public partial class BinaryEditWindow : Window
 
     private IBrush? TryFindBrush(string key)
     {
-        return (TryFindResource(key, ActualThemeVariant, out var value)
+        return (this.TryFindResource(key, ActualThemeVariant, out var value)
                 && value is IBrush b)
             ? b
             : null;

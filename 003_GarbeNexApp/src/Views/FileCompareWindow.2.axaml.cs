@@ -202,7 +202,7 @@ public partial class FileCompareWindow : Window
         {
             await MessageDialog.ShowAsync(
                 this, Loc.Instance["MsgBox.Common.NoChangeToSave.Text"],
-                dlgTitle, MessageDialogIcon.Information, isEnglish: false);
+                dlgTitle, MessageDialogIcon.Information);
             return false;
         }
 
@@ -210,7 +210,7 @@ public partial class FileCompareWindow : Window
         if (error is not null || meta is null)
         {
             await MessageDialog.ShowAsync(
-                this, error ?? string.Empty, dlgTitle, MessageDialogIcon.Error, isEnglish: false);
+                this, error ?? string.Empty, dlgTitle, MessageDialogIcon.Error);
             return false;
         }
 
@@ -252,7 +252,7 @@ public partial class FileCompareWindow : Window
         {
             await MessageDialog.ShowAsync(
                 this, Core.Engine.Media.MediaReplacer.ToUserMessage(saveError),
-                dlgTitle, MessageDialogIcon.Error, isEnglish: false);
+                dlgTitle, MessageDialogIcon.Error);
             return false;
         }
 

@@ -26,11 +26,6 @@ namespace GarbeNex.App.Views;
 
 public partial class FileCompareWindow : Window
 {
-    public FileCompareWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Swallows the keys that would change a read-only editor: Insert would toggle overwrite mode
     /// and the platform's paste shortcut would paste. Every other key passes through unhandled.

@@ -57,8 +57,8 @@ public partial class FileCompareWindow
         // direction > 0：現在行より後ろにある最も近いブロック、direction < 0：現在行より前にある最も近いブロック。
         // 該当が無ければ何もしない（前後ファイルへの自動遷移はしない）。
         (int StartLine, int EndLine)? target = direction > 0
-            ? vm.DiffBlocks.Where(b => b.StartLine > currentLine).Cast<(int, int)?>().FirstOrDefault()
-            : vm.DiffBlocks.Where(b => b.EndLine < currentLine).Cast<(int, int)?>().LastOrDefault();
+            ? vm.DiffBlocks.Where(b => b.Start > currentLine).Cast<(int, int)?>().FirstOrDefault()
+            : vm.DiffBlocks.Where(b => b.End < currentLine).Cast<(int, int)?>().LastOrDefault();
 
         if (target is not { } block)
         {
@@ -459,12 +459,12 @@ public partial class FileCompareWindow
         {
             // The "before" and "after" rules match MoveToDiff, so the buttons are enabled exactly
             // when a jump would move the caret.
-            haveBefore = vm.DiffBlocks.Any(block => block.EndLine < currentLine);
-            haveAfter = vm.DiffBlocks.Any(block => block.StartLine > currentLine);
+            haveBefore = vm.DiffBlocks.Any(block => block.End < currentLine);
+            haveAfter = vm.DiffBlocks.Any(block => block.Start > currentLine);
             current = -1;
             for (var i = 0; i < vm.DiffBlocks.Count; i++)
             {
-                if (currentLine >= vm.DiffBlocks[i].StartLine && currentLine <= vm.DiffBlocks[i].EndLine)
+                if (currentLine >= vm.DiffBlocks[i].Start && currentLine <= vm.DiffBlocks[i].End)
                 {
                     current = i;
                     break;

@@ -213,7 +213,7 @@ public partial class FileCompareWindow : Window
             // PendingLoad is cleared before loading, so a second Loaded event does not load the
             // file again.
             vm.PendingLoad = null;
-            LoadTargetWithOverlay(pending.FilePath, pending.EditTarget, pending.IsBinary, pending.ReadOnly);
+            LoadTargetWithOverlay(pending.FilePath, pending.EditTarget, pending.IsBinary, pending.ReadOnlyMode);
         }
         else if (vm.PendingLoadPair is { } pair)
         {

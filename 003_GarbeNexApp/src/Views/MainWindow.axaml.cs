@@ -21,7 +21,6 @@ using GarbeNex.App.ViewModels;
 using GarbeNex.Core.Engine;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Settings;
-using GarbeNex.Core.Update;
 
 namespace GarbeNex.App.Views
 {
@@ -545,11 +544,11 @@ namespace GarbeNex.App.Views
                     }
                     else if (waitVm.IsCancelRequested)
                     {
-                        vm.SetStatus(string.Format(Loc.Instance["MainWindow.DragDrop.Status.Cancelled.Format"], builtItems.Count, dropWarnSuffix), processedErrCount > 0 ? StatusLevel.Error : processedWarnCount > 0 ? StatusLevel.Warn : StatusLevel.Info);
+                        vm.SetStatus(string.Format(Loc.Instance["MainWindow.DragDrop.Status.Cancelled.Format"], builtItems.Count, dropWarnSuffix), processedErrCount > 0 ? StatusLevel.Error : processedWarnCount > 0 ? StatusLevel.Warning : StatusLevel.Info);
                     }
                     else
                     {
-                        vm.SetStatus(string.Format(Loc.Instance["MainWindow.DragDrop.Status.Done.Format"], builtItems.Count, dropWarnSuffix), processedErrCount > 0 ? StatusLevel.Error : processedWarnCount > 0 ? StatusLevel.Warn : StatusLevel.Info);
+                        vm.SetStatus(string.Format(Loc.Instance["MainWindow.DragDrop.Status.Done.Format"], builtItems.Count, dropWarnSuffix), processedErrCount > 0 ? StatusLevel.Error : processedWarnCount > 0 ? StatusLevel.Warning : StatusLevel.Info);
                     }
 
                     e.Handled = true;

@@ -14,12 +14,9 @@ using GarbeNex.App.Controls;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
 using GarbeNex.App.ViewModels;
-using GarbeNex.Core.Extensions;
 using GarbeNex.Core.IO;
 using GarbeNex.Core.Models;
-using GarbeNex.Core.Processing;
 using GarbeNex.Core.Settings;
-using GarbeNex.Core.Replacement;
 
 namespace GarbeNex.App.Views;
 

@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using GarbeNex.App.Services;
-using GarbeNex.App.Utils;
 using GarbeNex.App.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Platform;
@@ -22,30 +21,23 @@ namespace GarbeNex.App.Views
 {
     public partial class OptionWindow : Window
     {
-        public OptionWindow()
-        {
-            // Loads the compiled markup; the named elements and bindings only exist after this
-            // call.
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// Static templates are shared by every window instance; each call builds a fresh control
         /// tree, so nothing is shared between rows except the template itself.
         /// </summary>
-        internal static IDataTemplate ToggleBadgeRowTemplate { get; } =
+        public static IDataTemplate ToggleBadgeRowTemplate { get; } =
             new FuncDataTemplate<object>((item, scope) => BuildToggleBadgeRow());
 
-        internal static IDataTemplate ToggleHintRowTemplate { get; } =
+        public static IDataTemplate ToggleHintRowTemplate { get; } =
             new FuncDataTemplate<object>((item, scope) => BuildToggleHintRow());
 
-        internal static IDataTemplate EnabledCellTemplate { get; } =
+        public static IDataTemplate EnabledCellTemplate { get; } =
             new FuncDataTemplate<object>((item, scope) => BuildCenteredCheckBox("IsEnabled"));
 
-        internal static IDataTemplate SelectedCellTemplate { get; } =
+        public static IDataTemplate SelectedCellTemplate { get; } =
             new FuncDataTemplate<object>((item, scope) => BuildCenteredCheckBox("IsSelected"));
 
-        internal static IDataTemplate TextCellTemplate { get; } =
+        public static IDataTemplate TextCellTemplate { get; } =
             new FuncDataTemplate<object>((item, scope) => BuildTextCell());
 
         /// <summary>

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using GarbeNex.App.Localization;
 

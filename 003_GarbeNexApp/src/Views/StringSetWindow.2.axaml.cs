@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using GarbeNex.App.Converters;
 using GarbeNex.App.Localization;
 using GarbeNex.App.Services;
 using GarbeNex.App.ViewModels;

@@ -11,6 +11,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -95,6 +96,9 @@ public partial class StringSetWindow : Window
         Loaded += OnLoaded;
     }
 
+    /// <summary>このウインドウの TopLevel のファイル選択。TopLevel が無ければ null。</summary>
+    private IStorageProvider? GetStorageProvider() => TopLevel.GetTopLevel(this)?.StorageProvider;
+
     /// <summary>
     /// パターン編集操作の完了後に、対応するエディタへフォーカスを移す。
     /// 有効に表示されていないエディタはスキップする。
@@ -170,20 +174,20 @@ public partial class StringSetWindow : Window
         vm.CloseRequested += Close;
         // TextList 専用ボタンの UI 言語反映 (初期適用 + 言語切替追従)
         ApplyTextListButtonFontSize();
-        Loc.Instance.PropertyChanged += OnLocPropertyChangedForTextListButtons;
-        Closed += (_, _) => Loc.Instance.PropertyChanged -= OnLocPropertyChangedForTextListButtons;
+        Loc.Instance.PropertyChanged += OnCultureChangedForTextListButton;
+        Closed += (_, _) => Loc.Instance.PropertyChanged -= OnCultureChangedForTextListButton;
         // UI 言語と ComboBoxSyntaxColor 最小幅の同期
         ApplySyntaxColorComboWidth();
-        Loc.Instance.PropertyChanged += OnLocPropertyChangedForComboWidth;
-        Closed += (_, _) => Loc.Instance.PropertyChanged -= OnLocPropertyChangedForComboWidth;
+        Loc.Instance.PropertyChanged += OnCultureChangedForSyntaxColorCombo;
+        Closed += (_, _) => Loc.Instance.PropertyChanged -= OnCultureChangedForSyntaxColorCombo;
         DataGrid? patternsGrid = this.FindControl<DataGrid>("PatternsDataGrid");
         if (patternsGrid is not null)
         {
-            patternsGrid.SelectionChanged += OnPatternsGridSelectionChanged;
+            patternsGrid.SelectionChanged += (_, _) => ScrollSelectedPatternIntoView(patternsGrid);
             // パターン一覧の列幅を復元する
             RestorePatternListColumnWidths(patternsGrid);
         }
-        Closing += OnWindowClosing;
+        Closing += (_, _) => NotifyViewModelClosing(vm);
         // Encoding settings are applied before the callbacks and editor sync are set up.
         ApplyEncodingSettingsBestEffort(vm);
         vm.RequestOpenTssFile = async () =>
@@ -216,7 +220,7 @@ public partial class StringSetWindow : Window
             FilePickerSaveOptions options = new()
             {
                 Title = "文字列セットを保存",
-                FileTypeDefaultExtension = "tss",
+                DefaultExtension = "tss",
                 SuggestedFileName = string.IsNullOrEmpty(suggestedFileName) ? null : suggestedFileName,
                 FileTypeChoices = new[] { new FilePickerFileType("TSS") { Patterns = new[] { "*.tss" } } }
             };
@@ -469,7 +473,7 @@ public partial class StringSetWindow : Window
             {
                 return null;
             }
-            string? text = await Clipboard.GetTextAsync();
+            string? text = await Clipboard.TryGetTextAsync();
             return text;
         };
         // CSV 入出力: パターン一覧（CSV）のドロップダウンから CSV をインポート／エクスポートする
@@ -499,7 +503,7 @@ public partial class StringSetWindow : Window
             FilePickerSaveOptions options = new()
             {
                 Title = Loc.Instance["MenuBar.Csv.SaveDialogTitle"],
-                FileTypeDefaultExtension = "csv",
+                DefaultExtension = "csv",
                 SuggestedFileName = string.IsNullOrEmpty(suggestedFileName) ? null : suggestedFileName,
                 FileTypeChoices = new[] { new FilePickerFileType(Loc.Instance["MenuBar.File.SaveDialog.Csv"]) { Patterns = new[] { "*.csv" } } }
             };
@@ -538,9 +542,9 @@ public partial class StringSetWindow : Window
         // The renderers pull the line lists through delegates at each draw, so they always show
         // the view model's latest diff without being rebuilt.
         TextBoxTest.TextArea.TextView.BackgroundRenderers.Add(new Views.Rendering.DiffBackgroundRenderer(TextBoxTest,
-            () => vm.TestDiffKnownLines, null, null));
+            () => GetTestDiffLeft(vm), null, null));
         TextBoxTestAns.TextArea.TextView.BackgroundRenderers.Add(new Views.Rendering.DiffBackgroundRenderer(TextBoxTestAns,
-            () => vm.TestDiffExpectedLines, null, null));
+            () => GetTestDiffRight(vm), null, null));
 
         // diff 更新時は両エディタの背景レイヤーを再描画する。
         void OnTestDiffChanged(object? sender, EventArgs e)

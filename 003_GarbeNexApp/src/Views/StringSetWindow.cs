@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AvaloniaEdit;
-using GarbeNex.App.Helpers;
 using GarbeNex.App;
 using GarbeNex.App.Services;
 using GarbeNex.App.ViewModels;
@@ -435,58 +434,6 @@ public partial class StringSetWindow : Window
         }
     }
 
-    private async void OnSplitterResetClick(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            var repo = AppServices.SettingsRepository;
-            if (repo is null)
-                return;
-            // After ConfigureAwait(false), the rest of the method runs off the UI thread, so any
-            // UI work has to go through the dispatcher as below.
-            var loaded = await repo.LoadAsync().ConfigureAwait(false);
-            var splitters = SplitterOpsService.WithFreshSplitterMigrationMarker(new SplitterSettings());
-            loaded.Splitters = splitters;
-            await repo.SaveAsync(loaded).ConfigureAwait(false);
-            await Dispatcher.UIThread.InvokeAsync(TryRestoreSplitterPositions);
-        }
-        catch (Exception ex)
-        {
-            ErrorLogger.SaveDebugOnly(ex, "StringSetWindow_OnSplitterResetClick");
-        }
-    }
-
-    /// <summary>
-    /// Resets the splitters to their defaults, toggles the swapped layout, saves the settings
-    /// and applies the result to the window.
-    /// </summary>
-    private async void OnHeartResetClick(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            var repo = AppServices.SettingsRepository;
-            if (repo is null)
-                return;
-            var loaded = await repo.LoadAsync().ConfigureAwait(false);
-            var splitters = SplitterOpsService.WithFreshSplitterMigrationMarker(new SplitterSettings());
-            loaded.Splitters = splitters;
-            // The swap setting is toggled, not reset, so each click flips the layout.
-            loaded.Advanced.SwapStringSetLayout = !loaded.Advanced.SwapStringSetLayout;
-            await repo.SaveAsync(loaded).ConfigureAwait(false);
-
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                // Apply the saved layout immediately.
-                ApplySwapLayout(loaded.Advanced.SwapStringSetLayout);
-                TryRestoreSplitterPositions();
-            });
-        }
-        catch (Exception ex)
-        {
-            ErrorLogger.SaveDebugOnly(ex, "StringSetWindow_OnHeartResetClick");
-        }
-    }
-
     /// <summary>Sets the minimum heights and widths of the rows and columns next to the splitters.</summary>
     private void ApplySplitterMinSizes()
     {
@@ -571,14 +518,11 @@ public partial class StringSetWindow : Window
                 foreach (var col in pdg.Columns)
                     dataGridColWidths.Add(col.ActualWidth);
             }
-            // The three updates run in order on a worker thread, and the UI thread blocks until
-            // all are done. This keeps the settings writes from resuming on the UI thread while it
-            // waits.
+            // The update runs on a worker thread, and the UI thread blocks until it is done. This
+            // keeps the settings write from resuming on the UI thread while it waits.
             Task.Run(async () =>
             {
-                await repo.UpdateStringSetSplitterAsync(leftColRatio, rightColRatio, editAreaRatio).ConfigureAwait(false);
-                await repo.UpdateStringSetPatternsSplitterAsync(patternListWidth).ConfigureAwait(false);
-                await repo.UpdateStringSetPatternListColumnWidthsAsync(dataGridColWidths).ConfigureAwait(false);
+                await SaveSplitterSettingsAsync(repo, leftColRatio, rightColRatio, editAreaRatio, patternListWidth, dataGridColWidths).ConfigureAwait(false);
             }).GetAwaiter().GetResult();
         }
         catch (Exception ex)

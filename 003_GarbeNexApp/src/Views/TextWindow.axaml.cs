@@ -173,7 +173,7 @@ public partial class TextWindow : Window
 
     internal static void OnHelpRequested()
     {
-        Core.AppServices.Platform?.OpenUrl(HelpUrls.Text);
+        AppServices.Platform?.OpenUrl(HelpUrls.Text);
     }
 
     private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -275,7 +275,7 @@ public partial class TextWindow : Window
 
             // 저장값은 좌측(원본) 비율 → 썸네일 비율은 1-저장값
             double thumbRatio = 0.5;
-            var repo = GarbeNex.Core.AppServices.SettingsRepository;
+            var repo = AppServices.SettingsRepository;
             if (repo is not null)
             {
                 try
@@ -323,7 +323,7 @@ public partial class TextWindow : Window
             double sum = w0 + w2;
             if (sum <= 0)
                 return;
-            var repo = GarbeNex.Core.AppServices.SettingsRepository;
+            var repo = AppServices.SettingsRepository;
             if (repo is null) return;
             var s = await repo.LoadAsync().ConfigureAwait(true);
             // [좌:원본 편집 | 우:썸네일] → 좌측 원본 너비 비율 저장(썸네일은 1-비율)
@@ -340,7 +340,7 @@ public partial class TextWindow : Window
     {
         try
         {
-            var repo = GarbeNex.Core.AppServices.SettingsRepository;
+            var repo = AppServices.SettingsRepository;
             if (repo is null) return;
             var s = await repo.LoadAsync().ConfigureAwait(true);
             if (s.General.ConfirmDelete)
@@ -429,7 +429,7 @@ public partial class TextWindow : Window
 
     private void RescheduleTextMarkerReapply()
     {
-        if (!Core.AppServices.ShowLineEndingMarkersEnabled)
+        if (!AppServices.ShowLineEndingMarkersEnabled)
             return;
         if (TextEditor == null)
             return;

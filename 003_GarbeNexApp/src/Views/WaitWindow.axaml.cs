@@ -129,8 +129,7 @@ public partial class WaitWindow : Window
                 this,
                 messageText,
                 Loc.Instance["MsgBox.WaitWindow.ProcessingTimeTitle.Text"],
-                MessageDialogIcon.Information,
-                useOwnerWindow: false);
+                MessageDialogIcon.Information);
         }
         catch
         {

@@ -11,10 +11,6 @@ namespace GarbeNex.Core.IO.Detection
         DobonExtended = 0,
         UtfUnknown = 1,
         NkfManaged = 2,
-        // 別名 (画面側の呼び名)。値は同じで、settings.json には先に宣言した名前で書かれる。
-        Dobon = DobonExtended,
-        Nkf = NkfManaged,
-        Utf = UtfUnknown,
     }
 
     public interface ICharsetDetectionEngine

@@ -18,9 +18,5 @@ namespace GarbeNex.Core.Models.Settings
 		Custom1,
 		Custom2,
 		Custom3,
-		// 別名 (画面側の呼び名)。値は同じで、settings.json には先に宣言した名前で書かれる。
-		Default = Auto,
-		HighContrastLight = HcLight,
-		HighContrastDark = HcDark,
 	}
 }

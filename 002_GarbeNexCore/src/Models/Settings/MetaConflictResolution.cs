@@ -11,8 +11,5 @@ namespace GarbeNex.Core.Models.Settings
         GarbeNexThenMeta,
         GarbeNexOnly,
         MetaEqualsGarbeNex,
-        // 別名 (画面側の呼び名)。値は同じで、settings.json には先に宣言した名前で書かれる。
-        MetaFirst = MetaThenGarbeNex,
-        GarbeNexFirst = GarbeNexThenMeta,
     }
 }

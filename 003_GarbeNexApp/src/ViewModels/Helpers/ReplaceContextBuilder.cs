@@ -20,8 +20,8 @@ public static class ReplaceContextBuilder
     {
         // The options are normalized first, so the English tag form written in a non-Japanese UI
         // also matches the Japanese tag checked here.
-        string searchOpt = OptionTagMapping.Normalize(entry.SearchOpt, isTestMode: false);
-        string substOpt = OptionTagMapping.Normalize(entry.SubstOpt, isTestMode: false);
+        string searchOpt = OptionTagMapping.Normalize(entry.SearchOpt, toEnglish: false);
+        string substOpt = OptionTagMapping.Normalize(entry.SubstOpt, toEnglish: false);
         return searchOpt.Contains("[改行合せ]") || substOpt.Contains("[改行合せ]");
     }
 

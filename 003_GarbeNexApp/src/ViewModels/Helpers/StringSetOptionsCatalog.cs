@@ -10,8 +10,8 @@ public static class StringSetOptionsCatalog
     /// Returns the search-side checkboxes for one pattern kind, as a new array on every call, so
     /// each caller gets its own option instances. Horizontal scroll is always the first item. The
     /// lists differ by kind. Only the regular expression kind has the double-replace prevention
-    /// item. ReplaceEx has the same regex flags (dot-all, multiline, ECMAScript) but no line-ending
-    /// item. The binary kind (Subst) has no case option and offers hex-per-byte input instead.
+    /// item. Grep has the same regex flags (dot-all, multiline, ECMAScript) but no line-ending
+    /// item. The binary kind has no case option and offers hex-per-byte input instead.
     /// Items shared between kinds use the same localisation key, tooltip key and tag in every list,
     /// so an edit to one copy has to be repeated in the others. Any other pattern type gives an
     /// empty list rather than null.
@@ -30,7 +30,7 @@ public static class StringSetOptionsCatalog
                 LocKey = "StringSetOption.MatchLineEnding.Content",
                 ToolTipKey = "ToolTip.StringSetOption.MatchLineEnding", Tag = "[改行合せ]" },
         },
-        PatternType.WildCard => new[]
+        PatternType.Wildcard => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
@@ -51,7 +51,7 @@ public static class StringSetOptionsCatalog
                 LocKey = "StringSetOption.MatchLineEnding.Content",
                 ToolTipKey = "ToolTip.StringSetOption.MatchLineEnding", Tag = "[改行合せ]" },
         },
-        PatternType.RegularExpression => new[]
+        PatternType.Regex => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
@@ -75,7 +75,7 @@ public static class StringSetOptionsCatalog
                 LocKey = "StringSetOption.MatchLineEnding.Content",
                 ToolTipKey = "ToolTip.StringSetOption.MatchLineEnding", Tag = "[改行合せ]" },
         },
-        PatternType.ReplaceEx => new[]
+        PatternType.Grep => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
@@ -93,7 +93,7 @@ public static class StringSetOptionsCatalog
                 LocKey = "StringSetOption.RegexEcmaScript.Content",
                 ToolTipKey = "ToolTip.StringSetOption.RegexEcmaScript", Tag = "[ECMAScript]" },
         },
-        PatternType.Subst => new[]
+        PatternType.Binary => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
@@ -113,8 +113,8 @@ public static class StringSetOptionsCatalog
     /// repeat the EnhanceOptions entries field for field, with the same display text, localisation
     /// key and tag, so a change to one list must be made in the other too. After the header at
     /// index 2, each item's number prefix is its index minus 2. For example, "01" is at index 3 and
-    /// "27" is at index 29. The binary kind (Subst) offers hex-per-byte input in place of
-    /// line-ending matching. ReplaceEx gets only the scroll and line-ending items and none of the
+    /// "27" is at index 29. The binary kind offers hex-per-byte input in place of
+    /// line-ending matching. Grep gets only the scroll and line-ending items and none of the
     /// conversions. Any other pattern type gives an empty list rather than null.
     /// </summary>
     public static IReadOnlyList<OptionItemViewModel> SubstOptionsFor(PatternType type) => type switch
@@ -128,7 +128,7 @@ public static class StringSetOptionsCatalog
                 LocKey = "StringSetOption.MatchLineEnding.Content",
                 ToolTipKey = "ToolTip.StringSetOption.MatchLineEnding", Tag = "[改行合せ]" },
         },
-        PatternType.WildCard or PatternType.RegularExpression => new[]
+        PatternType.Wildcard or PatternType.Regex => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
@@ -193,7 +193,7 @@ public static class StringSetOptionsCatalog
             new OptionItemViewModel { DisplayName = "27 改行コードをLFのみに変換",
                 LocKey = "StringSetOption.Enhance27.Content", Tag = "[Lf]" },
         },
-        PatternType.Subst => new[]
+        PatternType.Binary => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
@@ -202,7 +202,7 @@ public static class StringSetOptionsCatalog
                 LocKey = "StringSetOption.HexInputPerByte.Content",
                 ToolTipKey = "ToolTip.StringSetOption.HexInputPerByte", Tag = "[16進数入力]" },
         },
-        PatternType.ReplaceEx => new[]
+        PatternType.Grep => new[]
         {
             new OptionItemViewModel { DisplayName = "テキストボックスの横スクロールを行う",
                 LocKey = "StringSetOption.HorizontalScroll.Content",
