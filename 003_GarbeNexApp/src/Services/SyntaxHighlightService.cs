@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Media;
@@ -22,6 +23,9 @@ internal static class SyntaxHighlightService
     internal const int LargeFileLineCount = 20_000;
 
     private static readonly RegistryOptions Registry = new(ThemeName.DarkPlus);
+
+    /// <summary>読み込んだ TextMate テーマ (テーマごとに 1 度だけ読む)。</summary>
+    private static readonly ConcurrentDictionary<ThemeName, IRawTheme> _themes = new();
 
     /// <summary>付けた時の指定 (ファイル名か言語 ID、見本なら下書き設定)。付け直しに使う。</summary>
     private sealed class Entry
@@ -96,7 +100,7 @@ internal static class SyntaxHighlightService
     /// <summary>テーマの TextMate 配色での、分類の既定色 (#RRGGBB)。見つからなければ文字色。</summary>
     public static string GetDefaultCategoryColorHex(ColorTheme theme, bool isDark, string categoryId)
     {
-        var raw = Registry.LoadTheme(BaseThemeName(theme, isDark));
+        var raw = LoadTheme(BaseThemeName(theme, isDark));
         var compiled = Theme.CreateFromRawTheme(raw, Registry);
         foreach (var scope in SyntaxHighlightCatalog.ScopesOf(categoryId))
         {
@@ -189,7 +193,7 @@ internal static class SyntaxHighlightService
     private static IRawTheme BuildTheme(SyntaxHighlightSettings settings)
     {
         var theme = ColorThemeResolver.CurrentEffectiveTheme;
-        var raw = Registry.LoadTheme(BaseThemeName(theme, ColorThemeResolver.CurrentBackgroundIsDark));
+        var raw = LoadTheme(BaseThemeName(theme, ColorThemeResolver.CurrentBackgroundIsDark));
         var overrides = new List<IRawThemeSetting>();
         if (settings.CustomColors.TryGetValue(ThemeKey(theme), out var byCategory))
         {
@@ -202,6 +206,8 @@ internal static class SyntaxHighlightService
         }
         return overrides.Count == 0 ? raw : new OverlayTheme(raw, overrides);
     }
+
+    private static IRawTheme LoadTheme(ThemeName name) => _themes.GetOrAdd(name, Registry.LoadTheme);
 
     private static ThemeName BaseThemeName(ColorTheme theme, bool isDark) => theme switch
     {

@@ -1,4 +1,3 @@
-using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -8,6 +7,7 @@ using GarbeNex.Core.Models;
 using GarbeNex.Core.Settings;
 using GarbeNex.Desktop.Platform;
 using GarbeNex.Desktop.Services;
+using Xunit;
 
 namespace GarbeNex.Tests;
 
@@ -44,9 +44,11 @@ public class StartTests
             await repo.SaveAsync(saved);
             Assert.True(File.Exists(Path.Combine(configHome.FullName, "GarbeNex", "Setting", "settings.json")));
 
-            var app = (GarbeNex.App.App)Application.Current!;
+            // As AppBuilder starts it, with the desktop lifetime StartWithClassicDesktopLifetime
+            // gives (the headless session's own App has no lifetime and cannot take one any more).
             var desktop = new ClassicDesktopStyleApplicationLifetime();
-            app.ApplicationLifetime = desktop;
+            var app = new GarbeNex.App.App { ApplicationLifetime = desktop };
+            app.Initialize();
             app.OnFrameworkInitializationCompleted();
 
             // The splash shows first; the main window follows once the settings are read.

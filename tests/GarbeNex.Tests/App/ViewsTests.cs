@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Media.TextFormatting;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -100,7 +99,7 @@ public class ViewsTests
     {
         var dir = Directory.CreateTempSubdirectory("garbenex-md-").FullName;
         using (var picture = new WriteableBitmap(new PixelSize(4, 3), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul))
-            picture.Save(Path.Combine(dir, "pic.png"));
+            picture.Save(Path.Combine(dir, "pic.png"), PngBitmapEncoderOptions.Default);
         var md = Path.Combine(dir, "doc.md");
         File.WriteAllText(md, "# Notes\n\nSee the picture:\n\n![pic](pic.png)\n");
 
