@@ -224,7 +224,8 @@ public sealed partial class MainViewModel
             {
                 var office = ReadOfficePreviewCore(path, kind);
                 textVm.SetOfficeText(office.Text, path);
-                textVm.SetNotice(office.Level, office.WholeText ? int.MaxValue : 0);
+                // As in the preview, only a message that replaces the whole text is marked.
+                textVm.SetNotice(office.WholeText ? office.Level : PreviewNoticeLevel.None, office.WholeText ? int.MaxValue : 0);
             }
             else if (MediaRouteGate.IsMediaTarget(path, AppServices.MediaSettingsSnapshot)
                      && (media = TryBuildMediaText(path, "OpenTextViewer-Media", out _)) is { } mediaText)

@@ -130,6 +130,7 @@ public class ViewModelTests
                 dialog.Close();
             await Task.Delay(10);
         }
+        Assert.True(run.IsCompleted, $"the run did not finish: {vm.StatusMessage}");
         await run;
         window.Close();
 
@@ -152,13 +153,15 @@ public class ViewModelTests
         try
         {
             var platform = new LinuxPlatformService();
-            var stored = new AppSettings();
-            stored.Files.ExtensionHistory = ["*.abc"];
-            await new JsonSettingsRepository(platform).SaveAsync(stored);
-
             var vm = new OptionViewModel(new JsonSettingsRepository(platform));
             await vm.LoadAsync();
-            Assert.Equal(new[] { "*.abc" }, vm.Settings.Files.ExtensionHistory);
+
+            // While the screen is open, the main window stores its extension history.
+            var other = new JsonSettingsRepository(platform);
+            var mainWindowSettings = await other.LoadAsync();
+            mainWindowSettings.Files.ExtensionHistory = ["*.abc"];
+            await other.SaveAsync(mainWindowSettings);
+
             var confirmDelete = !vm.Settings.General.ConfirmDelete;
             vm.Settings.General.ConfirmDelete = confirmDelete;
             await vm.SaveAsync();
