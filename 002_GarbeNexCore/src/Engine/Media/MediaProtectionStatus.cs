@@ -17,7 +17,5 @@ namespace GarbeNex.Core.Engine.Media
         Unknown,
         /// <summary>コンテナに保護方式 (DRM) の印がある。</summary>
         Protected,
-        // 別名 (画面側の呼び名)。
-        Drm = Protected,
     }
 }
