@@ -69,13 +69,12 @@ public static class FileWriter
 			return;
 		}
 		string bakPath = path + ".bak";
-		// Checked before the copy because the previous backup was marked read-only, and
-		// overwriting it would otherwise fail.
+		// Checked before the copy because a read-only backup cannot be overwritten.
 		BackupService.ThrowIfBackupTargetReadOnly(bakPath);
 		try
 		{
 			File.Copy(path, bakPath, overwrite: true);
-			File.SetAttributes(bakPath, FileAttributes.ReadOnly);
+			File.SetAttributes(bakPath, FileAttributes.Normal);
 			// All three timestamps are set to now, since File.Copy keeps the source's write time.
 			DateTime now = DateTime.Now;
 			File.SetCreationTime(bakPath, now);

@@ -381,6 +381,7 @@ public static class ColorThemeResolver
             var brushes = new Dictionary<string, string>
             {
                 ["ModernColorBg"] = tokens["Bg"],
+                ["WindowBackgroundGradient"] = tokens["Bg"],
                 ["ModernColorSurface"] = tokens["Surface"],
                 ["ModernColorSurfaceAlt"] = tokens["SurfaceAlt"],
                 ["ModernColorText"] = tokens["Text"],

@@ -551,8 +551,8 @@ public sealed partial class MainViewModel
                 {
                     try
                     {
-                        (success, failed) = await RunBackupPerTargetAsync(
-                            cts.Token, waitVm.PauseToken, useMultiThread, progress, failures, targets, now);
+                        (success, failed) = await BackupFilesAsync(
+                            targets, useMultiThread, progress, cts.Token, waitVm.PauseToken, failures);
                     }
                     finally
                     {
@@ -590,7 +590,7 @@ public sealed partial class MainViewModel
         }
         else
         {
-            (success, failed) = await RunBackupPerTargetAsync(CancellationToken.None, null, false, null, failures, targets, now);
+            (success, failed) = await BackupFilesAsync(targets, false, null, CancellationToken.None, null, failures);
             ErrorReporter.ReportAggregated(success, failed, Loc.Instance["MainWindow.Operation.Backup.Label"], failures: failures);
             if (failed == 0)
                 SetStatusLoc("MainWindow.Backup.Status.AllSuccess.Format", success);

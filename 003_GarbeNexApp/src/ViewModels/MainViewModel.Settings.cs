@@ -105,7 +105,7 @@ public sealed partial class MainViewModel
             return;
         }
 
-        var vm = new OptionViewModel(repository);
+        var vm = new OptionViewModel(repository) { OpenedFromFileSelection = true };
         await vm.LoadAsync();
 
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)

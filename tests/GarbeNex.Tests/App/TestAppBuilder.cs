@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(GarbeNex.Tests.TestAppBuilder))]
+// The program keeps its settings in static AppServices state, so test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GarbeNex.Tests;
 
@@ -14,6 +16,11 @@ namespace GarbeNex.Tests;
 /// </summary>
 public class TestAppBuilder
 {
+    // As Program.Main does before anything else: code pages such as Shift_JIS, for every test.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RegisterCodePages() =>
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<GarbeNex.App.App>()
             .UseSkia()
