@@ -434,7 +434,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         probeOrNull = probe;
         // A null result means the caller should show the file as ordinary, non-media content.
-        if (probe.Container is MediaContainerType.Unknown or MediaContainerType.Unknown)
+        if (probe.Container == MediaContainerType.Unknown)
         {
             return null;
         }

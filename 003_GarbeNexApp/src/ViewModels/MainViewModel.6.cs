@@ -230,15 +230,6 @@ public sealed partial class MainViewModel : ObservableObject
                 return ResolveEncodingLabel(origin);
             }
 
-            // Probe results of generic binary or plain text are shown as unrecognized media rather
-            // than as unsupported containers.
-            if (probe.Container == MediaContainerType.Unknown
-                || probe.Container == MediaContainerType.Unknown)
-            {
-                origin = EncodingLabelOrigin.FromLocKey("FileItem.CodePage.MediaUnrecognized.Text");
-                return ResolveEncodingLabel(origin);
-            }
-
             if (probe.Protection
                 is MediaProtectionStatus.Encrypted
                 or MediaProtectionStatus.Protected)
