@@ -341,6 +341,9 @@ public sealed partial class OptionViewModel : ObservableObject
         OnPropertyChanged(nameof(IsThemeAnyCustom));
     }
 
+    /// <summary>言語コンボボックスの選択肢（表示名）。</summary>
+    public System.Collections.Generic.IReadOnlyList<string> AvailableLanguages { get; } = BuildAvailableLanguages();
+
     private static System.Collections.Generic.IReadOnlyList<string> BuildAvailableLanguages()
     {
         // SupportedCultures から表示名の一覧を導出（表示名が無いコードはそのまま表示）。
