@@ -1,8 +1,8 @@
 namespace GarbeNex.App.ViewModels;
 
 /// <summary>
-/// Which editor a file in the list opens in: none, the text editor, the binary (hex) editor,
-/// the media tag editor, or as an image.
+/// Which editor a file in the list opens in: none, the text viewer, the binary (hex) editor,
+/// or the media tag editor (Image is another name for Media: an image opens there).
 /// </summary>
 public enum EditTargetKind
 {
@@ -10,5 +10,5 @@ public enum EditTargetKind
     Text,
     Binary,
     Media,
-    Image,
+    Image = Media,
 }

@@ -103,9 +103,10 @@ public sealed partial class MainViewModel : ObservableObject
 
             var item = BuildFileItem(filePath);
             item.No = existingCount + items.Count + 1;
-            // The CSV selection flag is applied only to files in the Before state. Other states
-            // keep whatever selection BuildFileItem gave them.
-            if (item.State == FileItemState.Before && !isSelected)
+            // The CSV selection flag is applied only to files waiting for their run: Before, or
+            // BackupSuccess when backed up on add. Other states keep whatever selection
+            // BuildFileItem gave them.
+            if (item.State is FileItemState.Before or FileItemState.BackupSuccess && !isSelected)
                 item.IsSelected = false;
 
             items.Add(item);

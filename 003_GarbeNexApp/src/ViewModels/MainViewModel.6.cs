@@ -160,7 +160,7 @@ public sealed partial class MainViewModel : ObservableObject
             catch { }
         }
 
-        return (label, nl, warn, origin, false, EditTargetKind.None, false);
+        return (label, nl, warn, origin, false, EditTargetKind.Text, false);
     }
 
     /// <summary>Office 文書の判定。Office 文書でなければ null を返す。</summary>

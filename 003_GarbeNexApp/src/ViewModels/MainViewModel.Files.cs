@@ -194,6 +194,9 @@ public sealed partial class MainViewModel
             else
             {
                 var binary = TryDetectBinaryKind(path, out var detection, out var binaryOrigin);
+                // 本文が読めるテキストはテキストビューアで開く。
+                if (binary is null && detection is not null)
+                    editTarget = EditTargetKind.Text;
                 if (binary is not null)
                 {
                     encoding = binary;
@@ -431,15 +434,21 @@ public sealed partial class MainViewModel
                 // list.
                 var workTask = Task.Run(async () =>
                 {
-                    if (endBackupDelete)
+                    try
                     {
-                        (deleted, failed) = await EraseAllBackupsAsync(
-                            useMultiThread, progress, cts.Token, waitVm.PauseToken);
+                        if (endBackupDelete)
+                        {
+                            (deleted, failed) = await EraseAllBackupsAsync(
+                                useMultiThread, progress, cts.Token, waitVm.PauseToken);
+                        }
                     }
-                    Files.Clear();
-                    SelectedFile = null;
+                    finally
+                    {
+                        // The wait dialog closes however the erase ends.
+                        waitVm.RequestComplete();
+                    }
                 });
-                await waitDialog.ShowDialog(window);
+                await waitDialog.ShowDialogUntilAsync(window, workTask);
                 // The worker is awaited after the dialog closes. User cancellation is silent, and
                 // other errors are only logged.
                 try { await workTask; }
@@ -448,6 +457,9 @@ public sealed partial class MainViewModel
                 {
                     ErrorLogger.SaveDebugOnly(ex, "ClearFiles_Worker");
                 }
+                // The list belongs to the UI thread, so it is cleared here after the wait.
+                Files.Clear();
+                SelectedFile = null;
 
                 // The cancelled and detailed messages show deleted/failed counts, which exist only
                 // when .bak deletion ran.

@@ -249,6 +249,14 @@ public sealed partial class MainViewModel
                 textVm.SetText(read.Text, path, hasBom);
                 var item = textVm.CodePages.FirstOrDefault(c => c.CodePage == read.CodePage && c.WithBom == hasBom)
                            ?? textVm.CodePages.FirstOrDefault(c => c.CodePage == read.CodePage);
+                // A code page left out of the enabled ones is added to the picker, so a save keeps
+                // the file's own code page.
+                if (item is null && read.CodePage > 0)
+                {
+                    item = new TextCodePageItem(read.CodePage, hasBom,
+                        ResolveEncodingDisplayName(read.CodePage) + (hasBom ? " with BOM" : string.Empty));
+                    textVm.CodePages = [.. textVm.CodePages, item];
+                }
                 if (item is not null)
                 {
                     textVm.SetSelectedCodePageWithoutReload(item);

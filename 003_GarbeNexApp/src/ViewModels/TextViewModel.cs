@@ -155,7 +155,7 @@ public sealed partial class TextViewModel : ObservableObject, IDisposable
     /// ComboBox 內容來源;預設由 BuildCodePagesFromCatalog 依 AppServices.SelectedCodePages 建立,
     /// 否則用 BuildCodePagesLegacy 的固定清單。
     /// </summary>
-    public IReadOnlyList<TextCodePageItem> CodePages { get; }
+    public IReadOnlyList<TextCodePageItem> CodePages { get; internal set; }
 
     /// <summary>
     /// 使用者切換編碼時觸發(供重新讀取檔案)。

@@ -731,6 +731,8 @@ public partial class FileCompareWindow
         }
 
         vm.IsDirty = true;
+        // The text column caches the decoded cells, so it is reset to show the typed byte.
+        LeftHexEditor?.Columns.OfType<GarbeNex.App.Controls.ChunkedEncodedTextColumn>().FirstOrDefault()?.ResetForNewDocument();
 
         // Debounce: each edit restarts the 300 ms timer, so a burst of typing leads to one rediff
         // 300 ms after the last key. Removing the handler before adding it keeps exactly one

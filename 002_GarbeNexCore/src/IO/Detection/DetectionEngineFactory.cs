@@ -180,6 +180,9 @@ namespace GarbeNex.Core.IO.Detection
         public EncodingDetectionResult DetectFromBytes(byte[] bytes, EncodingSettings? settings = null)
         {
             if (bytes.Length == 0) return DetectionEngineFactory.Result(65001, DetectionMethod.Heuristic);
+            // 厳密な UTF-8 として読めて非 ASCII を含むものは UTF-8 (短い内容ではパッケージの推定が外れる)。
+            if (System.Text.Unicode.Utf8.IsValid(bytes) && !DetectionEngineFactory.IsAscii(bytes))
+                return DetectionEngineFactory.Result(65001, DetectionMethod.Heuristic);
             var detail = UtfUnknown.CharsetDetector.DetectFromBytes(bytes).Detected;
             if (detail is null) return DetectionEngineFactory.Result(0, DetectionMethod.Failed);
             var cp = detail.Encoding?.CodePage ?? DetectionEngineFactory.ResolveCharsetName(detail.EncodingName ?? "");
