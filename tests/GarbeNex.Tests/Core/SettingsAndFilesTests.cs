@@ -1,5 +1,7 @@
 using Xunit;
 using GarbeNex.Core.IO;
+using GarbeNex.Core.IO.Detection;
+using GarbeNex.Core.Models.Settings;
 using GarbeNex.Core.Platform;
 using GarbeNex.Core.Settings;
 using GarbeNex.Core.Validation;
@@ -63,5 +65,23 @@ public class SettingsAndFilesTests
         var excluded = ExclusionFilePatternMatcher.Normalize([" " + Path.Combine(dir.Path, "a.txt") + " ", ""]);
         Assert.True(ExclusionFilePatternMatcher.IsBakProtectedByExcludeFiles(Path.Combine(dir.Path, "a.txt.bak"), excluded));
         Assert.False(ExclusionFilePatternMatcher.IsBakProtectedByExcludeFiles(Path.Combine(dir.Path, "b.LOG.bak"), excluded));
+    }
+
+    /// <summary>
+    /// The default engine on a non-Japanese system: short UTF-8 is UTF-8, bytes with NUL are binary
+    /// (0) unless UTF-16, and ASCII is UTF-8; the Japanese engine tells Shift_JIS.
+    /// </summary>
+    [Fact]
+    public void Detection_engines_tell_utf8_binary_and_shift_jis()
+    {
+        var utfUnknown = new EncodingSettings { DetectionEngine = DetectionEngineKind.UtfUnknown, MetaTagEnabled = false };
+        int Detect(byte[] bytes, EncodingSettings s) => DetectionEngineFactory.DetectFromBytesWithSettings(bytes, s).CodePage;
+
+        Assert.Equal(65001, Detect(System.Text.Encoding.UTF8.GetBytes("café crlf line1\r\nline2"), utfUnknown));
+        Assert.Equal(0, Detect([0x7F, (byte)'E', (byte)'L', (byte)'F', 2, 1, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 3, 0, 0x3E, 0], utfUnknown));
+        Assert.Equal(1200, Detect(System.Text.Encoding.Unicode.GetBytes("plain text in UTF-16"), utfUnknown));
+        Assert.Equal(65001, Detect("ascii only"u8.ToArray(), utfUnknown));
+        Assert.Equal(932, Detect(System.Text.Encoding.GetEncoding(932).GetBytes("日本語の文章です。"),
+            new EncodingSettings { DetectionEngine = DetectionEngineKind.DobonExtended, MetaTagEnabled = false }));
     }
 }

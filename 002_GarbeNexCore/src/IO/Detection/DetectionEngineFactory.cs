@@ -180,6 +180,9 @@ namespace GarbeNex.Core.IO.Detection
         public EncodingDetectionResult DetectFromBytes(byte[] bytes, EncodingSettings? settings = null)
         {
             if (bytes.Length == 0) return DetectionEngineFactory.Result(65001, DetectionMethod.Heuristic);
+            // NUL を含むものは日本語向けの判定と同じく UTF-16 (BOM 無し) かバイナリ。
+            if (Array.IndexOf(bytes, (byte)0x00) >= 0)
+                return DetectionEngineFactory.Result(DobonExtendedEngine.GuessUtf16WithoutBom(bytes), DetectionMethod.Heuristic);
             // 厳密な UTF-8 として読めて非 ASCII を含むものは UTF-8 (短い内容ではパッケージの推定が外れる)。
             if (System.Text.Unicode.Utf8.IsValid(bytes) && !DetectionEngineFactory.IsAscii(bytes))
                 return DetectionEngineFactory.Result(65001, DetectionMethod.Heuristic);
@@ -238,7 +241,7 @@ namespace GarbeNex.Core.IO.Detection
         }
 
         /// <summary>偶数/奇数位置の NUL の偏りで UTF-16 を見分ける。どちらでもなければ 0 (バイナリ)。</summary>
-        private static int GuessUtf16WithoutBom(byte[] b)
+        internal static int GuessUtf16WithoutBom(byte[] b)
         {
             int evenZero = 0, oddZero = 0;
             for (var i = 0; i < b.Length; i++)
