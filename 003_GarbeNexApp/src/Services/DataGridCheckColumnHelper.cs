@@ -34,8 +34,10 @@ public static class DataGridCheckColumnHelper
         // 修飾キーなしの Space で選択行のチェックをトグルする
         grid.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
+            // A Space typed into a cell being edited stays in its text box.
             if (e.Key == Key.Space
                 && e.KeyModifiers == KeyModifiers.None
+                && e.Source is not TextBox
                 && grid.SelectedItem is { } item
                 && grid.GetVisualDescendants().OfType<DataGridRow>()
                         .FirstOrDefault(r => r.DataContext == item)

@@ -1440,8 +1440,10 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
         IsInquiryActive = false;
 
         // A cancel request decides the status even when work was done. The dummy run gets its own
-        // completion text.
-        if (waitVm.IsCancelRequested)
+        // completion text. Cancel all cancels only the token, not the wait window's flag, so
+        // either one counts.
+        bool cancelled = waitVm.IsCancelRequested || cts.IsCancellationRequested;
+        if (cancelled)
         {
             SetStatusLoc("BeginningWindow.Status.Cancelled.Text");
         }
@@ -1473,11 +1475,11 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
                 if (ReplaceCompletedCallbackWithCancelAsync is not null)
                 {
                     await ReplaceCompletedCallbackWithCancelAsync(_lastReplaceResult, _lastPatternsToRun ?? _patterns, SaveYes,
-                        waitVm.IsCancelRequested, (done, total) => ReportApplyResultsProgress(waitVm, done, total));
+                        cancelled, (done, total) => ReportApplyResultsProgress(waitVm, done, total));
                 }
                 else if (ReplaceCompletedCallbackWithCancel is not null)
                 {
-                    ReplaceCompletedCallbackWithCancel(_lastReplaceResult, _lastPatternsToRun ?? _patterns, SaveYes, waitVm.IsCancelRequested);
+                    ReplaceCompletedCallbackWithCancel(_lastReplaceResult, _lastPatternsToRun ?? _patterns, SaveYes, cancelled);
                 }
                 else
                 {
@@ -1492,7 +1494,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
 
         // Logs are written only when settings loaded, the run was not cancelled and output is
         // saved. A null from LoadSettingsSafelyAsync skips them.
-        if (settings is not null && !waitVm.IsCancelRequested && SaveYes)
+        if (settings is not null && !cancelled && SaveYes)
         {
             (Exception? resultLogError, Exception? conditionLogError) = OutputReplaceLogsIfNeeded(settings);
             // If both logs fail, the result-log error is the one reported.
@@ -1537,7 +1539,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
             completionTitle = Localization.Loc.Instance["BeginningWindow.Completion.FatalErrorTitle.Text"];
             completionIcon = MessageDialogIcon.Error;
         }
-        else if (waitVm.IsCancelRequested)
+        else if (cancelled)
         {
             completionMessage = SaveYes
                 ? Localization.Loc.Instance["BeginningWindow.Completion.CancelWithSave.Text"]

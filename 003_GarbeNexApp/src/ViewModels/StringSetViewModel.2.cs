@@ -536,7 +536,7 @@ public sealed partial class StringSetViewModel : ObservableObject
             SelectedPattern = item;
         }
 
-        SetStatusLoc("Status.StringSet.PatternTypeChanged.Format", newType);
+        SetStatusLoc("Status.StringSet.PatternTypeChanged.Format", Loc.Instance[$"StringSetWindow.RadioType{newType}.Content"]);
     }
 
     private string GetExportDefaultFileName(string extension, string fallbackLocKey)

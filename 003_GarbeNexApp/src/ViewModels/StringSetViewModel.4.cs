@@ -475,6 +475,9 @@ public sealed partial class StringSetViewModel : ObservableObject
         }
         // The old name is passed in so that a case-only rename passes validation.
         if (!await ValidateTextListNameAsync(newName, oldName)) return;
+        // The patterns on screen are saved first, as a list switch does, so the file renamed on
+        // disk holds them.
+        SaveCurrentPatterns(oldName);
         if (svc.RenameTextList(oldName, newName))
         {
             // Auto-save is suppressed so that switching to the renamed list does not write the
@@ -525,6 +528,9 @@ public sealed partial class StringSetViewModel : ObservableObject
             return;
         }
         if (!await ValidateTextListNameAsync(destName)) return;
+        // Saved first, as a list switch does, so the source and the copy both hold the patterns
+        // on screen.
+        SaveCurrentPatterns(sourceName);
         if (svc.CopyTextList(sourceName, destName))
         {
             // Auto-save is suppressed while the copy is selected, so the source list's patterns

@@ -460,6 +460,21 @@ public partial class StringSetWindow : Window
         }
     }
 
+    /// <summary>
+    /// The splitter leaves rows 0 and 2 in pixel-sized stars, and row 2's ShowSubstCard binding
+    /// sets 1* again at the next row or type change; row 0 is rescaled against a 1* row 2 here, so
+    /// the proportion survives the binding.
+    /// </summary>
+    private void OnSearchSubstSplitterDragCompleted(object? sender, VectorEventArgs e)
+    {
+        var rows = SearchSubstColGrid.RowDefinitions;
+        if (rows[0].Height.IsStar && rows[2].Height.IsStar && rows[2].Height.Value > 0)
+        {
+            rows[0].Height = new GridLength(rows[0].Height.Value / rows[2].Height.Value, GridUnitType.Star);
+            rows[2].SetCurrentValue(RowDefinition.HeightProperty, new GridLength(1, GridUnitType.Star));
+        }
+    }
+
     private void TrySaveSplitterPositions()
     {
         try
@@ -474,11 +489,13 @@ public partial class StringSetWindow : Window
                 var r2 = SearchSubstColGrid.RowDefinitions[2].Height;
                 // The ratio is the top row's share of the two rows. Example: 1* and 3* give 0.25.
                 // Row 2 must be positive so that a collapsed bottom row is not saved as a full
-                // ratio of 1.
+                // ratio of 1, and it keeps at least the 80 px minimum of row 0, so the saved ratio
+                // always leaves the replacement pane room to show.
                 if (r0.GridUnitType == GridUnitType.Star && r2.GridUnitType == GridUnitType.Star && r2.Value > 0)
                 {
                     var sum = r0.Value + r2.Value;
-                    if (sum > 0) leftColRatio = r0.Value / sum;
+                    var shown = SearchSubstColGrid.RowDefinitions[0].ActualHeight + SearchSubstColGrid.RowDefinitions[2].ActualHeight;
+                    if (sum > 0 && shown > 160) leftColRatio = Math.Min(r0.Value / sum, 1 - 80 / shown);
                 }
             }
             if (TestResultColGrid != null && TestResultColGrid.RowDefinitions.Count >= 3)

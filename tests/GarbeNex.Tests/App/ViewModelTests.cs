@@ -139,6 +139,84 @@ public class ViewModelTests
         Assert.Equal("a dog\n", File.ReadAllText(second));
     }
 
+    /// <summary>Cancel all in ask mode leaves the file as it was and closes with the cancel message.</summary>
+    [AvaloniaFact]
+    public async Task Replace_run_cancelled_at_a_hit_reports_the_cancel()
+    {
+        using var dir = new TempDir();
+        var file = dir.File("a.txt", Encoding.UTF8.GetBytes("cat cat\n"));
+        var pattern = new PatternEntry
+        {
+            No = 1, Run = true, Type = PatternType.Normal,
+            Search = "cat", Subst = "dog", SearchOpt = "", SubstOpt = "",
+        };
+        var vm = new BeginningViewModel([file], [pattern]);
+        var window = new BeginningWindow { DataContext = vm };
+        window.Show();
+        vm.OwnerResolverOverrideForTest = () => window;
+
+        var asked = 0;
+        var messages = new List<string?>();
+        var run = vm.StartCommand.ExecuteAsync(null);
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !run.IsCompleted && DateTime.UtcNow < deadline;)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (vm.IsInquiryActive)
+            {
+                // Yes to the first hit, then Cancel all at the second.
+                if (asked++ == 0)
+                    vm.YesCommand.Execute(null);
+                else
+                    vm.AllCancelCommand.Execute(null);
+            }
+            foreach (var dialog in window.OwnedWindows.OfType<MessageDialog>().ToList())
+            {
+                messages.Add(dialog.MessageText.Text);
+                dialog.Close();
+            }
+            await Task.Delay(10);
+        }
+        Assert.True(run.IsCompleted, $"the run did not finish: {vm.StatusMessage}");
+        await run;
+        window.Close();
+
+        Assert.Equal(2, asked);
+        Assert.Equal("cat cat\n", File.ReadAllText(file));
+        Assert.Equal([GarbeNex.App.Localization.Loc.Instance["BeginningWindow.Completion.CancelWithSave.Text"]], messages);
+    }
+
+    /// <summary>A text list renamed with edits not yet saved keeps them under its new name.</summary>
+    [AvaloniaFact]
+    public async Task Renaming_a_text_list_keeps_its_unsaved_edits()
+    {
+        var configHome = Directory.CreateTempSubdirectory("garbenex-ren-");
+        var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var oldPlatform = AppServices.Platform;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
+        try
+        {
+            AppServices.Platform = new LinuxPlatformService();
+            var vm = new StringSetViewModel([], isMacroLauncher: false);
+            var names = new Queue<string>(["ListTwo", "ListRenamed2"]);
+            vm.RequestTextListNameAsync = (_, _, _) => Task.FromResult<string?>(names.Dequeue());
+            await vm.MakeTextListCommand.ExecuteAsync(null);
+            vm.SelectedPattern!.Search = "abc";
+
+            await vm.RenameTextListCommand.ExecuteAsync(null);
+
+            Assert.Equal("ListRenamed2", vm.SelectedTextListFile);
+            Assert.DoesNotContain("ListTwo", vm.TextListFiles);
+            // The renamed list is read back from its file.
+            Assert.Equal("abc", Assert.Single(vm.Patterns).Search);
+        }
+        finally
+        {
+            AppServices.Platform = oldPlatform;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
+            configHome.Delete(true);
+        }
+    }
+
     /// <summary>
     /// A setting changed on the settings screen is saved and read back; what other windows stored
     /// in the same file (the extension history) is kept.
