@@ -880,6 +880,8 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
             return new InquiryAnswer(InquiryAction.Yes, context.SubstTextProposal);
         }
 
+        // The answer source exists before the buttons show, so an answer given at once is not lost.
+        Task<InquiryAnswer> answer = WaitForInquiryButtonAsync(ct);
         if (Application.Current is not null)
         {
             await Dispatcher.UIThread.InvokeAsync(() => UpdateInquiryUi(context));
@@ -890,7 +892,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
         }
 
         await HideWaitWindowForInquiryAsync();
-        return await WaitForInquiryButtonAsync(ct);
+        return await answer;
     }
 
     public async Task<InquiryAnswer> AskBinaryAsync(BinaryInquiryContext context, CancellationToken ct)
@@ -902,6 +904,8 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
             return new InquiryAnswer(InquiryAction.Yes, "");
         }
 
+        // The answer source exists before the buttons show, so an answer given at once is not lost.
+        Task<InquiryAnswer> answer = WaitForInquiryButtonAsync(ct);
         if (Application.Current is not null)
         {
             await Dispatcher.UIThread.InvokeAsync(() => UpdateInquiryUiBinary(context));
@@ -912,7 +916,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
         }
 
         await HideWaitWindowForInquiryAsync();
-        return await WaitForInquiryButtonAsync(ct);
+        return await answer;
     }
 
     /// <summary>照会中は Wait ウィンドウを一時的に閉じ、経過時間の推定を止める。</summary>
