@@ -218,6 +218,7 @@ public sealed partial class MainViewModel
         try
         {
             textVm = new TextViewModel();
+            textVm.ApplyFontsSettings(Task.Run(async () => AppServices.SettingsRepository is { } r ? await r.LoadAsync() : null).GetAwaiter().GetResult()?.Fonts);
             var kind = DocumentKindDetector.Detect(path, false);
             (MediaProbeResult Probe, string Text, MediaTextKind Kind, int LineLimit, Func<string> Rebuild)? media = null;
             if (kind is DocumentKind.Docx or DocumentKind.Xlsx or DocumentKind.Pptx)

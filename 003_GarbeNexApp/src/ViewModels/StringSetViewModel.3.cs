@@ -641,6 +641,7 @@ public sealed partial class StringSetViewModel : ObservableObject
                 ? FileReader.ReadWithCodePage(tempPath, writtenCodePage)
                 : FileReader.ReadAuto(tempPath);
             textVm = new TextViewModel();
+            textVm.ApplyFontsSettings(System.Threading.Tasks.Task.Run(async () => AppServices.SettingsRepository is { } r ? await r.LoadAsync() : null).GetAwaiter().GetResult()?.Fonts);
             textVm.SetText(readResult.Text, tempPath, (uint)readResult.Bom != 0);
             textVm.ForceReadOnly = true;
             // 書き出したコードページをドロップダウンで選択状態にする（BOM有無も一致する項目を優先）。

@@ -380,13 +380,13 @@ public partial class StringSetWindow : Window
             // closed.
             await dialog.ShowDialog(owner);
         };
-        vm.RequestTextListNameAsync = async (initial, placeholder, errorMessage) =>
+        vm.RequestTextListNameAsync = async (title, message, initial) =>
         {
             Window owner = this;
             TextBox tb = new()
             {
                 Text = initial,
-                Watermark = placeholder,
+                Watermark = message,
                 MinWidth = 320
             };
             TextBlock errorText = new()
@@ -397,7 +397,7 @@ public partial class StringSetWindow : Window
             };
             Window dialog = new()
             {
-                Title = Loc.Instance["Common.EnterName"],
+                Title = title,
                 Width = 420,
                 Height = 170,
                 CanResize = false,
@@ -434,9 +434,7 @@ public partial class StringSetWindow : Window
                 string candidate = (tb.Text ?? string.Empty).Trim();
                 if (string.IsNullOrEmpty(candidate))
                 {
-                    errorText.Text = string.IsNullOrEmpty(errorMessage)
-                        ? Loc.Instance["Common.NameRequired"]
-                        : errorMessage;
+                    errorText.Text = Loc.Instance["Common.NameRequired"];
                     errorText.IsVisible = true;
                     return;
                 }

@@ -489,13 +489,13 @@ public partial class StringSetWindow : Window
                 var r2 = SearchSubstColGrid.RowDefinitions[2].Height;
                 // The ratio is the top row's share of the two rows. Example: 1* and 3* give 0.25.
                 // Row 2 must be positive so that a collapsed bottom row is not saved as a full
-                // ratio of 1, and it keeps at least the 80 px minimum of row 0, so the saved ratio
-                // always leaves the replacement pane room to show.
+                // ratio of 1, and the saved ratio leaves the replacement pane 200 px: its heading,
+                // options (at most 100 px), ruler and one line of its editor.
                 if (r0.GridUnitType == GridUnitType.Star && r2.GridUnitType == GridUnitType.Star && r2.Value > 0)
                 {
                     var sum = r0.Value + r2.Value;
                     var shown = SearchSubstColGrid.RowDefinitions[0].ActualHeight + SearchSubstColGrid.RowDefinitions[2].ActualHeight;
-                    if (sum > 0 && shown > 160) leftColRatio = Math.Min(r0.Value / sum, 1 - 80 / shown);
+                    if (sum > 0 && shown > 400) leftColRatio = Math.Min(r0.Value / sum, 1 - 200 / shown);
                 }
             }
             if (TestResultColGrid != null && TestResultColGrid.RowDefinitions.Count >= 3)

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using GarbeNex.App;
 using GarbeNex.App.ViewModels;
 using GarbeNex.App.Views;
@@ -56,6 +57,45 @@ public class DialogFlowTests
                 await Task.Delay(20);
             }
             AppServices.SettingsRepository = oldRepo;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
+            configHome.Delete(true);
+        }
+    }
+
+    /// <summary>Rename list, from the pattern editor's own button: the name box holds the list's current name.</summary>
+    [AvaloniaFact]
+    public async Task Rename_list_dialog_offers_the_current_name()
+    {
+        var configHome = Directory.CreateTempSubdirectory("garbenex-name-");
+        var (oldConfigHome, oldPlatform) = (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), AppServices.Platform);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
+        AppServices.Platform = new LinuxPlatformService();
+        var vm = new StringSetViewModel([], isMacroLauncher: false);
+        var window = new StringSetWindow { DataContext = vm };
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var current = vm.SelectedTextListFile;
+
+            var rename = vm.RenameTextListCommand.ExecuteAsync(null);
+            Window? dialog = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); dialog is null && DateTime.UtcNow < deadline; await Task.Delay(20))
+            {
+                Dispatcher.UIThread.RunJobs();
+                dialog = window.OwnedWindows.FirstOrDefault();
+            }
+
+            Assert.NotNull(dialog);
+            Assert.False(string.IsNullOrEmpty(current));
+            Assert.Equal(current, dialog.GetVisualDescendants().OfType<TextBox>().Single().Text);
+            dialog.Close(null);
+            await rename;
+        }
+        finally
+        {
+            window.Close();
+            AppServices.Platform = oldPlatform;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
             configHome.Delete(true);
         }
