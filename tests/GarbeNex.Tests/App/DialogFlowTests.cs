@@ -23,10 +23,8 @@ public class DialogFlowTests
     {
         // As Program.Main does first, so the encoding catalog built below holds the code pages.
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-        var configHome = Directory.CreateTempSubdirectory("garbenex-dlg-");
-        var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        using var configHome = new TempConfigHome();
         var oldRepo = AppServices.SettingsRepository;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
         // Collects the windows opened from here on, as the program's desktop lifetime does.
         var opened = new List<Window>();
         using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => opened.Add((Window)s!));
@@ -57,8 +55,6 @@ public class DialogFlowTests
                 await Task.Delay(20);
             }
             AppServices.SettingsRepository = oldRepo;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-            configHome.Delete(true);
         }
     }
 
@@ -66,9 +62,8 @@ public class DialogFlowTests
     [AvaloniaFact]
     public async Task Rename_list_dialog_offers_the_current_name()
     {
-        var configHome = Directory.CreateTempSubdirectory("garbenex-name-");
-        var (oldConfigHome, oldPlatform) = (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), AppServices.Platform);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
+        using var configHome = new TempConfigHome();
+        var oldPlatform = AppServices.Platform;
         AppServices.Platform = new LinuxPlatformService();
         var vm = new StringSetViewModel([], isMacroLauncher: false);
         var window = new StringSetWindow { DataContext = vm };
@@ -96,8 +91,6 @@ public class DialogFlowTests
         {
             window.Close();
             AppServices.Platform = oldPlatform;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-            configHome.Delete(true);
         }
     }
 }

@@ -61,10 +61,8 @@ public class FlowTests
     {
         using var dir = new TempDir();
         var file = dir.File("a.txt", Encoding.UTF8.GetBytes("one\n"));
-        var configHome = Directory.CreateTempSubdirectory("garbenex-clear-");
-        var (oldConfigHome, oldRepo, oldBackup) = (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"),
-            AppServices.SettingsRepository, AppServices.AddBackupOnFileRegisterEnabled);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
+        using var configHome = new TempConfigHome();
+        var (oldRepo, oldBackup) = (AppServices.SettingsRepository, AppServices.AddBackupOnFileRegisterEnabled);
         AppServices.SettingsRepository = new JsonSettingsRepository(new LinuxPlatformService());
         AppServices.AddBackupOnFileRegisterEnabled = true;
         var window = new MainWindow();
@@ -100,8 +98,6 @@ public class FlowTests
             window.Close();
             lifetime.SetValue(Application.Current, null);
             (AppServices.SettingsRepository, AppServices.AddBackupOnFileRegisterEnabled) = (oldRepo, oldBackup);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-            configHome.Delete(true);
         }
     }
 

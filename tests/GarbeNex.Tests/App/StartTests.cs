@@ -20,11 +20,9 @@ public class StartTests
     [AvaloniaFact]
     public async Task App_start_opens_the_main_window_with_the_saved_settings()
     {
-        var configHome = Directory.CreateTempSubdirectory("garbenex-start-");
-        var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        using var configHome = new TempConfigHome();
         var (oldPlatform, oldRepo, oldBgm, oldResolver) =
             (AppServices.Platform, AppServices.SettingsRepository, AppServices.BgmPlayer, AppServices.ShortcutResolver);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
         try
         {
             var platform = new LinuxPlatformService();
@@ -42,7 +40,7 @@ public class StartTests
             saved.MainWindow.Height = 640;
             saved.Fonts.UiFontFamily = "DejaVu Sans";
             await repo.SaveAsync(saved);
-            Assert.True(File.Exists(Path.Combine(configHome.FullName, "GarbeNex", "Setting", "settings.json")));
+            Assert.True(File.Exists(Path.Combine(configHome.Path, "GarbeNex", "Setting", "settings.json")));
 
             // As AppBuilder starts it, with the desktop lifetime StartWithClassicDesktopLifetime
             // gives (the headless session's own App has no lifetime and cannot take one any more).
@@ -69,8 +67,6 @@ public class StartTests
         {
             (AppServices.Platform, AppServices.SettingsRepository, AppServices.BgmPlayer, AppServices.ShortcutResolver) =
                 (oldPlatform, oldRepo, oldBgm, oldResolver);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-            configHome.Delete(true);
         }
     }
 }

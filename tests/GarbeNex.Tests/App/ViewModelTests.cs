@@ -189,10 +189,8 @@ public class ViewModelTests
     [AvaloniaFact]
     public async Task Renaming_a_text_list_keeps_its_unsaved_edits()
     {
-        var configHome = Directory.CreateTempSubdirectory("garbenex-ren-");
-        var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        using var configHome = new TempConfigHome();
         var oldPlatform = AppServices.Platform;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
         try
         {
             AppServices.Platform = new LinuxPlatformService();
@@ -212,8 +210,6 @@ public class ViewModelTests
         finally
         {
             AppServices.Platform = oldPlatform;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-            configHome.Delete(true);
         }
     }
 
@@ -224,10 +220,8 @@ public class ViewModelTests
     [AvaloniaFact]
     public async Task Settings_screen_saves_a_changed_setting_and_reads_it_back()
     {
-        var configHome = Directory.CreateTempSubdirectory("garbenex-vm-");
-        var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        using var configHome = new TempConfigHome();
         var oldConfirmDelete = AppServices.ConfirmDeleteEnabled;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
         try
         {
             var platform = new LinuxPlatformService();
@@ -256,8 +250,6 @@ public class ViewModelTests
         finally
         {
             AppServices.ConfirmDeleteEnabled = oldConfirmDelete;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-            configHome.Delete(true);
         }
     }
 
