@@ -27,7 +27,7 @@ internal static class PngChunkCodec
         {
             int l = (png[p] << 24) | (png[p + 1] << 16) | (png[p + 2] << 8) | png[p + 3];
             // Lengths of 2^31 or more come out negative after the shift and are rejected.
-            if (l < 0 || p + 12 + l > png.Length)
+            if (l < 0 || l > png.Length - p - 12)
                 throw new CorruptMediaContainerException(UiLocaleHelper.Pick("PNG チャンク長が不正です", "The PNG chunk length is invalid."));
             string t = Encoding.ASCII.GetString(png, p + 4, 4);
             var d = new byte[l];
