@@ -188,7 +188,7 @@ internal static class RiffChunkReader
             var size = ReadU32LE(raw, pos + 4);
             // ReadU32LE returns int, so a declared size of 2^31 or more becomes negative and is
             // treated as damage. Parsing stops, but the values read so far are kept.
-            if (size < 0 || pos + 8 + size > raw.Length)
+            if (size < 0 || size > raw.Length - pos - 8)
             {
                 break; // 破損。残りのスキャンを打ち切る
             }
