@@ -254,14 +254,21 @@ public sealed class DocxReplacer : IDocumentReplacer
 
             if (sub.Length > 0)
             {
-                var srcRpr = runs[index].RunProperties?.CloneNode(true) as RunProperties;
+                var srcRpr = runs[Math.Min(index, runs.Count - 1)].RunProperties?.CloneNode(true) as RunProperties;
                 var newRun = new Run();
                 if (srcRpr is not null) newRun.AppendChild(srcRpr);
-                var textEl = new DocumentFormat.OpenXml.Wordprocessing.Text(sub);
-                if (char.IsWhiteSpace(sub[0]) || char.IsWhiteSpace(sub[sub.Length - 1]))
-                    textEl.Space = SpaceProcessingModeValues.Preserve;
-                newRun.AppendChild(textEl);
-                runs[index].InsertBeforeSelf(newRun);
+                var parts = sub.Split('\n');
+                for (int k = 0; k < parts.Length; k++)
+                {
+                    if (k > 0) newRun.AppendChild(new Break());
+                    if (parts[k].Length == 0) continue;
+                    var textEl = new DocumentFormat.OpenXml.Wordprocessing.Text(parts[k]);
+                    if (HasEdgeWhitespace(parts[k]))
+                        textEl.Space = SpaceProcessingModeValues.Preserve;
+                    newRun.AppendChild(textEl);
+                }
+                if (index < runs.Count) runs[index].InsertBeforeSelf(newRun);
+                else runs[index - 1].InsertAfterSelf(newRun);
             }
             for (int i = index; i < index + length; i++) runs[i].Remove();
         }
@@ -514,7 +521,8 @@ public sealed class DocxReplacer : IDocumentReplacer
                 }
                 else
                 {
-                    newRuns.Add(MakeRun(rpr, c.CloneNode(true)));
+                    c.Remove();
+                    newRuns.Add(MakeRun(rpr, c));
                 }
             }
 
