@@ -774,13 +774,18 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
             {
                 var writeOpts = new FileWriteOptions
                 {
-                    CreateBackup = options.CreateBackup,
+                    CreateBackup = false,
                     WriteBom = finalWithBom,
                 };
                 var (origCreate, origWrite, origAccess) = TryReadTimestamps(file, options.PreserveTimestamp);
                 var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
                 try
                 {
+                    if (options.CreateBackup)
+                    {
+                        GarbeNex.Core.IO.FileWriter.CreateBackup(file);
+                    }
+
                     if (options.MoveOldFileToTrashAsync is not null && File.Exists(file))
                     {
                         ThrowIfReadOnlyBeforeTrash(file);
