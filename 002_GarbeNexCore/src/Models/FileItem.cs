@@ -18,13 +18,13 @@ public sealed record FileItem
 
     public string Path { get; init; } = "";
 
-    public FileStatusKind Status { get; }
+    public FileStatusKind Status { get; init; }
 
     public string StatusText { get; init; } = "";
 
     public DateTime? BackupTime { get; init; }
 
-    public int CodePage { get; }
+    public int CodePage { get; init; }
 
     public string CodePageName { get; init; } = "";
 
