@@ -21,9 +21,9 @@ public sealed record ReplaceContext
 
     public RegexOptions RegOpt { get; init; }
 
-    public MatchEvaluatorMode Mode { get; }
+    public MatchEvaluatorMode Mode { get; init; }
 
-    public bool ConfirmScreenEnabled { get; }
+    public bool ConfirmScreenEnabled { get; init; }
 
     /// <summary>出力に使う改行文字。</summary>
     public string LineEnding { get; init; } = "\r\n";
