@@ -41,7 +41,10 @@ public sealed class JsonSettingsRepository : ISettingsRepository
     /// settings.json を読み込み AppSettings を返す。
     /// 異常系はすべて内蔵既定値 + 継続（§12.9.3.2 / §12.9.3.3）。
     /// </summary>
-    public async Task<AppSettings> LoadAsync(CancellationToken ct = default)
+    public Task<AppSettings> LoadAsync(CancellationToken ct = default) => LoadCoreAsync(strict: false, ct);
+
+    // strict が true の場合、既存ファイルの読み込み・解析に失敗したときは既定値を返さず例外を送出する。
+    private async Task<AppSettings> LoadCoreAsync(bool strict, CancellationToken ct)
     {
         if (!File.Exists(SettingsFilePath))
             return CreateDefault();
@@ -73,9 +76,9 @@ public sealed class JsonSettingsRepository : ISettingsRepository
 
             return SettingsMigrator.Migrate(root);
         }
-        catch (Exception)
+        catch (Exception) when (!strict)
         {
-            // Any parse, migration or read failure yields defaults instead of surfacing an error.
+            // In non-strict mode, any parse, migration or read failure yields defaults instead of surfacing an error.
             return CreateDefault();
         }
     }
@@ -110,7 +113,7 @@ public sealed class JsonSettingsRepository : ISettingsRepository
         {
             // The load must run inside the semaphore so that no concurrent save can land between
             // the read and the write.
-            AppSettings settings = await LoadAsync(ct);
+            AppSettings settings = await LoadCoreAsync(strict: true, ct);
             mutate(settings);
             await WriteCoreAsync(settings, ct);
         }
