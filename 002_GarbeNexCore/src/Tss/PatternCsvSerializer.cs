@@ -103,7 +103,7 @@ public static class PatternCsvSerializer
             // produces a pattern.
             string F(int i) => i < row.Count ? row[i] : string.Empty;
             // Blank lines are skipped. They also do not consume the first-row header check.
-            if (row.Count == 0) continue;
+            if (row.Count == 0 || (row.Count == 1 && row[0].Length == 0)) continue;
 
             if (first)
             {
