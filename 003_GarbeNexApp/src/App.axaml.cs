@@ -557,7 +557,7 @@ namespace GarbeNex.App
 
         /// <summary>Cross-platform shortcut (.lnk) resolver.</summary>
         public static GarbeNex.Core.Platform.IShortcutResolver? ShortcutResolver { get; set; }
-        public static Avalonia.Media.Color MarkerColor { set => _markerColor = value; }
+        public static Avalonia.Media.Color MarkerColor { get => _markerColor; set => _markerColor = value; }
 
         public static bool ShowToolTipsEnabled
         {
