@@ -64,18 +64,22 @@ internal sealed class LocalImageLoader : IImageLoader
             // loading.
             if (Uri.TryCreate(url, UriKind.Absolute, out var absolute))
             {
-                if (!absolute.IsFile)
+                if (!absolute.IsFile || absolute.IsUnc)
                     return null;
                 return File.Exists(absolute.LocalPath) ? absolute.LocalPath : null;
             }
             // Rooted paths that aren't valid absolute URIs, such as "\img.png", are checked as
             // they stand.
             if (Path.IsPathRooted(url))
+            {
+                if (new Uri(Path.GetFullPath(url)).IsUnc)
+                    return null;
                 return File.Exists(url) ? url : null;
+            }
             if (_baseUri is null || !_baseUri.IsFile)
                 return null;
             var resolved = new Uri(_baseUri, url);
-            if (!resolved.IsFile)
+            if (!resolved.IsFile || resolved.IsUnc)
                 return null;
             return File.Exists(resolved.LocalPath) ? resolved.LocalPath : null;
         }
