@@ -109,6 +109,11 @@ internal static class CompareDisplayBuilder
         var rawLen = 0;
         // The offset is clamped to the text, so a negative offset maps to raw 0.
         var targetPos = Math.Clamp(displayOffset, 0, displayText.Length);
+        // 末尾が余白行なら、最後の非余白行の改行は表示用に合成されたものなので数えない。
+        var lastNonPaddingAtEof = displayParts.Count > 0 && paddingSet.Contains(displayParts.Count - 1);
+        var lastRealContentIndex = -1;
+        for (var j = displayParts.Count - 1; j >= 0; j--)
+            if (!paddingSet.Contains(j)) { lastRealContentIndex = j; break; }
         for (var displayIndex = 0; displayIndex < displayParts.Count && displayPos < targetPos; displayIndex++)
         {
             var (content, eol) = displayParts[displayIndex];
@@ -125,7 +130,8 @@ internal static class CompareDisplayBuilder
                 var c = i < content.Length ? content[i] : eol[i - content.Length];
                 // Marker glyphs exist only in the display, so they are not counted as raw
                 // characters.
-                if (c != '↵' && c != '↓' && c != '←')
+                var isSyntheticEol = lastNonPaddingAtEof && displayIndex == lastRealContentIndex && i >= content.Length;
+                if (!isSyntheticEol && c != '↵' && c != '↓' && c != '←')
                     rawLen++;
             }
         }
