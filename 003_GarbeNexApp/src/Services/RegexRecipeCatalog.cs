@@ -161,7 +161,7 @@ public static class RegexRecipeCatalog
         new() { Id = "R203", SrcNo = 203, Category = "ja", Search = @"([…―])[ \u3000]+([…―])", Subst = "$1$2", HasRegexMode = true },
         new() { Id = "R204", SrcNo = 204, Category = "ja", Search = @"\(([^()\r\n]*)\)", Subst = "（$1）", HasRegexMode = true, CautionFlags = ["misfire"], HasNote = true },
         new() { Id = "R205", SrcNo = 205, Category = "ja", Search = "(\\d)[ \u3000]+(個|人|回|件|円|年|月|日|時|分)", Subst = "$1$2", HasRegexMode = true, HasNote = true },
-        new() { Id = "R301", SrcNo = 301, Category = "media", Search = @"^[-+]?\d{1,3}\.\d{1,6}, [-+]?\d{1,3}\.\d{1,6}(\r?)$", Subst = "$1", HasRegexMode = true, HasNote = true },
+        new() { Id = "R301", SrcNo = 301, Category = "media", Search = @"^[-+]?\d{1,3}\.\d{1,6}, [-+]?\d{1,3}\.\d{1,6}(\r?)$", Subst = "$1", RequiresMultiline = true, HasRegexMode = true, HasNote = true },
         new() { Id = "R302", SrcNo = 302, Category = "media", Search = @"0\d{1,4}-\d{1,4}-\d{4}", HasRegexMode = true, CautionFlags = ["misfire"], HasNote = true },
         new() { Id = "R303", SrcNo = 303, Category = "media", Search = @"(テスト\u3000花子|テスト 花子|Test Hanako)", Subst = "テスト花子", RequiresIgnoreCase = true, HasRegexMode = true, HasNote = true }
     ];
