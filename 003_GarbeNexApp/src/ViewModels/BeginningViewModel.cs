@@ -205,10 +205,10 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
             string inner;
             if (MethodIsAll)
             {
-                int total = _patterns?.Count ?? 0;
-                // Example: 3 runnable patterns from a list of 10 shows 3 and 10. When
+                int suitable = _patterns?.Count ?? 0;
+                // Example: 3 runnable patterns from a list of 10 shows 10 and 3. When
                 // TotalPatternCount is 0 or less, both numbers are 3.
-                int suitable = TotalPatternCount > 0 ? TotalPatternCount : total;
+                int total = TotalPatternCount > 0 ? TotalPatternCount : suitable;
                 inner = string.Format(LocStr("Beginning.ReplaceAction.TargetAll.Format"), total, suitable);
             }
             else
