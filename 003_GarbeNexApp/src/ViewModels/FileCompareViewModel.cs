@@ -392,6 +392,8 @@ public sealed partial class FileCompareViewModel : ObservableObject
 
         IsDirty = false;
         IsManualRefreshMode = false;
+        _leftOfficeNotice = null;
+        _rightOfficeNotice = null;
 
         switch (Mode)
         {
@@ -419,7 +421,7 @@ public sealed partial class FileCompareViewModel : ObservableObject
         var enc = AppServices.EncodingSettingsSnapshot;
         var (leftText, leftDetect) = ReadTextWithDetection(FilePath, enc);
         LeftRaw = leftText;
-        LeftCodePage = leftDetect.CodePage;
+        LeftCodePage = leftDetect.IsUndetected ? 932 : leftDetect.CodePage;
         LeftBom = leftDetect.Bom;
         LeftFooterInfo = BuildEolFooter(leftText);
         UpdateLeftBomBadge();
