@@ -41,7 +41,14 @@ public sealed partial class MainViewModel : ObservableObject
                     var target = targets[index];
                     // Files that start after cancellation is requested are left out of both counts
                     // and of progress.
-                    pauseToken?.Wait(token);
+                    try
+                    {
+                        pauseToken?.Wait(token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        return;
+                    }
                     if (token.IsCancellationRequested)
                     {
                         return;
