@@ -58,6 +58,16 @@ public sealed partial class MainViewModel
     var (file, oldPath, newPath) = candidates[index];
     try
     {
+     pauseToken?.Wait(token);
+    }
+    catch (OperationCanceledException)
+    {
+     return;
+    }
+    if (token.IsCancellationRequested)
+     return;
+    try
+    {
      // The main file is moved first; if that throws, the backup is not touched and the item counts
      // as a failure.
      MoveFileWithCaseHandling(oldPath, newPath);
