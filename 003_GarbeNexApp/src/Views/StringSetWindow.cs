@@ -521,10 +521,10 @@ public partial class StringSetWindow : Window
             double? patternListWidth = null;
             if (MainContentGrid != null && MainContentGrid.ColumnDefinitions.Count >= 3)
             {
-                // Column 2 holds the pane list only in the normal order; in the swapped layout
-                // ApplySwapLayout puts the fixed-width pane in column 0, so this saves the width
-                // of whatever sits in column 2.
-                var c2 = MainContentGrid.ColumnDefinitions[2].ActualWidth;
+                // ApplySwapLayout puts the fixed-width pane in column 2 in the normal order and in
+                // column 0 in the swapped layout, so the pixel-width column is the one saved.
+                var pixelIndex = MainContentGrid.ColumnDefinitions[0].Width.GridUnitType == GridUnitType.Pixel ? 0 : 2;
+                var c2 = MainContentGrid.ColumnDefinitions[pixelIndex].ActualWidth;
                 if (c2 > 0) patternListWidth = c2;
             }
             List<double>? dataGridColWidths = null;
@@ -610,9 +610,10 @@ public partial class StringSetWindow : Window
             var patternListWidth = loaded.Splitters.StringSet_MainContent_PatternList;
             if (patternListWidth > 0 && MainContentGrid != null && MainContentGrid.ColumnDefinitions.Count >= 3)
             {
-                // Like the save step, this always targets column 2, although ApplySwapLayout
-                // places the pixel-width column at index 0 when swapped.
-                MainContentGrid.ColumnDefinitions[2].Width = new GridLength(patternListWidth, GridUnitType.Pixel);
+                // Like the save step, this targets the pixel-width column, which ApplySwapLayout
+                // places at index 0 when swapped and at index 2 otherwise.
+                var pixelIndex = MainContentGrid.ColumnDefinitions[0].Width.GridUnitType == GridUnitType.Pixel ? 0 : 2;
+                MainContentGrid.ColumnDefinitions[pixelIndex].Width = new GridLength(patternListWidth, GridUnitType.Pixel);
             }
         }
         catch (Exception ex)
