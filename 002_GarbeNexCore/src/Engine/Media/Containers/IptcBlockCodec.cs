@@ -146,7 +146,7 @@ internal static class IptcBlockCodec
             // rejected.
             int size = (payload[pos] << 24) | (payload[pos + 1] << 16) | (payload[pos + 2] << 8) | payload[pos + 3];
             pos += 4;
-            if (size < 0 || pos + size > payload.Length)
+            if (size < 0 || size > payload.Length - pos)
                 throw new CorruptMediaContainerException(Ses.Pick("8BIM リソースサイズが不正です", "The 8BIM resource size is invalid."));
             pos += size;
             if (size % 2 == 1) pos++;                             // データは偶数長にパディング
