@@ -48,6 +48,8 @@ public class PatternFileTests
         var csv = PatternCsvSerializer.Serialize(Patterns, "\r\n", includeHeader: true);
 
         AssertSamePatterns(PatternCsvSerializer.Parse(csv, 65001));
+        // Blank lines, before the header too, are no patterns.
+        AssertSamePatterns(PatternCsvSerializer.Parse("\r\n" + csv.Replace("\r\n", "\r\n\r\n") + "\r\n\r\n", 65001));
     }
 
     [Fact]

@@ -42,6 +42,9 @@ public class SettingsAndFilesTests
 
         await File.WriteAllTextAsync(repo.SettingsFilePath, "{ not json");
         Assert.Equal(65001, (await repo.LoadAsync()).Encoding.ManualCodePage);
+        // An update cannot read the file, so it fails instead of writing defaults over it.
+        await Assert.ThrowsAnyAsync<Exception>(() => repo.UpdateAsync(s => s.Encoding.ManualCodePage = 1252));
+        Assert.Equal("{ not json", await File.ReadAllTextAsync(repo.SettingsFilePath));
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using GarbeNex.Core.Models;
 using A = DocumentFormat.OpenXml.Drawing;
 using P = DocumentFormat.OpenXml.Presentation;
 using S = DocumentFormat.OpenXml.Spreadsheet;
+using V = DocumentFormat.OpenXml.Vml;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace GarbeNex.Tests.Office;
@@ -48,6 +49,31 @@ public sealed class OfficeReplaceTests : IDisposable
         Assert.Equal(1, file.ReplaceCount);
         Assert.Equal("Hello there", OfficeTextExtractor.Extract(path, DocumentKindDetector.Detect(path, true)));
         Assert.Single(Directory.GetFiles(_dir)); // no temporary copy left behind
+    }
+
+    [Fact]
+    public async Task Word_replacement_breaks_lines_reaches_text_boxes_and_matches_at_paragraph_end()
+    {
+        string path = Path.Combine(_dir, "box.docx");
+        using (var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+        {
+            // The paragraph anchors a text box whose own paragraph also holds the word.
+            var textBox = new W.Picture(new V.Shape(new V.TextBox(new W.TextBoxContent(
+                new W.Paragraph(new W.Run(new W.Text("world")))))));
+            doc.AddMainDocumentPart().Document = new W.Document(new W.Body(
+                new W.Paragraph(new W.Run(new W.Text("Hello world")), new W.Run(textBox))));
+        }
+
+        var file = Assert.Single((await NewCoordinator().RunAsync([path],
+            [new PatternEntry { Type = PatternType.Normal, Search = "world", Subst = "there\nfriend" },
+             new PatternEntry { Type = PatternType.Regex, Search = "$", Subst = "!" }],
+            ReplaceOptions.Default, ct: TestContext.Current.CancellationToken)).FileResults);
+
+        Assert.Null(file.ErrorMessage);
+        Assert.Equal(4, file.ReplaceCount);
+        Assert.Equal("Hello there\nfriend!\nthere\nfriend!", OfficeTextExtractor.Extract(path, DocumentKind.Docx));
+        using var reopened = WordprocessingDocument.Open(path, false);
+        Assert.Equal(2, reopened.MainDocumentPart!.Document!.Descendants<W.Break>().Count());
     }
 
     [Fact]
