@@ -3,7 +3,7 @@ using System.Globalization;
 namespace GarbeNex.Core.IO;
 
 /// <summary>
-/// 言語バリアント自動選択の順序付きテーブルと解決ロジック(制作仕様.md §7.11)。
+/// 言語バリアント自動選択の順序付きテーブルと解決ロジック。
 /// </summary>
 public static class CodePagePresetCatalog
 {
@@ -85,8 +85,7 @@ public static class CodePagePresetCatalog
     }
 
     /// <summary>
-    /// OS 表示カルチャーから初回既定の選択キーを決める規則
-    /// (制作仕様.md §7.11)。
+    /// OS 表示カルチャーから初回既定の選択キーを決める規則。
     /// </summary>
     public static string ResolveKeyForOsCulture(CultureInfo? culture)
     {
@@ -124,7 +123,7 @@ public static class CodePagePresetCatalog
     }
 
     /// <summary>
-    /// 起動時解決(制作仕様.md §7.11)。
+    /// 起動時解決。
     /// <paramref name="savedPreset"/> は保存済み preset、<paramref name="savedEnabled"/> は保存済み Enabled。
     /// 戻り値の <c>PresetKey</c> はユーザー選択肢のキー、<c>EffectiveCodePages</c> は適用すべき値
     /// (保存値がある場合は null)。
@@ -152,7 +151,7 @@ public static class CodePagePresetCatalog
     }
 
     /// <summary>
-    /// 手動での個別チェック変更がプリセットと実質集合一致したときの正規化規則(制作仕様.md §7.11)。
+    /// 手動での個別チェック変更がプリセットと実質集合一致したときの正規化規則。
     /// 指定集合 ∪ UTF-8 を有効候補と交差させたものが、同様に正規化したプリセット集合と
     /// 等しければそのキーを返します。
     /// </summary>

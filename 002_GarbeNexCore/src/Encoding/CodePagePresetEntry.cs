@@ -1,7 +1,7 @@
 namespace GarbeNex.Core.IO;
 
 /// <summary>
-/// エンコーディング言語プリセット選択肢の 1 件(制作仕様.md §7.11)。
+/// エンコーディング言語プリセット選択肢の 1 件。
 /// <see cref="Key"/> は設定ファイルの安定キー,
 /// <see cref="CultureName"/> / <see cref="Kind"/> はコードページ解決規則。
 /// </summary>

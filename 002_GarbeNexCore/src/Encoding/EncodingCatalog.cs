@@ -19,7 +19,7 @@ public static class EncodingCatalog
     /// </summary>
     private static IReadOnlyList<EncodingCatalogItem>? _cached;
 
-    // 003 #3: コードページと表示名称の対応を示す一覧の表記に合わせ、生成の英語表記を上書きする。
+    // コードページと表示名称の対応を示す一覧の表記に合わせ、生成の英語表記を上書きする。
     private static readonly Dictionary<int, string> _displayNameOverrides = new()
     {
         [1200] = "UTF-16 LE",
@@ -47,7 +47,7 @@ public static class EncodingCatalog
         var list = new List<EncodingCatalogItem>(64);
         var seen = new HashSet<int>();
 
-        // 表示の優先順(制作仕様.md §7.3.2)。その他の候補は .NET の一覧から続けて追加します。
+        // 表示の優先順。その他の候補は .NET の一覧から続けて追加します。
         AddIfAvailable(list, seen, 65001, 10);
         // The priority entries are added first so that they claim their code pages in seen and the
         // .NET loop skips them.
@@ -107,13 +107,13 @@ public static class EncodingCatalog
     /// <returns>"コードページ - 表示名" 形式の文字列(例: "932 - Shift-JIS")。</returns>
     public static string FormatLabel(EncodingCatalogItem item) => $"{item.CodePage} - {item.DisplayName}";
 
-    /// <summary>先頭候補「変更しない」のラベルか。日本語 / 英語ラベルの明示同値(規約 §6.7)。</summary>
+    /// <summary>先頭候補「変更しない」のラベルか。日本語 / 英語ラベルの明示同値。</summary>
     /// <remarks>UI ロケールに依らず両方の表記を受け付ける。</remarks>
     public static bool IsEnhanceNoChange(string? label) =>
         string.Equals(label, "変更しない", StringComparison.Ordinal)
         || string.Equals(label, "(no change)", StringComparison.Ordinal);
 
-    /// <summary>候補「変更しない」のラベル(規約 §6.7 / ユーザー要望 §4.1.3.6)。</summary>
+    /// <summary>候補「変更しない」のラベル。</summary>
     public static string GetEnhanceNoChangeLabel() =>
         UiLocaleHelper.IsJapaneseUiLocale() ? "変更しない" : "(no change)";
 
@@ -168,7 +168,7 @@ public static class EncodingCatalog
         return list;
     }
 
-    /// <summary>指定したラベルが BOM 付きの表示名称か(規約 §6.7)。</summary>
+    /// <summary>指定したラベルが BOM 付きの表示名称か。</summary>
     public static bool LabelHasBom(string? label) =>
         !string.IsNullOrEmpty(label) && label.Contains("with BOM", StringComparison.OrdinalIgnoreCase);
 
@@ -182,13 +182,13 @@ public static class EncodingCatalog
         var all = GetAll();
         if (selected is null)
             return all;
-        // 規約(要件定義書 §5.6 / ユーザー要望 §4.8): 選択集合に関わらず、
+        // 規約: 選択集合に関わらず、
         // 候補集合には常に UTF-8 を含める(ユーザー要望追加)。
         return all.Where(i => i.CodePage == 65001 || selected.Contains(i.CodePage)).ToArray();
     }
 
     /// <summary>
-    /// 言語バリアント自動選択(制作仕様.md §7.11)の初期 Enabled 集合。保存済み値を優先し、
+    /// 言語バリアント自動選択の初期 Enabled 集合。保存済み値を優先し、
     /// 無ければ OS 表示カルチャーの言語向け集合、解決できなければ null(全候補)。
     /// 保存形式・保存タイミングは変わらない(次回起動以降は常に保存値が優先)。
     /// </summary>
@@ -240,7 +240,7 @@ public static class EncodingCatalog
     };
 
     /// <summary>
-    /// OS 表示カルチャーに対応する言語向けコードページ一覧を返します(制作仕様.md §7.11)。
+    /// OS 表示カルチャーに対応する言語向けコードページ一覧を返します。
     /// 日本語(および null)は <see cref="JapaneseDefaultCodePages"/>、日本語以外は ANSI コードページ系の固定テーブル。
     /// カルチャー情報が取得できない、または ANSI が 0 / UTF-8 なら null(全候補)。
     /// </summary>

@@ -14,7 +14,7 @@ public sealed record EncodingCatalogItem
     /// <summary>.NET の WebName(例: "shift_jis" / "iso-2022-jp")。</summary>
     public string WebName { get; }
 
-    /// <summary>表示の優先順位(小さいほど優先。005 §7.3.2)。</summary>
+    /// <summary>表示の優先順位(小さいほど優先)。</summary>
     public int Priority { get; init; }
 
     /// <summary>コードページ・表示名・WebName を初期化する。</summary>

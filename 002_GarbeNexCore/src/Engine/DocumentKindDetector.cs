@@ -1,6 +1,6 @@
 namespace GarbeNex.Core.Engine;
 
-/// <summary>v7.13.0 §4.18: 拡張子と先頭バイトの 2 段判定。</summary>
+/// <summary>v7.13.0: 拡張子と先頭バイトの 2 段判定。</summary>
 /// <remarks>
 /// 拡張子だけでは「OLE CFB 外装の暗号化 OOXML」と「改名したフォルダ」を回復不能に誤扱いするため、
 /// 拡張子が OOXML 系の場合にのみ先頭 8 バイトを読む（race-safety のため <see cref="FileShare.ReadWrite"/> で開く）。

@@ -4,13 +4,13 @@ namespace GarbeNex.Core.Engine;
 
 /// <summary>
 /// 単一ファイルへの置換結果。
-/// Stage 8T6-S1 で PerPatternChanged / TextSkippedCpUnknown / OutputCodePage /
+/// PerPatternChanged / TextSkippedCpUnknown / OutputCodePage /
 /// OutputWithBom / IsBinaryReplacement を追加。
-/// Stage 8T6-S2 で HiddenFileSkipped を追加: エンジン側 (ReplaceEngine) で
+/// HiddenFileSkipped を追加: エンジン側 (ReplaceEngine) で
 /// 隠しファイルを FILE_ATTRIBUTE_HIDDEN 判定し、環境設定で skip 対象とした場合に
 /// true が立つ。ViewModel 側 (DoReplaceAsync) はこのフラグを見て FilesUnchanged++
 /// にカウントし、ログ出力も差し替える。
-/// Stage 8T6-S3 で CodePageUnknown / BinaryPatternCount を追加:
+/// CodePageUnknown / BinaryPatternCount を追加:
 /// - CodePageUnknown: 入力ファイルの検出 CP が OutputCodePageHelper.IsUnknown() であり、
 ///   かつテキスト置換が実施された場合に true。ReplaceCount は 0 固定。
 /// - BinaryPatternCount: いずれかのバイナリパターンが有効一致した場合の一致パターン数。
@@ -76,19 +76,19 @@ public sealed record FileReplaceResult
     public bool IsBinaryReplacement { get; init; }
 
     /// <summary>
-    /// 8T6-S2 で追加: 隠しファイル（FILE_ATTRIBUTE_HIDDEN）を skip 対象としたかどうか。
+    /// 隠しファイル（FILE_ATTRIBUTE_HIDDEN）を skip 対象としたかどうか。
     /// true の場合は ReplaceCount≡0 / Changed≡false を伴う事前スキップ結果（ファイル上書きなし・書式修正なし）。
     /// </summary>
     public bool HiddenFileSkipped { get; init; }
 
     /// <summary>
-    /// 8T6-S3 で追加: 検出 CP（出力先コードページ）が Unknown であるため処理を断念したか。
+    /// 検出 CP（出力先コードページ）が Unknown であるため処理を断念したか。
     /// ReplaceCount ≡ 0 / Changed ≡ false を伴う。
     /// </summary>
     public bool CodePageUnknown { get; init; }
 
     /// <summary>
-    /// 8T6-S3 で追加: 一致したバイナリパターンの件数。
+    /// 一致したバイナリパターンの件数。
     /// テキストパターンとは排他（同ファイルにテキスト＋バイナリの両方が一致するのは実務上まれ）。
     /// </summary>
     public int BinaryPatternCount { get; init; }

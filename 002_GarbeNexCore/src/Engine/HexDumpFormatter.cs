@@ -3,7 +3,7 @@ using System.Text;
 namespace GarbeNex.Core.Engine;
 
 /// <summary>
-/// 先頭バイト列を 16 バイト単位の 16 進数ダンプとして整形する静的ヘルパー（Stage 8T6-P1）。
+/// 先頭バイト列を 16 バイト単位の 16 進数ダンプとして整形する静的ヘルパー。
 /// フォーマット例:
 /// <code>
 /// 00000000  4D 5A 90 00 03 00 00 00  |MZ......|
@@ -17,10 +17,10 @@ public static class HexDumpFormatter
     /// </summary>
     /// <param name="bytes">先頭から抜き出したバイト列（空も可）。</param>
     /// <param name="baseOffset">オフセット欄のベース値。inline 用途では常に 0 を渡す。</param>
-    /// <param name="leadingPad">P2：整形対象の「先頭に何バイト前置するか」。
+    /// <param name="leadingPad">整形対象の「先頭に何バイト前置するか」。
     /// 16 進数欄・ASCII 欄は <paramref name="leadingPad"/> 個ぶん空白でパディングする。
     /// オフセット欄は <paramref name="baseOffset"/> から始まる。
-    /// P1（先頭16バイト inline）の呼び元はデフォルト値（0）を渡す。</param>
+    /// 先頭16バイト inline の呼び元はデフォルト値（0）を渡す。</param>
     /// <returns>整形済み文字列（末尾改行なし）。</returns>
     public static string Format(byte[] bytes, long baseOffset, int leadingPad = 0)
     {

@@ -5,7 +5,7 @@ namespace GarbeNex.Core.Engine;
 
 /// <summary>文脈確認ハンドラインターフェース。</summary>
 /// <remarks>
-/// Stage 8T7-S3 で以下をインターフェース契約に組み込んだ:
+/// 以下をインターフェース契約に組み込んだ:
 /// - OnFileStarted / OnFileCompleted はファイル単位のライフサイクル通知
 /// - AllFilesReplaceRequested は確認ダイアログの「全ファイル置換」ボタンが押されたことをハンドラに伝える契約。
 /// </remarks>
@@ -34,7 +34,7 @@ public interface IInquiryHandler
     bool AllFilesReplaceRequested => false;
 
     /// <summary>
-    /// 8T6-S2c で追加: バイナリファイルでマッチを検出した際の確認要求。
+    /// バイナリファイルでマッチを検出した際の確認要求。
     /// 既定実装は <see cref="System.NotSupportedException"/> を送出する。
     /// </summary>
     Task<InquiryAnswer> AskBinaryAsync(BinaryInquiryContext context, CancellationToken ct)

@@ -3,13 +3,13 @@ using System.Text.RegularExpressions;
 namespace GarbeNex.Core.Engine;
 
 /// <summary>
-/// Stage 8T4-S4 改訂:
+/// 改訂:
 /// <c>ReplacePrintText</c> 2 フェーズ処理の Phase A 専用ヘルパー。
 ///
 /// リテラル部分の改行をプレースホルダ文字列へ退避した上で <see cref="Regex.Escape"/> を適用し、
 /// 退避した改行を元の改行文字に戻す。
 ///
-/// 8T6-P2 Phase A リファクタリング（CR 単独対応）:
+/// リファクタリング（CR 単独対応）:
 /// CRLF / CR / LF の 3 種類の改行を独立したプレースホルダに置換する。
 /// </summary>
 public static class LineEndingPreserver

@@ -1,7 +1,7 @@
 namespace GarbeNex.Core.Engine;
 
 /// <summary>
-/// 置換エンジンの並列度決定ポリシー（Stage 8T6-K1）。
+/// 置換エンジンの並列度決定ポリシー。
 ///
 /// 複数スレッド ON 時の並列度は UI スレッドに配慮して 1 コア分を残し、
 /// <c>min(8, max(1, Environment.ProcessorCount − 1))</c> とする。

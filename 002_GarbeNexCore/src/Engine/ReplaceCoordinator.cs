@@ -86,7 +86,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         // Patterns with Run=false are dropped here, so per-pattern result slots only cover enabled
         // patterns.
         var enabledPatterns = patterns.Where(p => p.Run).ToList();
-        // TunedReplace §6.5 v10.0.0: Binary patterns are separated before the parallel loop.
+        // TunedReplace v10.0.0: Binary patterns are separated before the parallel loop.
         // ProcessFileAsync runs the text pipeline first and the binary pipeline afterwards on the same file.
         var textPatterns = enabledPatterns.Where(p => p.Type != PatternType.Binary).ToList();
         // The binary list keeps its original order, and its results are appended after all text
@@ -144,7 +144,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
     }
 
     /// <summary>
-    /// TunedReplace T-121 v9.3.0 new track: executes confirmation inquiry replacement for given files.
+    /// TunedReplace v9.3.0 new track: executes confirmation inquiry replacement for given files.
     /// Per-file serial; once all-files replacement is requested the remaining files may run in parallel.
     /// Enhance and Grep patterns are excluded. Docx / Xlsx / Pptx are skipped with a message on this track.
     /// Existing fast batch track (RunAsync) is not changed at all.
@@ -317,7 +317,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
     }
 
     /// <summary>
-    /// TunedReplace T-121 v9.3.0 new track: executes confirmation-type replacement for single file.
+    /// TunedReplace v9.3.0 new track: executes confirmation-type replacement for single file.
     /// </summary>
     private FileReplaceResult ProcessFileInteractive(
         string file,
@@ -332,7 +332,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         var textPatterns = patterns.Where(p => p.Type != PatternType.Binary).ToList();
         var binaryPatterns = patterns.Where(p => p.Type == PatternType.Binary).ToList();
 
-        // I-3: invalid binary range is rejected before any text replacement runs,
+        // Invalid binary range is rejected before any text replacement runs,
         // so a file with both text and binary patterns cannot commit a text-only
         // write and then fail. Validation happens before the existence/hidden
         // checks so missing-file runs still surface the settings problem first.
@@ -420,7 +420,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
     }
 
     /// <summary>
-    /// TunedReplace T-126 v9.4 / T-154 v9.7.0 revert: binary confirmation (Binary pattern) file processing.
+    /// TunedReplace v9.4 / v9.7.0 revert: binary confirmation (Binary pattern) file processing.
     /// </summary>
     private FileReplaceResult ProcessFileInteractiveBinary(
         string file,
@@ -446,7 +446,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
 
         try
         {
-            // TunedReplace T-145 v9.10.0: zip-based Office documents (supported, unsupported or
+            // TunedReplace v9.10.0: zip-based Office documents (supported, unsupported or
             // encrypted) are skipped before binary bytes are read.
             var docKindEarly = DocumentKindDetector.Detect(file, verifyZipSignature: true);
             if (docKindEarly is DocumentKind.Docx or DocumentKind.Xlsx or DocumentKind.Pptx or DocumentKind.UnsupportedOffice or DocumentKind.EncryptedOffice)
@@ -469,7 +469,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
             var binaryDetectFailed = (DocumentKindDetector.IsForcedBinary(docKindEarly) ? 0
                 : DetectionEngineFactory.DetectFromBytesWithSettings(loadBytes, options.EncodingSettings).CodePage) == 0;
 
-            // T-153-D2 (v9.7.0): when BinaryRange* is set, only the window is processed; outside is excluded from the write buffer.
+            // v9.7.0: when BinaryRange* is set, only the window is processed; outside is excluded from the write buffer.
             // Range semantics: BinaryRangeStart / End are both 1-start inclusive.
             //   start = 1           : scan from file start
             //   end   = null or EOF : scan to file end
@@ -635,7 +635,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
     }
 
     /// <summary>
-    /// TunedReplace v10.0.0 (MT-47): text route for the interactive track extracted from the old ProcessFileInteractive.
+    /// TunedReplace v10.0.0: text route for the interactive track extracted from the old ProcessFileInteractive.
     /// </summary>
     private FileReplaceResult ProcessFileInteractiveText(
         string file,
@@ -660,7 +660,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
 
         try
         {
-            // TunedReplace T-145 v9.10.0: office documents are skipped before text decode (see binary sibling).
+            // TunedReplace v9.10.0: office documents are skipped before text decode (see binary sibling).
             var docKindEarly = DocumentKindDetector.Detect(file, verifyZipSignature: true);
             if (docKindEarly is DocumentKind.Docx or DocumentKind.Xlsx or DocumentKind.Pptx or DocumentKind.UnsupportedOffice or DocumentKind.EncryptedOffice)
             {
@@ -858,7 +858,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         var detectedKnown = false;
         var isBinaryReplacement = false;
 
-        // T-035 / TunedReplace T-154 v9.7.0 revert: Hidden/System files excluded before decode (early skip).
+        // TunedReplace v9.7.0 revert: Hidden/System files excluded before decode (early skip).
         if (!options.ReplaceHiddenFiles && IsHiddenOrSystemFile(file))
             return new FileReplaceResult
             {
@@ -872,14 +872,14 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
 
         try
         {
-            // I-3: invalid binary range is rejected before anything is read or written.
+            // Invalid binary range is rejected before anything is read or written.
             if (binaryPatterns.Count > 0 && IsBinaryRangeInvalid(options))
             {
                 return BuildOfficeSkippedResult(file, textPatterns, binaryPatterns, BinaryRangeInvalidMessage);
             }
 
-            // v18.0.0 E-36K-4 / v23.1.0: Docx/Xlsx wired in coordinator via DocxReplacer / XlsxReplacer.
-            // v24.0.0 C-51: Pptx wired to PptxReplacer. DI null = falls through to the normal pipeline.
+            // v18.0.0 / v23.1.0: Docx/Xlsx wired in coordinator via DocxReplacer / XlsxReplacer.
+            // v24.0.0: Pptx wired to PptxReplacer. DI null = falls through to the normal pipeline.
             var docKind = DocumentKindDetector.Detect(file, verifyZipSignature: true);
             // Each Office kind goes to its replacer only when that replacer was injected. With no
             // replacer a Docx, Xlsx or Pptx file falls through and is handled as ordinary text or
@@ -953,7 +953,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                 {
                     if (binaryPatterns.Count == 0)
                     {
-                        // T-070: text-only files with undecodable CodePage return skip only (no rewrite; bytes/timestamps preserved).
+                        // Text-only files with undecodable CodePage return skip only (no rewrite; bytes/timestamps preserved).
                         return new FileReplaceResult
                         {
                             FilePath = file,
@@ -1021,7 +1021,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                     }
                 }
 
-                // TunedReplace v6.9.0 / v9.2.0 T-119: Enhance CodePage / BOM extraction (matches v10.2.1 interactive track)
+                // TunedReplace v6.9.0 / v9.2.0: Enhance CodePage / BOM extraction (matches v10.2.1 interactive track)
                 var (enhanceCpAsync, enhanceBomAsync) = ExtractEnhanceCodePageAndBom(textPatterns);
                 // The last valid Enhance tag wins the code page. Otherwise the detected code page
                 // is kept. With manual detection the manual BOM toggle replaces the BOM found in
@@ -1038,7 +1038,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                 var encodingChangedAsync = finalCpAsync != detected
                     || finalWithBomAsync != inputWithBom;
 
-                // TunedReplace v9.2.0 T-118: SaveOutputFiles=false counts only (file untouched).
+                // TunedReplace v9.2.0: SaveOutputFiles=false counts only (file untouched).
                 if (!textSkipped && (textChanged || encodingChangedAsync))
                 {
                     if (options.SaveOutputFiles)
@@ -1114,7 +1114,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                         loadBytes = merged;
                     }
 
-                    // v9.2.0 T-118: anyBinaryChanged + SaveOutputFiles
+                    // v9.2.0: anyBinaryChanged + SaveOutputFiles
                     if (options.SaveOutputFiles)
                     {
                         await WriteBytesWithIoLimitAsync(file, loadBytes, options, ioSem, ioToken);
@@ -1193,7 +1193,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         await ioSem.WaitAsync(CancellationToken.None);
         try
         {
-            // TunedReplace T-124 revised (v9.2.0): FileTime restoration + auto-backup (.bak).
+            // TunedReplace revised (v9.2.0): FileTime restoration + auto-backup (.bak).
             var (origCreate, origWrite, origAccess) = TryReadTimestamps(file, options.PreserveTimestamp);
             var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
             try
@@ -1227,7 +1227,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         }
     }
 
-    // T-124: File timestamps snapshot / restore. preserve=false keeps existing
+    // File timestamps snapshot / restore. preserve=false keeps existing
     // behavior (timestamps follow whatever File.WriteAllBytes / File.WriteAllText
     // does, which is "now"). preserve=true reads the original timestamps before
     // the write and writes them back afterwards so backup / sync flows see the
@@ -1266,7 +1266,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
     }
 
     /// <summary>
-    /// T-035: whether Hidden (0x2) or System (0x4) is set. Used to skip such files before reading.
+    /// Whether Hidden (0x2) or System (0x4) is set. Used to skip such files before reading.
     /// </summary>
     public static bool IsHiddenOrSystemFile(string file)
     {
@@ -1286,7 +1286,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
     {
         // Returns the original attributes only when Hidden or System was actually cleared; null
         // means there is nothing to restore.
-        if (!enabled) return null; // v11.3.7 T-138: OFF suppresses attribute toggle (Hidden/System preserved).
+        if (!enabled) return null; // v11.3.7: OFF suppresses attribute toggle (Hidden/System preserved).
         try
         {
             if (!File.Exists(file)) return null;
@@ -1352,7 +1352,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         await ioSem.WaitAsync(CancellationToken.None);
         try
         {
-            // TunedReplace T-124 revised (v9.2.0): FileTime restoration + auto-backup (.bak).
+            // TunedReplace revised (v9.2.0): FileTime restoration + auto-backup (.bak).
             var (origCreate, origWrite, origAccess) = TryReadTimestamps(file, options.PreserveTimestamp);
             var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
             try
@@ -1470,7 +1470,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         };
 
     /// <summary>
-    /// T-144/T-145 (v9.10.X) skip result shared by the Office, media and binary-range exits:
+    /// Skip result (v9.10.X) shared by the Office, media and binary-range exits:
     /// every pattern gets a 0 count and a false flag, and the message goes to ErrorMessage.
     /// </summary>
     private static FileReplaceResult BuildOfficeSkippedResult(string file, IReadOnlyList<PatternEntry> textPatterns, IReadOnlyList<PatternEntry> binaryPatterns, string message)

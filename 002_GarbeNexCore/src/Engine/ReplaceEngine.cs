@@ -117,7 +117,7 @@ namespace GarbeNex.Core.Engine
         }
 
         /// <summary>
-        /// マッチ範囲の置換候補を lazy に列挙する (run 割り戻し正本の列挙層，§3.2 / §7.1.4a)。
+        /// マッチ範囲の置換候補を lazy に列挙する (run 割り戻し正本の列挙層)。
         /// 各要素は (マッチ Index, マッチ Length, 置換後 substitution)。
         /// search が空の場合は何も列挙しない。
         /// </summary>
@@ -156,7 +156,7 @@ namespace GarbeNex.Core.Engine
             // Replace() の MatchEvaluator と同じ置換式 (type-Normal: SubstString 固定 / それ以外: 二段) を各マッチに適用する。
             foreach (Match m in Regex.Matches(context.LoadText, regexPattern, context.RegOpt, context.MatchTimeout))
             {
-                // M2 以降 Replace() と共通 (§7.1.12): [WC ゼロ長除外] で空マッチを除外したとき SubstString を適用しない → 呼出側は元テキストのまま
+                // Replace() と共通: [WC ゼロ長除外] で空マッチを除外したとき SubstString を適用しない → 呼出側は元テキストのまま
                 if (skipEmpty && m.Length == 0)
                 {
                     // A skipped empty match yields no tuple, so the caller leaves that position
@@ -179,14 +179,14 @@ namespace GarbeNex.Core.Engine
             {
                 PatternType.Normal => LineEndingPreserver.EscapePreservingLineEndings(context.SearchString),
                 PatternType.Regex => context.SearchString,
-                PatternType.Grep => context.SearchString, // .NET 正規表現（行単位処理・§4.0）。ヘッドレス GREP 出力モードで使用
+                PatternType.Grep => context.SearchString, // .NET 正規表現（行単位処理）。ヘッドレス GREP 出力モードで使用
                 PatternType.Wildcard => BuildWildcardPattern(context),
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, "未対応のパターン種別です。")
             };
         }
 
         /// <summary>
-        /// [WC ゼロ長除外] が有効な Wildcard 時のみ true (M2 以降 §7.1.12)。
+        /// [WC ゼロ長除外] が有効な Wildcard 時のみ true。
         /// </summary>
         private static bool ShouldSkipEmptyMatch(ReplaceContext context, PatternType type)
         {
@@ -194,7 +194,7 @@ namespace GarbeNex.Core.Engine
         }
 
         /// <summary>
-        /// [二重置換防止] + Regex (= 並び替え・入替の常用) 時のみ true (M2 以降 §7.1.12)。
+        /// [二重置換防止] + Regex (= 並び替え・入替の常用) 時のみ true。
         /// </summary>
         private static bool ShouldPreventDoubleReplace(ReplaceContext context, PatternType type)
         {
@@ -203,7 +203,7 @@ namespace GarbeNex.Core.Engine
 
         /// <summary>
         /// replacement の [$]→[$$] 換算 + 特殊 (Enhance) 変換の二段処理 (旧版 ConvertedTextOfSpecificString 相当)。
-        /// M2 以降 (§7.1.12): [WC ゼロ長除外] と Enhance の組合せ保証のため、空マッチで
+        /// [WC ゼロ長除外] と Enhance の組合せ保証のため、空マッチで
         /// m.Result(SubstString) を呼ばない経路も提供する (呼出側が conditional pass-through を行う)。
         /// </summary>
         private static string ExpandSubstTwoStage(string transformed, string regexPattern, ReplaceContext context, bool skipEmpty, bool onceOnly)
@@ -224,9 +224,9 @@ namespace GarbeNex.Core.Engine
             // matches, including ones the replacement itself could create, are left as they are.
             if (onceOnly)
             {
-                // [二重置換防止] (M2 以降 §7.1.12): 最初のマッチだけ置換し、
+                // [二重置換防止]: 最初のマッチだけ置換し、
                 // 置換結果への再走査を防ぐ (置換後が後続パターンに再マッチして
-                // 二重置換される原因 = M1 検索A2 の不具合を抑止する)。
+                // 二重置換される不具合を抑止する)。
                 Match first = Regex.Match(transformed, regexPattern, context.RegOpt, context.MatchTimeout);
                 if (!first.Success)
                 {
@@ -253,7 +253,7 @@ namespace GarbeNex.Core.Engine
         {
             bool savant = context.SearchOpt.Contains("[WC最長ﾏｯﾁ]");
             string pattern = WildcardConverter.Convert(context.SearchString, savant);
-            // [WCゼロ長除外] 時 (M2 以降 §7.1.12): 空文字に一致するパターンは
+            // [WCゼロ長除外] 時: 空文字に一致するパターンは
             // 最長一致版で作り直し、ゼロ幅マッチを構築時に防ぐ。
             if (savant || !context.SearchOpt.Contains("[WCゼロ長除外]"))
             {
@@ -435,7 +435,7 @@ namespace GarbeNex.Core.Engine
 
         /// <summary>
         /// 一致部分だけを抜き出し、区切り文字で連結して返す。
-        /// ゼロ長一致は読み捨てる (空行の ^ 等で改行を二重挿入しないため、§4.0 / §7.1.7)。
+        /// ゼロ長一致は読み捨てる (空行の ^ 等で改行を二重挿入しないため)。
         /// 一致が無い場合は空文字列を返す。
         /// </summary>
         private static string GrepExtractParts(string text, Regex regex, string sep)
@@ -471,7 +471,7 @@ namespace GarbeNex.Core.Engine
         /// <summary>
         /// GREP 出力モードを 1 単位に適用する単一評価点。
         /// 戻り値: (出力文字列, 一致有無, 指摘数)。
-        /// 一致有無 = 非ゼロ長一致が 1 件以上あるか (空の単位は一致が 1 件以上あるか・§4.0)。
+        /// 一致有無 = 非ゼロ長一致が 1 件以上あるか (空の単位は一致が 1 件以上あるか)。
         /// 指摘数 = 文字列内の一致総数。
         /// GrepOutputMode.MatchedLines には [行内文字][末尾文字] の方式判定を入れない
         /// ([文字コード・改行ルール] は行区切り(結合文字)のみに効く)。
@@ -539,7 +539,7 @@ namespace GarbeNex.Core.Engine
         }
 
         /// <summary>
-        /// 文字列末尾の最大 maxChars 文字を返す (P1#4: 逆走査窓の上限付きコピー)。
+        /// 文字列末尾の最大 maxChars 文字を返す (逆走査窓の上限付きコピー)。
         /// </summary>
         private static string TailString(StringBuilder sb, int maxChars)
         {
@@ -603,7 +603,7 @@ namespace GarbeNex.Core.Engine
                     {
                         return m.Value;
                     }
-                    // [WC ゼロ長除外] の空マッチは素通しし、候補確認に提示しない (M2 以降 §7.1.12)。
+                    // [WC ゼロ長除外] の空マッチは素通しし、候補確認に提示しない。
                     if (skipEmptyInquiry && m.Length == 0)
                     {
                         return m.Value;
@@ -629,7 +629,7 @@ namespace GarbeNex.Core.Engine
                         InquiryContext ctx = new()
                         {
                             FilePath = filePath,
-                            ForwardText = TailString(forwardBuilder, 2048), // P1#4 上限付き逆走査窓 (点④相当)
+                            ForwardText = TailString(forwardBuilder, 2048), // 上限付き逆走査窓
                             SearchText = m.Value,
                             BackText = HeadSubstring(context.LoadText, m.Index + m.Length, 2048),
                             SubstTextProposal = substProposal,
@@ -639,7 +639,7 @@ namespace GarbeNex.Core.Engine
                         try
                         {
                             // Core は UI スレッドを持たず同期的に待つ。
-                            // ダイアログ側で EventCallback → UI スレッドディスパッチされる (設計書 §3.1)。
+                            // ダイアログ側で EventCallback → UI スレッドディスパッチされる。
                             ans = handler.AskAsync(ctx, ct).GetAwaiter().GetResult();
                         }
                         catch (OperationCanceledException)

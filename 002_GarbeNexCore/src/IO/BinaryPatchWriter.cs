@@ -4,8 +4,7 @@ using GarbeNex.Core.Localization;
 namespace GarbeNex.Core.IO;
 
 /// <summary>
-/// バイナリファイルのオーバーレイを書き戻す共通の保存処理
-/// (ユーザー要望 §3.2.2)。
+/// バイナリファイルのオーバーレイを書き戻す共通の保存処理。
 /// </summary>
 /// <remarks>
 /// <para>原本を上書きせず同じフォルダの一時ファイル(<c>.tss-tmp-</c>)へ

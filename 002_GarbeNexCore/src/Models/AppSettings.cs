@@ -3,7 +3,7 @@ using GarbeNex.Core.Models.Settings;
 namespace GarbeNex.Core.Models;
 
 /// <summary>
-/// settings.json の最上位モデル（DESIGN §3.3.2 の JSON スキーマ）。
+/// settings.json の最上位モデル（JSON スキーマ）。
 /// 各ブロックは内蔵既定値で初期化される。
 /// </summary>
 public sealed class AppSettings

@@ -7,8 +7,8 @@ using GarbeNex.Core.Platform;
 namespace GarbeNex.Core.Settings;
 
 /// <summary>
-/// settings.json の JSON（§12.9 / DESIGN §3.3.2）を読み書きするリポジトリ。
-/// 保存は I/O エラー時に間隔を空けて再試行する（§12.9.3.1）。
+/// settings.json の JSONを読み書きするリポジトリ。
+/// 保存は I/O エラー時に間隔を空けて再試行する。
 /// </summary>
 public sealed class JsonSettingsRepository : ISettingsRepository
 {
@@ -23,11 +23,11 @@ public sealed class JsonSettingsRepository : ISettingsRepository
         TypeInfoResolver = AppJsonSerializerContext.Default,
     };
 
-    // 保存直列化用セマフォ（§12.9.9.2）
+    // 保存直列化用セマフォ
     // UI スレッドと ViewModel スレッドの保存が競合する恐れがあるため、全保存メソッドを排他する。
     private static readonly System.Threading.SemaphoreSlim _saveSemaphore = new(1, 1);
 
-    // 保存のフォールバックリトライ間隔（§12.9.3.1）: 50ms -> 150ms -> 300ms（合計 約 500ms 上限）
+    // 保存のフォールバックリトライ間隔: 50ms -> 150ms -> 300ms（合計 約 500ms 上限）
     private static readonly int[] _retryDelaysMs = [50, 150, 300];
 
     public JsonSettingsRepository(IPlatformService platform)
@@ -39,7 +39,7 @@ public sealed class JsonSettingsRepository : ISettingsRepository
 
     /// <summary>
     /// settings.json を読み込み AppSettings を返す。
-    /// 異常系はすべて内蔵既定値 + 継続（§12.9.3.2 / §12.9.3.3）。
+    /// 異常系はすべて内蔵既定値 + 継続。
     /// </summary>
     public Task<AppSettings> LoadAsync(CancellationToken ct = default) => LoadCoreAsync(strict: false, ct);
 
@@ -63,7 +63,7 @@ public sealed class JsonSettingsRepository : ISettingsRepository
             if (marker != "GarbeNex Ver 6")
                 return CreateDefault();
 
-            // 他 OS 版設定の破壊防止（§12.9.4 手順 2）
+            // 他 OS 版設定の破壊防止
             string fileOs = root["header"]?["os"]?.GetValue<string>() ?? "";
             string currentOs = "windows";
             // An empty os field counts as this OS. A different OS has its file moved aside before
@@ -85,8 +85,8 @@ public sealed class JsonSettingsRepository : ISettingsRepository
 
     /// <summary>
     /// settings.json へ保存する。
-    /// 再試行最大 3 回・合計約 500ms 上限（§12.9.3.1）。
-    /// 全保存メソッドは <see cref="_saveSemaphore"/> で排他される（§12.9.9.2）。
+    /// 再試行最大 3 回・合計約 500ms 上限。
+    /// 全保存メソッドは <see cref="_saveSemaphore"/> で排他される。
     /// </summary>
     public async Task SaveAsync(AppSettings settings, CancellationToken ct = default)
     {
@@ -142,7 +142,7 @@ public sealed class JsonSettingsRepository : ISettingsRepository
         var dir = Path.GetDirectoryName(SettingsFilePath);
         if (dir is not null) Directory.CreateDirectory(dir);
 
-        // フォールバックリトライ: 50/150/300ms（§12.9.3.1）
+        // フォールバックリトライ: 50/150/300ms
         IOException? lastException = null;
         // With three delays this gives four writes in all, the last one without a catch filter, so
         // its IOException propagates directly.
@@ -178,6 +178,6 @@ public sealed class JsonSettingsRepository : ISettingsRepository
             // .bak ファイルが既に存在する場合は上書きしない
             if (!File.Exists(backup)) File.Move(filePath, backup);
         }
-        catch (Exception) { /* ユーザ通知なし（§12.9.4 規約 1） */ }
+        catch (Exception) { /* ユーザ通知なし */ }
     }
 }

@@ -7,7 +7,7 @@ using GarbeNex.Core.Models.Settings;
 namespace GarbeNex.Core.Settings;
 
 /// <summary>
-/// settings.json の schemaVersion 昇格チェーン（§12.9 / DESIGN §3.3.2）。
+/// settings.json の schemaVersion 昇格チェーン。
 /// JsonObject（DOM）を直接書き換えて最新スキーマに引き上げ、最終的に AppSettings へ逆シリアライズする。
 /// </summary>
 public static class SettingsMigrator
@@ -51,7 +51,7 @@ public static class SettingsMigrator
                 appearance["colorTheme"] = "custom1";
 
             // 2) 旧 customTheme（単一辞書）→ customTheme1 へコピー
-            //    新規キー（textUi/textMono/textSearchReplace/unsaved）は継承値を書き込む（DESIGN.md §4.2.4 準拠）
+            //    新規キー（textUi/textMono/textSearchReplace/unsaved）は継承値を書き込む
             if (appearance["customTheme"] is JsonObject oldCustom &&
                 appearance["customTheme1"] is null)
             {
@@ -97,7 +97,7 @@ public static class SettingsMigrator
             }
 
             // 4) 未設定の拡張色キー・差分色キーを、各スロット（customTheme1/2/3）の
-            //    既存色から算出した値で補完する（DESIGN.md §4.2.4 に従う）。
+            //    既存色から算出した値で補完する。
             foreach (var slotKey in new[] { "customTheme1", "customTheme2", "customTheme3" })
             {
                 // The fills run after the slot 1 copy above, so a theme just moved from
@@ -122,7 +122,7 @@ public static class SettingsMigrator
         return Deserialize(root);
     }
 
-    /// <summary>既存のメインカラーを代用値として拡張キーの不足分を補完する（DESIGN.md §4.2.4.1）。代用元が無いキーは未設定のまま残す。</summary>
+    /// <summary>既存のメインカラーを代用値として拡張キーの不足分を補完する。代用元が無いキーは未設定のまま残す。</summary>
     private static void FillExtendedColorTokens(JsonObject slot)
     {
         // Each extended key falls back to an existing main colour, for example textBoxFg to
@@ -145,7 +145,7 @@ public static class SettingsMigrator
         Fill("checkBorder",           GetParent("borderEmphasis"));
     }
 
-    /// <summary>差分色 6 色（§4.2.4.2）の不足分を、panel 色の明暗に応じた既定値で補完する。</summary>
+    /// <summary>差分色 6 色の不足分を、panel 色の明暗に応じた既定値で補完する。</summary>
     private static void FillDiffColorTokens(JsonObject slot)
     {
         // Uses Rec. 601 weights. For example, "#202020" gives 32/255, about 0.13, which counts as

@@ -15,7 +15,7 @@ public readonly record struct PatternValidationResult(bool Success, int RowNumbe
     public static readonly PatternValidationResult Ok = new(true, 0, string.Empty, false);
 
     /// <summary>
-    /// v6.7.3 Stage 3 PR-1: factory for keyed pattern errors.
+    /// Factory for keyed pattern errors.
     /// <paramref name="detail"/> is an L10n resource key (no language decision here);
     /// <paramref name="args"/> are positional substitutions for that key's format string.
     /// </summary>
@@ -23,7 +23,7 @@ public readonly record struct PatternValidationResult(bool Success, int RowNumbe
         => new(false, rowNumber, detail, false, args);
 
     /// <summary>
-    /// v6.7.3 Stage 3 PR-1: factory for whole-list errors, which carry no row number.
+    /// Factory for whole-list errors, which carry no row number.
     /// <paramref name="detail"/> is an L10n resource key, same as <see cref="Error"/>.
     /// </summary>
     public static PatternValidationResult WholeListError(string detail)
@@ -44,7 +44,7 @@ public static class PatternValidator
         "[ﾛﾛﾛ⇒□□□]", "[□□□⇒ﾛﾛﾛ]",
         "[康煕⇒一般]", "[一般⇒康煕]",
         "[言詞⇒言词]", "[言词⇒言詞]",
-        // v5.0 Stage 2-D-3: 改行コード独立置換
+        // 改行コード独立置換
         "[CrLf]", "[Cr]", "[Lf]",
     ];
 
@@ -90,7 +90,7 @@ public static class PatternValidator
                 // replacement text.
                 if (!p.Subst.Contains('$') && ContainsAnyEnhanceTag(p.SubstOpt))
                     return PatternValidationResult.Error(rowNumber, "PatternValidator.Error.EnhanceNeedsDollar.Text");
-                // v5.0 Stage 2-P-2: pre-validate Regex/Wildcard pattern
+                // Pre-validate Regex/Wildcard pattern
                 try
                 {
                     // Options and the wildcard conversion are built inside the try, so failures
@@ -148,7 +148,7 @@ public static class PatternValidator
                     // is not bare two-digit tokens.
                     var wcResult = ValidateBinaryWildcard(p.Search, p.Subst, searchOptJa, substIsTemplate, rowNumber);
                     if (!wcResult.Success) return wcResult;
-                    // v6.8.3-fix3 TH-2b: インテ時 substModeWc は検証を撤廃、ﾊﾞｲﾅﾘ時は従来通り独立検証する。
+                    // v6.8.3-fix3: インテ時 substModeWc は検証を撤廃、ﾊﾞｲﾅﾘ時は従来通り独立検証する。
                     if (!substIsTemplate && substModeWc)
                     {
                         // A template replacement is not checked here; its syntax is checked inside

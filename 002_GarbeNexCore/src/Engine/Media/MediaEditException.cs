@@ -1,9 +1,9 @@
 namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
-/// メタデータ読み取り・保存のエラー情報 (パターン 4 参照)。
+/// メタデータ読み取り・保存のエラー情報。
 /// コードの分岐に使う種別をここに持ち、利用者向け文言は表示層が細目から作る。
-/// 内部名・細目はログ限定で、利用者文言に raw Exception.Message をそのまま採用しない (ADR-009)。
+/// 内部名・細目はログ限定で、利用者文言に raw Exception.Message をそのまま採用しない。
 /// </summary>
 public class MediaEditException : Exception
 {

@@ -1,7 +1,7 @@
 namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
-/// 保存前に FileProbeService から算出され、UI に渡される可変性情報 (パターン 1 参照)。
+/// 保存前に FileProbeService から算出され、UI に渡される可変性情報。
 /// ファイル拒否理由と項目ごとの不可理由を区別して保持する。
 /// </summary>
 public sealed record MediaEditability(

@@ -4,9 +4,9 @@ using GarbeNex.Core.Engine.Media.Containers;
 namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
-/// 保存側で保留された種別固有の可変性判定 (ADR-015):
-/// 音声は ATL 経由で音声形式を判定し (UAC1-08)、
-/// PNG は eXIf チャンクの有無で限定編集の可否を決める (UAC2-08)。
+/// 保存側で保留された種別固有の可変性判定:
+/// 音声は ATL 経由で音声形式を判定し、
+/// PNG は eXIf チャンクの有無で限定編集の可否を決める。
 /// </summary>
 internal static class MediaEditabilityInspector
 {

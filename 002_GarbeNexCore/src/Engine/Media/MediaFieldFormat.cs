@@ -3,13 +3,13 @@ using System.Globalization;
 namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
-/// 項目値の形式 (および日時・数値の形式) を primitives 形式へ橋渡しする薄い変換層 (ADR-002 の
-/// 例外対象 — MediaMetadata のネストプロパティや primitives 形式の内部キーをそのまま露出しない)。
-/// 取得値を正とし、整数キー値の上限検証・UI 表示専用属性の除外は保存側 (ADR-012)。
+/// 項目値の形式 (および日時・数値の形式) を primitives 形式へ橋渡しする薄い変換層
+/// (MediaMetadata のネストプロパティや primitives 形式の内部キーをそのまま露出しない)。
+/// 取得値を正とし、整数キー値の上限検証・UI 表示専用属性の除外は保存側。
 /// </summary>
 internal static class MediaFieldFormat
 {
-    /// <summary>値を正規化する — 空文字は未設定、それ以外は取得値そのまま (ADR-012: UI の前後空白除去に引っ張られない)。</summary>
+    /// <summary>値を正規化する — 空文字は未設定、それ以外は取得値そのまま (UI の前後空白除去に引っ張られない)。</summary>
     public static string? Normalize(string? value)
         => string.IsNullOrEmpty(value) ? null : value;
 

@@ -5,7 +5,7 @@ namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
 /// 項目キーの単一の正。
-/// DisplayName はここに持たず表示層 (PresentationCatalog) に持つ (レイヤー境界、ADR-002)。
+/// DisplayName はここに持たず表示層 (PresentationCatalog) に持つ (レイヤー境界)。
 /// </summary>
 public static class MediaFieldMap
 {
@@ -14,7 +14,7 @@ public static class MediaFieldMap
     /// IsAvailable, IsEnabled and SetEnabled, or it falls to false or is ignored.
     /// </summary>
     public static readonly IReadOnlyList<MediaField> AllFields = Enum.GetValues<MediaField>();
-    /// <summary>形式別の対象項目 (互換契約 8.2)。</summary>
+    /// <summary>形式別の対象項目。</summary>
     public static bool IsAvailable(MediaContainerType container, MediaField field)
     {
         // MOV shares MP4's field set and WebM shares MKV's; the settings lookup in

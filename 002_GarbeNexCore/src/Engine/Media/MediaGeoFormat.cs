@@ -3,8 +3,8 @@ using System.Globalization;
 namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
-/// 位置情報の表示形式 (互換契約 1.11) — ネストプロパティを primitives 形式へ橋渡しする
-/// アダプタ境界の薄い変換層 (ADR-002 の例外対象、MediaFieldFormat と同じ扱い)。
+/// 位置情報の表示形式 — ネストプロパティを primitives 形式へ橋渡しする
+/// アダプタ境界の薄い変換層 (MediaFieldFormat と同じ扱い)。
 /// </summary>
 public static class MediaGeoFormat
 {

@@ -1,7 +1,7 @@
 namespace GarbeNex.Core.Engine.Media;
 
 /// <summary>
-/// primitives 形式の統一メタデータ (パターン 2 参照)。内部形式であり、UI へ露出するのは
+/// primitives 形式の統一メタデータ。内部形式であり、UI へ露出するのは
 /// MediaFieldMap の項目キーのみ。
 /// </summary>
 public sealed class MediaMetadata

@@ -43,7 +43,7 @@ public sealed class MediaMetadataService
         return InspectEditability(path, container);
     }
 
-    /// <summary>可変性の問い合わせ (UAC1-08・UAC2-08・ADR-015)。</summary>
+    /// <summary>可変性の問い合わせ。</summary>
     public MediaEditability InspectEditability(string path, MediaContainerType container)
         => MediaEditabilityInspector.Inspect(path, container);
 

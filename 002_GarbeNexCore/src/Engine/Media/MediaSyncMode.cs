@@ -3,7 +3,7 @@ namespace GarbeNex.Core.Engine.Media
     /// <summary>
     /// How <c>AUD_sync</c> propagates the metadata edited for one format to the others
     /// during the apply phase. Image group is deliberately excluded — image metadata is
-    /// restricted to their native format (user decision #1).
+    /// restricted to their native format (user decision).
     /// </summary>
     public enum MediaSyncMode
     {

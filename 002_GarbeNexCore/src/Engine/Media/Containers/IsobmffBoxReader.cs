@@ -3,8 +3,7 @@ using System.Text;
 namespace GarbeNex.Core.Engine.Media.Containers;
 
 /// <summary>
-/// ISOBMFF (MP4 など) のボックス木を最小限だけ歩き、DRM を示すボックスを探す
-/// (media-containers.md R108)。
+/// ISOBMFF (MP4 など) のボックス木を最小限だけ歩き、DRM を示すボックスを探す。
 ///
 /// 歩く経路: <c>pssh</c> / <c>tenc</c> を見つけたら即返す。それ以外のコンテナボックスは再帰、
 /// <c>stsd</c> は中身を総当たりしてサンプルエントリの暗号化名と <c>sinf</c> の暗号化方式を探す。

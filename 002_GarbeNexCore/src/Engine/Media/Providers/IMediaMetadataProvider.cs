@@ -8,7 +8,7 @@ namespace GarbeNex.Core.Engine.Media.Providers
     /// Read / write / detect contract for one container family. The provider is stateless
     /// and operates on forward streams: input is consumed once, output is written forward.
     /// Implementations live under <c>Engine/Media/</c> (native parsers / writers) and
-    /// <c>Platform/&lt;Os&gt;/</c> (Windows.Media.* runs in the Platform layer per ADR-028).
+    /// <c>Platform/&lt;Os&gt;/</c> (Windows.Media.* runs in the Platform layer).
     /// </summary>
     public interface IMediaMetadataProvider
     {
