@@ -4,7 +4,7 @@ using AvaloniaHex.Rendering;
 namespace GarbeNex.App.Controls;
 
 /// <summary>
-/// Ticket 45: AvaloniaHex の <see cref="OffsetColumn"/> は行頭アドレスを 0 起点で描くため、
+/// AvaloniaHex の <see cref="OffsetColumn"/> は行頭アドレスを 0 起点で描くため、
 /// 部分ロード時は <see cref="BaseOffset"/> を加えた実ファイル上のオフセットを表示する。
 /// また HexView.Document の終端以降から始まる行は生成しない。
 /// </summary>

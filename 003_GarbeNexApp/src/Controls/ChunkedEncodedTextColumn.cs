@@ -6,18 +6,18 @@ using GarbeNex.App.Services;
 namespace GarbeNex.App.Controls;
 
 /// <summary>
-/// チケット 25 / 調査報告書 §3.2.8: ロード済みチャンクだけのセル文字キャッシュを持つ
+/// ロード済みチャンクだけのセル文字キャッシュを持つ
 /// テキストエンコードカラム。<see cref="EncodedTextColumn"/> はコードプロパティ変更時に
 /// 巨大文書で O(N×駆動言語数) の Char 配列を確保でき、ナビゲーションが UI スレッドを
 /// 詰まらせる問題があった。本実装は可視行保守のセルのみを <see cref="ChunkedTextMapCache"/>
-/// へ読み、共有定数コードを適用する（チケット 38 / #276 実装者 #4）。
+/// へ読み、共有定数コードを適用する。
 /// </summary>
 public sealed class ChunkedEncodedTextColumn : EncodedTextColumn
 {
     private readonly ChunkedTextMapCache _cache = new();
 
     /// <summary>
-    /// 文書先頭からコードデータを読み飛ばすバイト数（チケット 38-23 / issue #292）。
+    /// 文書先頭からコードデータを読み飛ばすバイト数。
     /// ロード済みチャンク用の仮想キャッシュ前提を保ったまま、その手前に固定バイト数を
     /// 挟む用途（チェックサム／CRC などのヘッダセグメント）に使う。AvaloniaHex の
     /// BytesPerLine は 1〜16 の範囲に制限されており、32〜127 B のヘッダを programmatic に
@@ -63,7 +63,7 @@ public sealed class ChunkedEncodedTextColumn : EncodedTextColumn
         IBinaryDocument doc = HexView.Document;
         long lineStart = (long)line.Range.Start.ByteIndex;
         // One cell lookup per byte in this line, by absolute document index.
-        int count = line.Data.Length; // BytesPerLine は 1〜16(調査報告書 §3.2.9 の病理でも可視行分のみ)
+        int count = line.Data.Length; // BytesPerLine は 1〜16(病理でも可視行分のみ)
         var sb = new StringBuilder(count);
         for (int i = 0; i < count; i++)
         {

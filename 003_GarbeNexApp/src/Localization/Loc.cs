@@ -43,7 +43,7 @@ public sealed class Loc : INotifyPropertyChanged
     private Loc()
     {
         LoadFallbackStrings();
-        // 起動時に OS 言語を判定して既定言語を確定（Ticket 38-9 / Issue #167）。
+        // 起動時に OS 言語を判定して既定言語を確定。
         string detected = DetectCulture(CultureInfo.CurrentUICulture);
         LoadCulture(detected);
         // Assigns the field rather than CurrentCulture, so no change events fire while the
@@ -164,7 +164,7 @@ public sealed class Loc : INotifyPropertyChanged
         var dict = new Dictionary<string, string>();
         // 旧ファイル
         LoadResourceInto($"{cultureCode}.json", dict);
-        // 切り出されたファイル群（specs/25-i18n-localization.md の 5.1 節以降）。
+        // 切り出されたファイル群。
         LoadResourceInto($"{cultureCode}.tooltips.json", dict);
         LoadResourceInto($"{cultureCode}.ui.json", dict);
         LoadResourceInto($"{cultureCode}.recipes.json", dict);
@@ -206,16 +206,16 @@ public sealed class Loc : INotifyPropertyChanged
 
     /// <summary>
     /// <paramref name="cultureCode"/> のリソースで <paramref name="read"/> を一時的に評価し、
-    /// 呼出し元の言語を変えずに別言語ノードを生成する（チケット 38-11 / issue #422）。
+    /// 呼出し元の言語を変えずに別言語ノードを生成する。
     ///
     /// Localization は唯一の言語切替点として <see cref="SetCulture"/> の内部で <c>_strings</c> を
     /// 書き換える単一キャッシュを持つ。保存時に <c>Toast.Success(Loc[...])</c> を解決して通知に求める
-    /// 他言語メッセージを通常 <c>Loc[...]</c> だと変えてしまう（UI が閉じて #410 設計の同時言語
+    /// 他言語メッセージを通常 <c>Loc[...]</c> だと変えてしまう（UI が閉じて同時言語
     /// バインディングが使えない）ため、本メソッドで単発評価する。要求言語が現在言語と同じなら
     /// <c>_strings</c> に触れず直接評価する（再構築・代入を避ける最速経路）。再入可能。
     ///
     /// 言語ごとの <see cref="BuildStrings"/> の結果は <see cref="_otherCultureStrings"/> に
-    /// メモ化される（トースト通知のたびに 4 本の埋め込み JSON を再パースしない、Opus 指摘 #16）。
+    /// メモ化される（トースト通知のたびに 4 本の埋め込み JSON を再パースしない）。
     /// キャッシュは <see cref="SetCulture"/> でも dispose しない。
     /// </summary>
     public T ReadInCulture<T>(string cultureCode, Func<T> read)

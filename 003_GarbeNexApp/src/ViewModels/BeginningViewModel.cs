@@ -29,7 +29,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
     internal Exception? _lastLogWriteError;
     private IReadOnlyList<PatternEntry>? _lastPatternsToRun;
 
-    // #64: OwnerWindow 解決を Application.Current 固定から分離(ユニットテスト用)。
+    // OwnerWindow 解決を Application.Current 固定から分離(ユニットテスト用)。
     // 本番(=null)では従来どおり Application.Current.ApplicationLifetime から張り付き先を取る。
     internal Func<BeginningWindow?>? OwnerResolverOverrideForTest;
 
@@ -61,7 +61,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
         }
         _selectedPatternForMethod1 = selectedPatternForMethod1;
 
-        // 言語切替完了後にラベル type 名を再評価(#47 再発防止)。
+        // 言語切替完了後にラベル type 名を再評価。
         // メモリリーク防止のため、ウィンドウ閉じ時(OnWindowClosed)で必ず解除すること。
         Localization.Loc.Instance.PropertyChanged += OnLocChangedForReplaceAction;
     }
@@ -69,7 +69,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
     /// <summary>置換完了時の通知コールバック(ResultTabPage への結果インジェクト用)</summary>
     public Action<ReplaceResult, IReadOnlyList<PatternEntry>, bool>? ReplaceCompletedCallback { get; set; }
 
-    /// <summary>#30 cancel-state-save: cancel フラグ伝搬版コールバック(3 引数版の後方互換)。</summary>
+    /// <summary>cancel フラグ伝搬版コールバック(3 引数版の後方互換)。</summary>
     public Action<ReplaceResult, IReadOnlyList<PatternEntry>, bool, bool>? ReplaceCompletedCallbackWithCancel { get; set; }
 
     /// <summary>async 完了コールバック版(進捗通知付き)。</summary>
@@ -239,7 +239,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
     public string ReplaceActionMethodIcon => SaveYes ? "💾" : "🧪";
 
     /// <summary>
-    /// 言語切替完了後に Replace Action 確認表示とステータス文面を再評価する(#47)。
+    /// 言語切替完了後に Replace Action 確認表示とステータス文面を再評価する。
     /// </summary>
     private void OnLocChangedForReplaceAction(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
@@ -417,7 +417,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
     [ObservableProperty]
     private int _previewFontSize = 11;
 
-    /// <summary>#63 検索/置換行の文字サイズ。</summary>
+    /// <summary>検索/置換行の文字サイズ。</summary>
     [ObservableProperty]
     private int _searchSubstFontSize = 14;
 
@@ -439,7 +439,7 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
         }
         if (fonts.SearchSubstFontSize > 0)
         {
-            SearchSubstFontSize = fonts.SearchSubstFontSize; // #63 フォント設定保存の適用
+            SearchSubstFontSize = fonts.SearchSubstFontSize; // フォント設定保存の適用
         }
     }
 

@@ -450,7 +450,7 @@ public sealed partial class MainViewModel
     internal bool ComputeHasBinaryUpstreamFile()
         => Files.Any(f => f.IsSelected && f.IsBinary);
 
-    /// <summary>別プロセスで書き換えたファイルを再判定し、一覧の表示を最新の状態に更新する (D-18)</summary>
+    /// <summary>別プロセスで書き換えたファイルを再判定し、一覧の表示を最新の状態に更新する</summary>
     internal void RefreshAfterExternalEdit(FileItemViewModel item)
     {
         if (string.IsNullOrEmpty(item.FilePath))
@@ -743,7 +743,7 @@ public sealed partial class MainViewModel
             return;
         }
 
-        // D-14 バックアップ共通化: 成否表示と作成時間反映を ApplyBackupItemResult に集約
+        // バックアップ共通化: 成否表示と作成時間反映を ApplyBackupItemResult に集約
         string? backupText = null;
         var backupFailed = false;
         string? backupError = null;

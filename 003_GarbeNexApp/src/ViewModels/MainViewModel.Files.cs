@@ -54,7 +54,7 @@ public sealed partial class MainViewModel
             exclusionPatterns = Array.Empty<string>();
         }
 
-        // C-ADV-01: 追加処理のマルチスレッド化対応。
+        // 追加処理のマルチスレッド化対応。
         // useMultiThread が真で Parallel.For を用いる確認をとってから追加するかは呼び出し側。
         if (useMultiThread && Environment.ProcessorCount > 1)
         {
@@ -109,11 +109,11 @@ public sealed partial class MainViewModel
         return added;
     }
 
-    /// <summary>警告 B-2: 1 万件以上の大規模リストかどうか (UI バー制御用)。</summary>
+    /// <summary>警告: 1 万件以上の大規模リストかどうか (UI バー制御用)。</summary>
     public bool IsLargeFileList => Files.Count >= 10000;
 
     /// <summary>
-    /// 1 万件以上の警告を StatusBar へ追記する (B-2)。
+    /// 1 万件以上の警告を StatusBar へ追記する。
     /// 追加・削除・1 万件割れの各タイミングで呼ぶ。
     /// </summary>
     internal void UpdateLargeListWarning()
@@ -269,7 +269,7 @@ public sealed partial class MainViewModel
                 if (bkState == FileItemState.Before)
                 {
                     bkState = FileItemState.BackupFailed;
-                    bkError = ex.Message; // C-COD-04: 失敗理由をリスト行で参照できるよう保持する。
+                    bkError = ex.Message; // 失敗理由をリスト行で参照できるよう保持する。
                 }
             }
         }

@@ -75,12 +75,12 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// #166 / #170: 選択中ファイルに対するメニュー項目の表示用集約フラグ。
+    /// 選択中ファイルに対するメニュー項目の表示用集約フラグ。
     /// 一覧に 1 件以上のファイルがあり、かつ <see cref="SelectedFile"/> があるとき true。
     /// </summary>
     public bool ShouldShowSelectionRequiredMenuItems => Files.Count > 0 && SelectedFile != null;
 
-    /// <summary>バックアップが消失している行のバックアップ時刻タグをクリアする（#195）。</summary>
+    /// <summary>バックアップが消失している行のバックアップ時刻タグをクリアする。</summary>
     internal static int ClearBackupTimeForMissingBackups(IEnumerable<FileItemViewModel> files)
     {
         var cleared = 0;
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ObservableObject
             ResetForReplaceCallback = (targetPaths) => ResetFileListForReplace(targetPaths),
             SettingsChangedCallback = RefreshAllFileJudgementsAfterSettingsChanged,
         };
-        // Issue #247: 置換結果の反映と最終置換結果の書き戻しを同期的に行う。
+        // 置換結果の反映と最終置換結果の書き戻しを同期的に行う。
         ssVm.ReplaceCompletedCallbackWithCancel = (result, patterns, savedToDisk, wasCancelled) =>
         {
             // The write-back reads the result itself, not the list rows, so it runs after the
@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject
             ApplyReplaceResult(result, patterns, savedToDisk, wasCancelled);
             WriteBackLastReplaceMatched(ssVm, result, patterns, savedToDisk);
         };
-        // Issue #177: 重い同期処理中でもエンコード／改行／判定・列を反映できるよう非同期ハンドラを提供し、反映後に最終置換結果を書き戻す。
+        // 重い同期処理中でもエンコード／改行／判定・列を反映できるよう非同期ハンドラを提供し、反映後に最終置換結果を書き戻す。
         ssVm.ReplaceCompletedCallbackWithCancelAsync = async (result, patterns, savedToDisk, wasCancelled, progress) =>
         {
             await ApplyReplaceResultAsync(result, patterns, savedToDisk, wasCancelled, progress);
@@ -139,11 +139,11 @@ public sealed partial class MainViewModel : ObservableObject
             ApplyReplaceResult(result, patterns, savedToDisk);
             WriteBackLastReplaceMatched(ssVm, result, patterns, savedToDisk);
         };
-        // Issue #129/#250: テストが置換完了後のコンテキスト列（領域 B.4）を自動検証できるよう、最後に作った StringSetViewModel を公開。
+        // テストが置換完了後のコンテキスト列を自動検証できるよう、最後に作った StringSetViewModel を公開。
         LastCreatedStringSetVmForTest = ssVm;
-        // #95/#147: 対象ファイルにバイナリがあればエンティティ変換UIを有効に、そうでなければ隠す。
+        // 対象ファイルにバイナリがあればエンティティ変換UIを有効に、そうでなければ隠す。
         ssVm.HasBinaryUpstreamFile = ComputeHasBinaryUpstreamFile();
-        // Issue #195: 開く直前に消失バックアップの時刻タグを掃除し、結果タブ表示も消失状態を反映させる。
+        // 開く直前に消失バックアップの時刻タグを掃除し、結果タブ表示も消失状態を反映させる。
         ClearBackupTimeForMissingBackups(Files);
         // Read after the cleanup above, so missing backups count as not backed up.
         ssVm.AllFilesBackedUp = AllFilesHaveBackup;
@@ -159,7 +159,7 @@ public sealed partial class MainViewModel : ObservableObject
 
 
     /// <summary>
-    /// Issue #180（#208 反映）: 置換実行の対象ファイルだけ一覧行の結果をクリアして判定を「判定前」に戻す。
+    /// 置換実行の対象ファイルだけ一覧行の結果をクリアして判定を「判定前」に戻す。
     /// 対象外のファイルはそのまま残す。該当ファイルが無ければ何もしない。
     /// </summary>
     /// <param name="targetFilePaths">置換実行の対象ファイルのパス（<see cref="TargetFileSetService.GetTargetFileSet"/> と同じ集合）。</param>
@@ -189,7 +189,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
             item.PerPatternResults.Clear();
             item.State = FileItemState.Before;
-            // 判定結果系（Issue #180 / #207）も判定前に戻す。
+            // 判定結果系も判定前に戻す。
             item.Encoding       = string.Empty;
             item.EncodingOrigin = default;
             item.StateErrorDetail = string.Empty;
@@ -197,7 +197,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Issue #180: 置換結果を一覧の各行に反映し、結果の一覧統計（<see cref="SetStatus"/>）を表示する。
+    /// 置換結果を一覧の各行に反映し、結果の一覧統計（<see cref="SetStatus"/>）を表示する。
     /// </summary>
     public void ApplyReplaceResult(GarbeNex.Core.Engine.ReplaceResult? result,
         IReadOnlyList<PatternEntry> patterns, bool savedToDisk, bool wasCancelled = false)
@@ -207,7 +207,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        // Issue #250 §3 #2（領域 B）置換後は文脈列を再計算する。プレビューは再判定完了後（領域 E）のときだけ更新。
+        // 置換後は文脈列を再計算する。プレビューは再判定完了後のときだけ更新。
         _pendingPreviewRefresh = true;
 
         // Built once per result, giving lookups by path instead of a scan of the list for each
@@ -222,7 +222,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Issue #177 / Issue #247: <see cref="ApplyReplaceResult"/> と同じ反映を、一定件数ごとに
+    /// <see cref="ApplyReplaceResult"/> と同じ反映を、一定件数ごとに
     /// <see cref="DispatcherPriority.Background"/> で UI スレッドを解放しながら行う非同期版。
     /// </summary>
     /// <param name="result">置換結果（null なら何もしない）。</param>
@@ -239,12 +239,12 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        // Issue #250 §3 #2（領域 B）置換後は文脈列を再計算する。プレビューは再判定完了後（領域 E）のときだけ更新。
+        // 置換後は文脈列を再計算する。プレビューは再判定完了後のときだけ更新。
         _pendingPreviewRefresh = true;
 
         var byPath = BuildFilesByPathMap();
         var total = result.FileResults.Count;
-        // Issue #247: 件数に応じて 1 回あたりの反映件数を決める（上限 1000 件）。
+        // 件数に応じて 1 回あたりの反映件数を決める（上限 1000 件）。
         var chunk = total <= 0 ? 0 : Math.Max(1, Math.Min(1000, (total + 39) / 40));
         // chunk 件ごとに UI スレッドを解放し、反映中も描画と操作が止まらないようにする。
         for (int i = 0; i < total; i++)
@@ -266,12 +266,12 @@ public sealed partial class MainViewModel : ObservableObject
         ApplyReplaceResultTail(result, byPath, patterns, savedToDisk, wasCancelled);
     }
 
-    /// <summary>#181 範囲 C: 1 件分の判定を事前計算する。失敗時は null。</summary>
+    /// <summary>1 件分の判定を事前計算する。失敗時は null。</summary>
     private static PrecomputedRedetect? PrecomputeRedetect(GarbeNex.Core.Engine.FileReplaceResult fileResult, bool hadLabelBefore)
     {
         try
         {
-            // Issue #249: 事前計算済みの detectionResult を使って判定を行う。
+            // 事前計算済みの detectionResult を使って判定を行う。
             var detectionResult = DetectFileKindAndLabel(fileResult.FilePath, needLabel: true);
             var redetect = (Encoding: detectionResult.encoding, CrLf: detectionResult.lineEnding, EncodingWarning: detectionResult.warning, EncodingOrigin: detectionResult.origin);
             FileJudgementSnapshot? judgement = null;
@@ -306,7 +306,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <param name="fileResult">置換エンジンの結果（FileReplaceResult）</param>
     /// <param name="patterns">使用したパターン一覧</param>
     /// <param name="savedToDisk">ディスクに保存したか</param>
-    /// <param name="pre">事前に実施した再判定結果（#181 範囲 C）。null ならここで再判定する。</param>
+    /// <param name="pre">事前に実施した再判定結果。null ならここで再判定する。</param>
     private void ApplyOneFileResult(FileItemViewModel item, GarbeNex.Core.Engine.FileReplaceResult fileResult,
         IReadOnlyList<PatternEntry> patterns, bool savedToDisk, PrecomputedRedetect? pre)
     {
@@ -419,7 +419,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Issue #250 §8 #2（領域 B.4）: 置換後の動的列の要求、置換なしファイルの削除、結果の一覧統計の表示。
+    /// 置換後の動的列の要求、置換なしファイルの削除、結果の一覧統計の表示。
     /// 同期・非同期両版から呼ばれる。
     /// </summary>
     private void ApplyReplaceResultTail(GarbeNex.Core.Engine.ReplaceResult result,
@@ -430,7 +430,7 @@ public sealed partial class MainViewModel : ObservableObject
         var showSubstitutionDetails = LoadShowSubstitutionDetailsBestEffort();
         RequestDynamicColumns(patterns, showSubstitutionDetails);
 
-        // #106: キャンセル時は一覧を触らない。
+        // キャンセル時は一覧を触らない。
         if (!wasCancelled && LoadRemoveNoReplacementFilesBestEffort())
         {
             // 選択されていて、置換が 1 つも当たらなかったファイルを一覧から削除する。
@@ -441,13 +441,13 @@ public sealed partial class MainViewModel : ObservableObject
                 // it is removed.
                 var removedSelected = SelectedFile != null && toRemove.Contains(SelectedFile);
                 foreach (var f in toRemove) Files.Remove(f);
-                // #60: 削除後、残っているファイル No. を 1 からの連番に振り直す
+                // 削除後、残っているファイル No. を 1 からの連番に振り直す
                 for (var i = 0; i < Files.Count; i++) Files[i].No = i + 1;
                 if (removedSelected) SelectedFile = null;
-                // 件数ラベルを新しい件数に応じた警告文に書き換える（Issue #155）
+                // 件数ラベルを新しい件数に応じた警告文に書き換える
                 UpdateLargeListWarning();
                 var removedCount = toRemove.Count;
-                // 削除件数はまとめて後でダイアログ表示する（#179）。
+                // 削除件数はまとめて後でダイアログ表示する。
                 _pendingNoReplacementRemovedCount += removedCount;
             }
         }
@@ -498,7 +498,7 @@ public sealed partial class MainViewModel : ObservableObject
         catch { return Array.Empty<string>(); }
     }
 
-    /// <summary>除外ファイル（Issue #225）設定に登録された有効なパターンを取得する（メイン画面のファイル一覧除外用）。</summary>
+    /// <summary>除外ファイル設定に登録された有効なパターンを取得する（メイン画面のファイル一覧除外用）。</summary>
     static IReadOnlyList<string> LoadExclusionFilePatternsBestEffort()
     {
         try
@@ -526,7 +526,7 @@ public sealed partial class MainViewModel : ObservableObject
         catch { return true; }
     }
 
-    /// <summary>置換完了後に「置換なしのファイルを削除する」設定値を取得する（#179）。</summary>
+    /// <summary>置換完了後に「置換なしのファイルを削除する」設定値を取得する。</summary>
     static bool LoadRemoveNoReplacementFilesBestEffort()
     {
         try
@@ -542,7 +542,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 置換なしで削除したファイルの合計件数があれば、ダイアログ用のタイトルと本文を返して件数をリセットする（#179）。
+    /// 置換なしで削除したファイルの合計件数があれば、ダイアログ用のタイトルと本文を返して件数をリセットする。
     /// 削除が無ければ null。
     /// </summary>
     internal (string Title, string Body)? TakePendingNoReplacementMessage()
@@ -559,7 +559,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 最終置換でパターン行が当たったかを文字列セットの各行へ書き戻し、その状態を記録する（#217 / #247）。
+    /// 最終置換でパターン行が当たったかを文字列セットの各行へ書き戻し、その状態を記録する。
     /// </summary>
     internal void WriteBackLastReplaceMatched(
         StringSetViewModel? ssVm,
@@ -626,7 +626,7 @@ public sealed partial class MainViewModel : ObservableObject
             vm.LastReplaceWasSaved = savedToDisk;
         }
 
-        // 最後の置換結果の各行の状態と照合用シグネチャを記録する（Issue #247）。
+        // 最後の置換結果の各行の状態と照合用シグネチャを記録する。
         var signatureByNo = new Dictionary<int, (bool Hit, bool Saved, string Signature)>();
         foreach (var r in ssVm.Patterns)
         {
@@ -637,7 +637,7 @@ public sealed partial class MainViewModel : ObservableObject
         AppServices.LastReplaceMatch = new(ssVm.SelectedTextListFile, signatureByNo);
     }
 
-    /// <summary>置換で当たらなかったパターン行を色付けするかの設定値を取得する（#217）。</summary>
+    /// <summary>置換で当たらなかったパターン行を色付けするかの設定値を取得する。</summary>
     static bool LoadColorUnmatchedPatternRowsBestEffort()
     {
         try

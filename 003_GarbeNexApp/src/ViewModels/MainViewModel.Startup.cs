@@ -32,7 +32,7 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<string> ExtensionHistory { get; } = [];
     [ObservableProperty] private bool _saveFileState = true;
     [ObservableProperty] private bool _includeSubFolders = true;
-    // v5.5.0 P2' chk 7b: 除外フォルダスキップの UI 状態。
+    // 除外フォルダスキップの UI 状態。
     [ObservableProperty] private bool _skipExcludedFolders = true;
     [ObservableProperty] private bool _previewSelectedFile = true;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(PreviewTextWrapping))]
@@ -275,7 +275,7 @@ public sealed partial class MainViewModel : ObservableObject
             string.Join(" / ", parts));
     }
 
-    // v5.5.0 P2'': 登録時に検出したショートカットの取り扱い方。
+    // 登録時に検出したショートカットの取り扱い方。
     private string? ResolveShortcutForRegistration(string path)
     {
         var resolver = AppServices.ShortcutResolver;

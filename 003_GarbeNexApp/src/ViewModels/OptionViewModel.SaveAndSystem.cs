@@ -78,7 +78,7 @@ public sealed partial class OptionViewModel : ObservableObject
         // value when the next save happens.
         Settings.General.ShowLineEndingMarks = Settings.Appearance.ShowLineEndingMarkers;
         App.SyncToolTipsAndAcceptsTabResources();
-        // F001: Header 表示切替を Style resource に反映
+        // Header 表示切替を Style resource に反映
         App.SyncHeaderVisibilityResource();
         AppServices.AlwaysShowScrollBarsEnabled = Settings.Appearance.AlwaysShowScrollBars;
         App.SyncScrollBarResource();
@@ -150,7 +150,7 @@ public sealed partial class OptionViewModel : ObservableObject
             AppServices.PatternHistoryMaxCount = Settings.Files.PatternHistoryMaxCount;
             AppServices.EmphasizeHeaderEnabled = Settings.General.EmphasizeHeader;
             AppServices.ShowHeaderEnabled = Settings.General.ShowHeader;
-            // F016/F020 の表示・エンコーディング判定設定を開いているウィンドウに即反映
+            // 表示・エンコーディング判定設定を開いているウィンドウに即反映
             AppServices.EncodingSettingsSnapshot = Settings.Encoding;
             AppServices.MediaSettingsSnapshot = Settings.Media;
             AppServices.DefaultCodePage = Settings.Logging.DefaultCodePage;
@@ -172,7 +172,7 @@ public sealed partial class OptionViewModel : ObservableObject
             AvaloniaEditMarkerHelper.NotifyAllEditorsRedraw();
             EditorCoordinateHelper.ApplyToOpenWindows();
             App.SyncToolTipsAndAcceptsTabResources();
-            // F001: Header 表示切替を Style resource に反映
+            // Header 表示切替を Style resource に反映
             App.SyncHeaderVisibilityResource();
             AppServices.AlwaysShowScrollBarsEnabled = Settings.Appearance.AlwaysShowScrollBars;
             App.SyncScrollBarResource();
@@ -193,7 +193,7 @@ public sealed partial class OptionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// F001: UI / 等幅フォントの空欄をプラットフォーム既定で埋める。
+    /// UI / 等幅フォントの空欄をプラットフォーム既定で埋める。
     /// 等幅フォントが UI 言語向けの候補に無い場合は CJK 既定等幅フォントに置き換える。
     /// </summary>
     private void EnsureFontDefaults()
@@ -308,7 +308,7 @@ public sealed partial class OptionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// F005: 現在のテーマを保存せずに再適用する（カスタム色のプレビュー用）。
+    /// 現在のテーマを保存せずに再適用する（カスタム色のプレビュー用）。
     /// </summary>
     public void ReapplyCurrentTheme()
     {

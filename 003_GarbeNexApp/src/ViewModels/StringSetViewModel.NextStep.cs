@@ -73,7 +73,7 @@ public sealed partial class StringSetViewModel : ObservableObject
         SaveCurrentPatterns();
         PersistLastSelectedTextListAsync();
 
-        // 2-S: Intra-list pattern validation for Run-checked patterns
+        // Intra-list pattern validation for Run-checked patterns
         var allRunEntriesForBg = new List<PatternEntry>();
         var runRowNumbersForBg = new List<int>();
         for (int i = 0; i < Patterns.Count; i++)
@@ -164,7 +164,7 @@ public sealed partial class StringSetViewModel : ObservableObject
         // 0 means no selection; otherwise a 1-based row, e.g. the third row gives 3.
         int selectedRowNumber = SelectedPattern is not null ? Patterns.IndexOf(SelectedPattern) + 1 : 0;
 
-        // 2-S: Per-list beginning option persistence and access
+        // Per-list beginning option persistence and access
         var beginningVm = new BeginningViewModel(_upstreamFiles, entries, null, bestEntry)
         {
             SelectedPatternRowForMethod1 = selectedRowNumber,

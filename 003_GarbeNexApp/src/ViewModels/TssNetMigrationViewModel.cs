@@ -50,14 +50,14 @@ public sealed partial class TssNetMigrationItem : ObservableObject
 
 /// <summary>
 /// view-model backing the yes/no dialog the editor shows when Settings still carries
-/// the v1.20 reference editors and the prebuilt folder does not (spec 1.10).
+/// the v1.20 reference editors and the prebuilt folder does not.
 /// </summary>
 public sealed partial class TssNetMigrationViewModel : ObservableObject
 {
     private readonly TssNetMigrationService _service;
 
     /// <param name="candidates">
-    /// The reference editors found. Only called when there is at least one (spec 1.10.2).
+    /// The reference editors found. Only called when there is at least one.
     /// </param>
     /// <param name="service">The worker that performs the import and the Settings rewrite.</param>
     public TssNetMigrationViewModel(
@@ -78,13 +78,13 @@ public sealed partial class TssNetMigrationViewModel : ObservableObject
 
     /// <summary>
     /// Shows the OverwriteConfirm dialog. Takes the number of selected-but-already-existing
-    /// editors and resolves <c>true</c> when the user accepted overwriting all of them
-    /// (spec 1.10.3). The code-behind owns the dialog itself.
+    /// editors and resolves <c>true</c> when the user accepted overwriting all of them.
+    /// The code-behind owns the dialog itself.
     /// </summary>
     public Func<int, Task<bool>>? RequestConfirmOverwrite { get; set; }
 
     /// <summary>
-    /// Called once the import and the Settings rewrite have finished (spec 1.10.7). Takes
+    /// Called once the import and the Settings rewrite have finished. Takes
     /// the outcome; the code-behind shows its message box from there. Set by the code-behind.
     /// </summary>
     public Func<TssNetMigrationOutcome, Task>? NotifyCompleted { get; set; }
@@ -93,13 +93,13 @@ public sealed partial class TssNetMigrationViewModel : ObservableObject
     public Action? CloseRequested { get; set; }
 
     /// <summary>
-    /// Shows NothingToMigrate (spec 1.10.8, item 3). Takes a not-implemented flag for what to
+    /// Shows NothingToMigrate. Takes a not-implemented flag for what to
     /// say (false → "이전할 것이 없습니다."; true → the "구현되어 있지 않음" message).
     /// </summary>
     public Func<bool, Task>? RequestNothingToMigrate { get; set; }
 
     /// <summary>
-    /// The editors the user has agreed to migrate. <see cref="TssNetMigrationItem.IsSelected"/> unchecked rows are skipped (spec 1.10.4);
+    /// The editors the user has agreed to migrate. <see cref="TssNetMigrationItem.IsSelected"/> unchecked rows are skipped;
     /// <see cref="TssNetMigrationItem.Overwrite"/> controls whether the copy may replace a file that is already in place.
     /// </summary>
     private System.Collections.Generic.List<TssNetMigrationItem> GetMigrationTargets()
@@ -110,7 +110,7 @@ public sealed partial class TssNetMigrationViewModel : ObservableObject
         return Items.Where(i => i.IsSelected && (!i.Exists || i.Overwrite)).ToList();
     }
 
-    /// <summary>[OK] (spec 1.10.7).</summary>
+    /// <summary>[OK].</summary>
     [RelayCommand]
     private async Task Migrate()
     {
@@ -157,7 +157,7 @@ public sealed partial class TssNetMigrationViewModel : ObservableObject
         CloseRequested?.Invoke();
     }
 
-    /// <summary>[Cancel] (spec 1.10.6): close without touching Settings.</summary>
+    /// <summary>[Cancel]: close without touching Settings.</summary>
     [RelayCommand]
     private void Cancel()
     {

@@ -65,8 +65,8 @@ public partial class OptionWindow : Window
             RefreshSyntaxColorSamples(vm);
     }
 
-    // Annotated, repaintable sample for the marker colour in the colour panel
-    // (OR-153-3). Annotated at authoring time so a live ShowLineEndingMarkers
+    // Annotated, repaintable sample for the marker colour in the colour panel.
+    // Annotated at authoring time so a live ShowLineEndingMarkers
     // toggle repaints it through the shared registration.
     private static string MarkerSampleText() =>
         TextViewModel.AnnotateNewlines(Loc.Instance["OptionWindow.TabColorMarkerSample.Text"] ?? string.Empty);
@@ -95,7 +95,7 @@ public partial class OptionWindow : Window
 
     // Fix the samples card (min = its chrome + sample heights) and give the
     // categories card exactly the remaining area as its cap so its own
-    // ScrollViewer absorbs any further shrink (OR-153-2).
+    // ScrollViewer absorbs any further shrink.
     private void ClampSyntaxColorCategoriesHeight()
     {
         var grid = SyntaxColorRightColumn;
@@ -134,7 +134,7 @@ public partial class OptionWindow : Window
     private void OnCoordinateCheckBoxClick(object? sender, RoutedEventArgs e)
     {
         // Apply the coordinate toggles to the singleton services the instant
-        // they change (OR-152-4).
+        // they change.
         (DataContext as OptionViewModel)?.ApplyAppearanceTogglesNow();
     }
 
@@ -150,8 +150,8 @@ public partial class OptionWindow : Window
     }
 
     /// <summary>
-    /// Apply a heavy theme reapply behind a wait cursor and a modal overlay
-    /// (OR-145-4 / P-06). Deferred one cycle (OR-146-6 D-5): a checkbox whose
+    /// Apply a heavy theme reapply behind a wait cursor and a modal overlay.
+    /// Deferred one cycle: a checkbox whose
     /// ToggleButton.Click runs this inline gets re-invalidated right after its
     /// handler returns, clobbering the posted wait cursor; the overlay hides
     /// input regardless.
@@ -203,7 +203,7 @@ public partial class OptionWindow : Window
     /// compositor's deferred cursor request, so a cursor cleared while the
     /// pointer is outside the window does not stick. Internal API — every
     /// accessor is resolved leniently and a failure leaves only the
-    /// Window.Cursor assignment in effect (OR-146-6 D-4).
+    /// Window.Cursor assignment in effect.
     /// </summary>
     private static bool TrySetPlatformCursorDirect(ITopLevelImpl platformImpl, Cursor? cursor)
     {
@@ -221,12 +221,12 @@ public partial class OptionWindow : Window
         catch (Exception)
         {
             // A fault raised off this reflection handler must never escape,
-            // whatever its kind (OR-161-2 / OR-156-2 sweep).
+            // whatever its kind.
             return false;
         }
     }
 
-    // <summary>Font sample text, changed when ShowLineEndingMarkers toggles (OR-133-1).</summary>
+    // <summary>Font sample text, changed when ShowLineEndingMarkers toggles.</summary>
     private static string FontSampleDisplayText()
     {
         const string FontSampleText =
@@ -243,7 +243,7 @@ public partial class OptionWindow : Window
         {
             if (FontSampleBox == null) return;
             // Follow the draft: the OptionViewModel holds the unsaved Fonts
-            // block (OR-130-3); the singleton is only the pre-draft fallback.
+            // block; the singleton is only the pre-draft fallback.
             var vm = DataContext as OptionViewModel;
             // Without a draft Fonts block the sample is left untouched; it is not reset to the
             // singleton values.
@@ -280,7 +280,7 @@ public partial class OptionWindow : Window
         // The view model's callbacks are wired here, not in the constructor, because DataContext
         // is only certain to be set by the time the window opens.
         vm.HeavyThemeReapplyDispatcher = RunHeavyThemeReapply;
-        // Async modal choices + warning notifications (OR-147-6 / OR-147-8).
+        // Async modal choices + warning notifications.
         vm.ConfirmRequestedAsync = (msg, title) => MessageDialog.ConfirmAsync(this, msg, title);
         vm.WarnRequestedAsync = async (msg, title) =>
         {
@@ -292,12 +292,12 @@ public partial class OptionWindow : Window
             // re-renders through the same text provider.
             AvaloniaEditMarkerHelper.RegisterAndApply(FontSampleBox, FontSampleDisplayText);
             // Init text in code, not XAML: the axaml loader re-indents multi-line
-            // text node values even with xml:space="preserve" (OR-133-4).
+            // text node values even with xml:space="preserve".
             FontSampleBox.Text = FontSampleDisplayText();
             AvaloniaEditMarkerHelper.MakeSampleTabSkipped(FontSampleBox);
-            // Register the font-panel editor with the coordinate host (OR-135-2).
+            // Register the font-panel editor with the coordinate host.
             EditorCoordinateHelper.Apply(FontSampleCoordinateHost);
-            // Mono font family / SearchSubst size samples (OR-137-0(e)); the
+            // Mono font family / SearchSubst size samples; the
             // live draft is reachable once the OptionViewModel is attached.
             RefreshFontSampleAppearance();
         }
@@ -334,7 +334,7 @@ public partial class OptionWindow : Window
             AvaloniaEditMarkerHelper.Unregister(FontSampleBox);
             AvaloniaEditMarkerHelper.Unregister(MarkerColorSampleEditor);
             // Full re-stain so the main editors follow highlight pattern /
-            // scheme edits made in the Color tab (OR-154-2).
+            // scheme edits made in the Color tab.
             if (vm.SyntaxColorChangedSinceOpen)
                 SyntaxHighlightService.ReapplyAll();
         };
@@ -346,7 +346,7 @@ public partial class OptionWindow : Window
             if (!string.IsNullOrEmpty(key) && key.StartsWith("exclude:", StringComparison.Ordinal))
             {
                 // 指定拡張子：ユーザーが設定した拡張子のみを適用対象とした
-                // フィルタ付きダイアログを表示する（OR-121-3-2/3）。
+                // フィルタ付きダイアログを表示する。
                 // 区切りはセミコロン・カンマ両対応。
                 var exts = key.Substring("exclude:".Length).Trim();
                 var typesExclude = new List<FilePickerFileType>();
@@ -460,8 +460,7 @@ public partial class OptionWindow : Window
         base.OnClosing(e);
         if (_isReallyClosing) return;
         // Swallow every OS close and run the ViewModel's save path; it
-        // terminates with an explicit Close() back through _isReallyClosing
-        // (OR-152-3a).
+        // terminates with an explicit Close() back through _isReallyClosing.
         if (DataContext is OptionViewModel vm)
         {
             // Cancelling here and closing later from ReallyCloseAfterSaveAsync is what keeps the
@@ -488,7 +487,7 @@ public partial class OptionWindow : Window
         }
         // Close even when the save failed: the dialog was swallowed by the
         // e.Cancel branch above, and an unclosable dialog after a failed
-        // save would trap the user (OR-152-3b).
+        // save would trap the user.
         _isReallyClosing = true;
         // Setting the flag first lets OnClosing return early for this Close(), so the window
         // actually shuts instead of starting another save cycle.
