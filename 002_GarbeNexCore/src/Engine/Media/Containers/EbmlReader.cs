@@ -8,8 +8,6 @@ namespace GarbeNex.Core.Engine.Media.Containers;
 // Cluster に到達した時点で走査を打ち切るため、Segment 全体は走査しません。
 // サイズ不明 Segment（サイズの値ビットがすべて1）はストリーム終端までとして扱います。
 
-using Ses = GarbeNex.Core.Localization.UiLocaleHelper;
-
 using GarbeNex.Core.Localization;
 
 /// <summary>Matroska / WebM の EBML ヘッダ読み取りとID/サイズ可変長整数のデコード。</summary>
@@ -73,18 +71,18 @@ internal static class EbmlReader
 
         // EBMLヘッダ
         if (!TryReadIdStream(stream, out ulong id) || id != 0x1A45DFA3)
-            throw new CorruptMediaContainerException(Ses.Pick("EBML ヘッダがありません", "The EBML header is missing."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick("EBML ヘッダがありません", "The EBML header is missing."));
         if (!TryReadSizeStream(stream, out long ebmlSize) || ebmlSize < 0)
-            throw new CorruptMediaContainerException(Ses.Pick("EBML ヘッダサイズが不正です", "The EBML header size is invalid."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick("EBML ヘッダサイズが不正です", "The EBML header size is invalid."));
         // The EBML header body is skipped whole, because DocType is read separately through
         // TryReadDocType.
         stream.Seek(ebmlSize, SeekOrigin.Current);
 
         // Segment
         if (!TryReadIdStream(stream, out id) || id != 0x18538067)
-            throw new CorruptMediaContainerException(Ses.Pick("Segment がありません", "The Segment element is missing."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick("Segment がありません", "The Segment element is missing."));
         if (!TryReadSizeStream(stream, out long segmentSize))
-            throw new CorruptMediaContainerException(Ses.Pick("Segment サイズが読めません", "The Segment size could not be read."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick("Segment サイズが読めません", "The Segment size could not be read."));
         // サイズ不明（全ビット1）は EOF で区切る。
         long segmentEnd = segmentSize < 0 ? long.MaxValue : stream.Position + segmentSize;
 
@@ -96,7 +94,7 @@ internal static class EbmlReader
         {
             if (!TryReadIdStream(stream, out id)) return MediaProtectionStatus.None;      // ファイル終端
             if (!TryReadSizeStream(stream, out long size))
-                throw new CorruptMediaContainerException(Ses.Pick("Segment 子要素サイズが読めません", "The size of a Segment child element could not be read."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("Segment 子要素サイズが読めません", "The size of a Segment child element could not be read."));
 
             switch (id)
             {
@@ -128,7 +126,7 @@ internal static class EbmlReader
         {
             if (!TryReadIdStream(stream, out ulong id)) break;
             if (!TryReadSizeStream(stream, out long size) || size < 0)
-                throw new CorruptMediaContainerException(Ses.Pick("TrackEntry サイズが不正です", "The TrackEntry size is invalid."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("TrackEntry サイズが不正です", "The TrackEntry size is invalid."));
             long entryEnd = stream.Position + size;
 
             if (id == 0xAE)                             // TrackEntry
@@ -153,7 +151,7 @@ internal static class EbmlReader
         {
             if (!TryReadIdStream(stream, out ulong id)) break;
             if (!TryReadSizeStream(stream, out long size) || size < 0)
-                throw new CorruptMediaContainerException(Ses.Pick("要素サイズが不正です", "The element size is invalid."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("要素サイズが不正です", "The element size is invalid."));
             long elementEnd = stream.Position + size;
 
             if (id == level1Id)                         // ContentEncodings / ContentEncoding
@@ -162,7 +160,7 @@ internal static class EbmlReader
                 {
                     if (!TryReadIdStream(stream, out ulong id2)) break;
                     if (!TryReadSizeStream(stream, out long size2) || size2 < 0)
-                        throw new CorruptMediaContainerException(Ses.Pick("ContentEncoding サイズが不正です", "The ContentEncoding size is invalid."));
+                        throw new CorruptMediaContainerException(UiLocaleHelper.Pick("ContentEncoding サイズが不正です", "The ContentEncoding size is invalid."));
                     long elementEnd2 = stream.Position + size2;
 
                     if (id2 == level2Id)
@@ -190,7 +188,7 @@ internal static class EbmlReader
         {
             if (!TryReadIdStream(stream, out ulong id)) break;
             if (!TryReadSizeStream(stream, out long size) || size < 0)
-                throw new CorruptMediaContainerException(Ses.Pick("ContentEncryption サイズが不正です", "The ContentEncryption size is invalid."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("ContentEncryption サイズが不正です", "The ContentEncryption size is invalid."));
             long entryEnd = stream.Position + size;
 
             if (id == 0x5035)                           // ContentEncryption
@@ -199,7 +197,7 @@ internal static class EbmlReader
                 {
                     if (!TryReadIdStream(stream, out ulong id2)) break;
                     if (!TryReadSizeStream(stream, out long size2) || size2 < 0)
-                        throw new CorruptMediaContainerException(Ses.Pick("ContentEncAlgo サイズが不正です", "The ContentEncAlgo size is invalid."));
+                        throw new CorruptMediaContainerException(UiLocaleHelper.Pick("ContentEncAlgo サイズが不正です", "The ContentEncAlgo size is invalid."));
                     long childEnd = stream.Position + size2;
 
                     if (id2 == 0x47E1)                  // ContentEncAlgo
@@ -210,7 +208,7 @@ internal static class EbmlReader
                         for (long i = 0; i < size2; i++)
                         {
                             int b = stream.ReadByte();
-                            if (b < 0) throw new CorruptMediaContainerException(Ses.Pick("ContentEncAlgo が途中で切れています", "The ContentEncAlgo value is truncated."));
+                            if (b < 0) throw new CorruptMediaContainerException(UiLocaleHelper.Pick("ContentEncAlgo が途中で切れています", "The ContentEncAlgo value is truncated."));
                             value = (value << 8) | (byte)b;
                         }
                         // Algorithm 0 means encryption is declared without a cipher, so it is
@@ -289,12 +287,12 @@ internal static class EbmlReader
         int first = s.ReadByte();
         if (first < 0) return false;
         int length = IdLength((byte)first);
-        if (length == 0) throw new CorruptMediaContainerException(Ses.Pick($"EBML ID 先頭バイトが不正です (0x{first:X2})", $"The first byte of the EBML ID is invalid (0x{first:X2})."));
+        if (length == 0) throw new CorruptMediaContainerException(UiLocaleHelper.Pick($"EBML ID 先頭バイトが不正です (0x{first:X2})", $"The first byte of the EBML ID is invalid (0x{first:X2})."));
         ulong value = (byte)first;
         for (int i = 1; i < length; i++)
         {
             int next = s.ReadByte();
-            if (next < 0) throw new CorruptMediaContainerException(Ses.Pick("EBML ID が途中で切れています", "The EBML ID is truncated."));
+            if (next < 0) throw new CorruptMediaContainerException(UiLocaleHelper.Pick("EBML ID が途中で切れています", "The EBML ID is truncated."));
             value = (value << 8) | (byte)next;
         }
         id = value;
@@ -312,14 +310,14 @@ internal static class EbmlReader
         if (first < 0) return false;
         int length = SizeLength((byte)first);
         if (length == 0)
-            throw new CorruptMediaContainerException(Ses.Pick($"EBML サイズ先頭バイトが不正です (0x{first:X2})", $"The first byte of the EBML size is invalid (0x{first:X2})."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick($"EBML サイズ先頭バイトが不正です (0x{first:X2})", $"The first byte of the EBML size is invalid (0x{first:X2})."));
         int marker = 0xFF >> length;
         ulong value = (ulong)(first & marker);
         bool allOnes = (first & marker) == marker;
         for (int i = 1; i < length; i++)
         {
             int next = s.ReadByte();
-            if (next < 0) throw new CorruptMediaContainerException(Ses.Pick("EBML サイズが途中で切れています", "The EBML size is truncated."));
+            if (next < 0) throw new CorruptMediaContainerException(UiLocaleHelper.Pick("EBML サイズが途中で切れています", "The EBML size is truncated."));
             value = (value << 8) | (byte)next;
             if (next != 0xFF) allOnes = false;
         }

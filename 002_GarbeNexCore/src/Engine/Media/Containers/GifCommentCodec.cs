@@ -1,6 +1,6 @@
 namespace GarbeNex.Core.Engine.Media.Containers;
 
-using Ses = GarbeNex.Core.Localization.UiLocaleHelper;
+using GarbeNex.Core.Localization;
 
 // GIF のブロック列を走査し、Comment 拡張（0x21 0xFE）を読み書きします。
 // コメントは UTF-8 として 255 バイト以下のサブブロックに分割して書き込み、
@@ -51,7 +51,7 @@ internal static class GifCommentCodec
         // The trailer must be the last byte; a file with trailing bytes after 0x3B is rejected
         // rather than altered.
         if (trailer < 0 || stripped[trailer] != 0x3B)
-            throw new CorruptMediaContainerException(Ses.Pick("GIF トレーラがありません", "The GIF trailer is missing."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick("GIF トレーラがありません", "The GIF trailer is missing."));
 
         var ms = new MemoryStream();
         ms.Write(stripped, 0, trailer);
@@ -99,7 +99,7 @@ internal static class GifCommentCodec
     private static IEnumerable<(int start, int dataStart, int end)> EnumerateBlocks(byte[] gif)
     {
         if (gif.Length < 13 || gif[0] != 0x47 || gif[1] != 0x49 || gif[2] != 0x46)
-            throw new CorruptMediaContainerException(Ses.Pick("GIF ヘッダがありません", "The GIF header is missing."));
+            throw new CorruptMediaContainerException(UiLocaleHelper.Pick("GIF ヘッダがありません", "The GIF header is missing."));
 
         // The header starts "GIF"; its version bytes are not checked.
         int pos = 13;                         // Header(6) + LSD(7)
@@ -116,7 +116,7 @@ internal static class GifCommentCodec
             if (b == 0x21)                             // 拡張ブロック
             {
                 if (pos + 2 > gif.Length)
-                    throw new CorruptMediaContainerException(Ses.Pick("GIF 拡張ブロックが途中で切れています", "The GIF extension block is truncated."));
+                    throw new CorruptMediaContainerException(UiLocaleHelper.Pick("GIF 拡張ブロックが途中で切れています", "The GIF extension block is truncated."));
                 pos += 2;                              // 導入子とラベル
                 int dataStart = pos;
                 pos = SkipSubBlocks(gif, pos);
@@ -127,7 +127,7 @@ internal static class GifCommentCodec
             {
                 pos += 10;                             // Separator(1)+位置とサイズ(8)+Packed(1)
                 if (pos > gif.Length)
-                    throw new CorruptMediaContainerException(Ses.Pick("GIF 画像記述子が途中で切れています", "The GIF image descriptor is truncated."));
+                    throw new CorruptMediaContainerException(UiLocaleHelper.Pick("GIF 画像記述子が途中で切れています", "The GIF image descriptor is truncated."));
                 // Byte 9 of the image descriptor is its packed field; a local colour table follows
                 // it with the same size rule as the global one.
                 if ((gif[intro + 9] & 0x80) != 0)
@@ -140,7 +140,7 @@ internal static class GifCommentCodec
             }
             else
             {
-                throw new CorruptMediaContainerException(Ses.Pick($"GIF の不明ブロック (0x{b:X2})", $"Unknown GIF block (0x{b:X2})."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick($"GIF の不明ブロック (0x{b:X2})", $"Unknown GIF block (0x{b:X2})."));
             }
         }
     }
@@ -156,6 +156,6 @@ internal static class GifCommentCodec
             if (len == 0) return pos;
             pos += len;
         }
-        throw new CorruptMediaContainerException(Ses.Pick("GIF サブブロックが途中で切れています", "The GIF sub-block is truncated."));
+        throw new CorruptMediaContainerException(UiLocaleHelper.Pick("GIF サブブロックが途中で切れています", "The GIF sub-block is truncated."));
     }
 }

@@ -1,6 +1,6 @@
 namespace GarbeNex.Core.Engine.Media.Containers;
 
-using Ses = GarbeNex.Core.Localization.UiLocaleHelper;
+using GarbeNex.Core.Localization;
 
 // IPTC IIM のデータセットと Photoshop IRB の 8BIM リソースブロックの読み書き。
 //
@@ -41,9 +41,9 @@ internal static class IptcBlockCodec
             // A set high bit in the length field marks the extended form, which cannot be read as
             // a two-byte length.
             if ((iim[pos + 3] & 0x80) != 0)
-                throw new CorruptMediaContainerException(Ses.Pick("IPTC 拡張長データセットは未対応です", "IPTC extended-length datasets are not supported."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("IPTC 拡張長データセットは未対応です", "IPTC extended-length datasets are not supported."));
             if (pos + 5 + length > iim.Length)
-                throw new CorruptMediaContainerException(Ses.Pick("IPTC データセット長が不正です", "The IPTC dataset length is invalid."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("IPTC データセット長が不正です", "The IPTC dataset length is invalid."));
 
             list.Add(new Dataset(record, number, iim.AsSpan(pos + 5, length).ToArray()));
             pos += 5 + length;
@@ -60,7 +60,7 @@ internal static class IptcBlockCodec
             // 32767 is the largest value for the standard two-byte length with the high bit clear,
             // so ParseIim can read back everything written here.
             if (d.Value.Length > 32767)
-                throw new CorruptMediaContainerException(Ses.Pick("IPTC データセットが長すぎます", "The IPTC dataset is too long."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("IPTC データセットが長すぎます", "The IPTC dataset is too long."));
             ms.WriteByte(0x1C);
             ms.WriteByte(d.Record);
             ms.WriteByte(d.Number);
@@ -141,13 +141,13 @@ internal static class IptcBlockCodec
             pos += 6 + nameField;
 
             if (pos + 4 > payload.Length)
-                throw new CorruptMediaContainerException(Ses.Pick("8BIM リソースが途中で切れています", "The 8BIM resource is truncated."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("8BIM リソースが途中で切れています", "The 8BIM resource is truncated."));
             // The size is big-endian; a value with the top bit set comes out negative and is
             // rejected.
             int size = (payload[pos] << 24) | (payload[pos + 1] << 16) | (payload[pos + 2] << 8) | payload[pos + 3];
             pos += 4;
             if (size < 0 || size > payload.Length - pos)
-                throw new CorruptMediaContainerException(Ses.Pick("8BIM リソースサイズが不正です", "The 8BIM resource size is invalid."));
+                throw new CorruptMediaContainerException(UiLocaleHelper.Pick("8BIM リソースサイズが不正です", "The 8BIM resource size is invalid."));
             pos += size;
             if (size % 2 == 1) pos++;                             // データは偶数長にパディング
 
