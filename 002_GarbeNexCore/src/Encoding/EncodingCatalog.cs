@@ -198,11 +198,10 @@ public static class EncodingCatalog
         {
             // UTF-8 is forced into the saved set here just as GetSelected forces it into the
             // candidates.
-            var stored = new HashSet<int>(saved)
+            return new HashSet<int>(saved)
             {
                 65001,
             };
-            return stored;
         }
         var preset = GetLanguagePresetCodePages(osUiCulture);
         return preset is null ? null : new HashSet<int>(preset);

@@ -45,8 +45,7 @@ public static class FileEnumerator
 			if (!IsInternalWorkFile(item) && hashSet.Add(item))
 			{
 				yield return item;
-				int num = yielded + 1;
-				yielded = num;
+				yielded++;
 				// A MaxFiles of zero or less means no limit. The count covers only files actually
 				// returned, after skips and duplicates.
 				if (options.MaxFiles > 0 && yielded >= options.MaxFiles)
@@ -134,8 +133,7 @@ public static class FileEnumerator
 				// An unreadable folder or a bad pattern skips just that pattern; the walk goes on.
 				continue;
 			}
-			string[] array = arr;
-			foreach (string file in array)
+			foreach (string file in arr)
 			{
 				yield return file;
 			}
@@ -156,8 +154,7 @@ public static class FileEnumerator
 			// from this folder still stand.
 			yield break;
 		}
-		string[] array2 = subDirs;
-		foreach (string sub in array2)
+		foreach (string sub in subDirs)
 		{
 			ct.ThrowIfCancellationRequested();
 			string name = Path.GetFileName(sub);

@@ -15,8 +15,7 @@ public static class FilePatternParser
 		}
 		string[] split = pattern.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
 		List<string> list = new List<string>(split.Length);
-		string[] array = split;
-		foreach (string item in array)
+		foreach (string item in split)
 		{
 			string trimmed = item.Trim();
 			// Drops pieces that contain only spaces, such as the one in "*.txt; ;*.log", since

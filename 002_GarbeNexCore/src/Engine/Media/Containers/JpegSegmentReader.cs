@@ -144,8 +144,7 @@ internal sealed class JpegSegmentReader
             if (segment.Marker == 0xE1 && StartsWith(segment.Payload, XmpHeader))
             {
                 // The XMP header ends with a NUL byte, so the packet starts right after it.
-                var packet = segment.Payload.AsSpan(XmpHeader.Length);
-                return packet.ToArray();
+                return segment.Payload.AsSpan(XmpHeader.Length).ToArray();
             }
         }
         return null;

@@ -110,11 +110,10 @@ internal static class RiffChunkReader
         }
 
         var newSize = (uint)(written - 8);
-        var tailStart = segmentEnd;
-        if (tailStart < fileLength)
+        if (segmentEnd < fileLength)
         {
             // 先頭セグメント以降のデータ (後続の RIFF セグメントなど) をそのままコピーする。
-            IsobmffMetaEditor.CopyRange(input, tailStart, fileLength - tailStart, output);
+            IsobmffMetaEditor.CopyRange(input, segmentEnd, fileLength - segmentEnd, output);
         }
 
         // 先頭 RIFF チャンクのサイズを書き換える。

@@ -252,14 +252,14 @@ public sealed class ImageMetadataProvider : IMediaMetadataProvider
                 else if (dir is XmpDirectory xmpDir && xmpDir.XmpMeta is { } xmp)
                 {
                     // XMP は XmpCore で dc:title（言語別テキスト）と dc:subject（配列）を参照する。
-                    meta.Title ??= Normalize(xmp.GetLocalizedText("http://purl.org/dc/elements/1.1/", "title", null, "x-default")?.Value);
+                    meta.Title ??= Normalize(xmp.GetLocalizedText(Dc, "title", null, "x-default")?.Value);
                     if (meta.Keywords.Count == 0)
                     {
-                        int n = xmp.CountArrayItems("http://purl.org/dc/elements/1.1/", "subject");
+                        int n = xmp.CountArrayItems(Dc, "subject");
                         // XMP array indices are 1-based, so the loop runs 1..n inclusive.
                         for (int i = 1; i <= n; i++)
                         {
-                            var it = xmp.GetArrayItem("http://purl.org/dc/elements/1.1/", "subject", i)?.Value;
+                            var it = xmp.GetArrayItem(Dc, "subject", i)?.Value;
                             if (!string.IsNullOrEmpty(it)) meta.Keywords.Add(it!);
                         }
                     }
