@@ -36,7 +36,7 @@ public static class BinaryReplaceContextFactory
         var substCodePage  = ExtractCodePage(substOpt)  ?? fallbackCodePage;
 
         // ワイルドカードを最長一致でマッチさせるか
-        var multiByte  = searchOpt.Contains("[WC最長ﾏｯﾁ]");
+        var longest  = searchOpt.Contains("[WC最長ﾏｯﾁ]");
         // 検索パターンに WC、置換パターンにテンプレートが含まれるか
         var searchHasWc  = searchIsHex  && BinaryWildcardConverter.ContainsWildcard(pattern.Search);
         // Templates are honoured only when both the search and the substitution are hex, because
@@ -56,7 +56,7 @@ public static class BinaryReplaceContextFactory
                 ? BinaryWildcardConverter.ConvertReplace(pattern.Subst)
                 : default;
             var searchConv = BinaryWildcardConverter.ConvertSearch(
-                pattern.Search, multiByte, substHasTmpl ? replaceConv.NibbleSlots : null);
+                pattern.Search, longest, substHasTmpl ? replaceConv.NibbleSlots : null);
 
             // A back-reference beyond the number of search groups is rejected here, before any
             // matching, instead of expanding to an empty group at replace time.

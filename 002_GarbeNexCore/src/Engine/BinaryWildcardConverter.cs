@@ -78,8 +78,8 @@ public static class BinaryWildcardConverter
             if (c == '[')
             {
                 // A bracket class counts as exactly one byte slot, whatever its contents.
-                i = ParseCharClass(input, i, sb, slot, captureSlots, out var sk);
-                MaybeWrapNote(slot, captureSlots, sk);
+                i = ParseCharClass(input, i, sb, slot, captureSlots, out var slotKind);
+                ThrowIfCapturedSlotIsComplex(slot, captureSlots, slotKind);
                 slot++;
                 continue;
             }
@@ -115,10 +115,10 @@ public static class BinaryWildcardConverter
     /// Only a plain byte can be captured by nibble, because ranges and negations emit no h/l
     /// groups; only slots listed in captureSlots are checked.
     /// </summary>
-    private static void MaybeWrapNote(int slot, IReadOnlySet<int>? captureSlots, SlotKind sk)
+    private static void ThrowIfCapturedSlotIsComplex(int slot, IReadOnlySet<int>? captureSlots, SlotKind slotKind)
     {
         if (captureSlots is null || !captureSlots.Contains(slot)) return;
-        if (sk == SlotKind.Complex)
+        if (slotKind == SlotKind.Complex)
             throw new BinaryWildcardException(BinaryWildcardError.NibbleRefToComplexSlot, slot + 1);
     }
 

@@ -55,12 +55,12 @@ public static class HexDumpFormatter
                 if (col == 8) sb.Append(' '); // 8 バイトごとの区切り空白
 
                 int displayIndex = rowStart + col;       // pad 位置を含む表示位置
-                int reallyIndex = displayIndex - leadingPad;
+                int dataIndex = displayIndex - leadingPad;
                 // Pad slots and slots past the data both print three spaces so the hex field keeps
                 // its width.
-                if (displayIndex < totalBytes && reallyIndex >= 0)
+                if (displayIndex < totalBytes && dataIndex >= 0)
                 {
-                    sb.Append(bytes[reallyIndex].ToString("X2")).Append(' ');
+                    sb.Append(bytes[dataIndex].ToString("X2")).Append(' ');
                 }
                 else
                 {
@@ -77,14 +77,14 @@ public static class HexDumpFormatter
                 // ends with a shorter closing bar.
                 if (displayIndex >= totalBytes) break;
 
-                int reallyIndex = displayIndex - leadingPad;
-                if (reallyIndex < 0)
+                int dataIndex = displayIndex - leadingPad;
+                if (dataIndex < 0)
                 {
                     sb.Append(' ');
                 }
                 else
                 {
-                    byte b = bytes[reallyIndex];
+                    byte b = bytes[dataIndex];
                     // Only printable ASCII 0x20 to 0x7E is shown; every other byte becomes '.'.
                     sb.Append(b is >= 0x20 and <= 0x7E ? (char)b : '.');
                 }

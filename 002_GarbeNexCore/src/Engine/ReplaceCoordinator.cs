@@ -1022,28 +1022,28 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                 }
 
                 // TunedReplace v6.9.0 / v9.2.0: Enhance CodePage / BOM extraction (matches v10.2.1 interactive track)
-                var (enhanceCpAsync, enhanceBomAsync) = ExtractEnhanceCodePageAndBom(textPatterns);
+                var (enhanceCp, enhanceBom) = ExtractEnhanceCodePageAndBom(textPatterns);
                 // The last valid Enhance tag wins the code page. Otherwise the detected code page
                 // is kept. With manual detection the manual BOM toggle replaces the BOM found in
                 // the input.
-                var finalCpAsync = enhanceCpAsync ?? detected;
+                var finalCp = enhanceCp ?? detected;
                 var preserve = options.EncodingSettings?.DetectionMode == Models.Settings.DetectionMode.Manual
                     ? options.EncodingSettings.ManualCodePageWithBom
                     : inputWithBom;
-                var finalWithBomAsync = enhanceBomAsync ?? preserve;
-                outputCodePage = finalCpAsync;
-                outputWithBom = finalWithBomAsync;
+                var finalWithBom = enhanceBom ?? preserve;
+                outputCodePage = finalCp;
+                outputWithBom = finalWithBom;
 
                 // v10.2.1: encoding-only changes also count as a change.
-                var encodingChangedAsync = finalCpAsync != detected
-                    || finalWithBomAsync != inputWithBom;
+                var encodingChanged = finalCp != detected
+                    || finalWithBom != inputWithBom;
 
                 // TunedReplace v9.2.0: SaveOutputFiles=false counts only (file untouched).
-                if (!textSkipped && (textChanged || encodingChangedAsync))
+                if (!textSkipped && (textChanged || encodingChanged))
                 {
                     if (options.SaveOutputFiles)
                     {
-                        await WriteTextWithIoLimitAsync(file, loadText, finalCpAsync, finalWithBomAsync, options, ioSem, ct);
+                        await WriteTextWithIoLimitAsync(file, loadText, finalCp, finalWithBom, options, ioSem, ct);
                         // The file has already been overwritten at this point, so the binary step
                         // below runs without cancellation. Stopping now would leave a file that
                         // has the text changes but not the binary ones.

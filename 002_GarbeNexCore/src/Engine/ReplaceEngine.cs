@@ -251,11 +251,11 @@ namespace GarbeNex.Core.Engine
         /// </summary>
         private static string BuildWildcardPattern(ReplaceContext context)
         {
-            bool savant = context.SearchOpt.Contains("[WC最長ﾏｯﾁ]");
-            string pattern = WildcardConverter.Convert(context.SearchString, savant);
+            bool longest = context.SearchOpt.Contains("[WC最長ﾏｯﾁ]");
+            string pattern = WildcardConverter.Convert(context.SearchString, longest);
             // [WCゼロ長除外] 時: 空文字に一致するパターンは
             // 最長一致版で作り直し、ゼロ幅マッチを構築時に防ぐ。
-            if (savant || !context.SearchOpt.Contains("[WCゼロ長除外]"))
+            if (longest || !context.SearchOpt.Contains("[WCゼロ長除外]"))
             {
                 return pattern;
             }

@@ -23,9 +23,9 @@ public static class LineEndingHelper
 		int crlf = (text.Length - text.Replace("\r\n", "").Length) / 2;
 		// CRLF pairs become a single placeholder character so that the counts below see only lone
 		// CR and lone LF. Any NUL already in the text is not counted.
-		string step2 = text.Replace("\r\n", "\0");
-		int cr = step2.Length - step2.Replace("\r", "").Length;
-		int lf = step2.Length - step2.Replace("\n", "").Length;
+		string crlfCollapsed = text.Replace("\r\n", "\0");
+		int cr = crlfCollapsed.Length - crlfCollapsed.Replace("\r", "").Length;
+		int lf = crlfCollapsed.Length - crlfCollapsed.Replace("\n", "").Length;
 		return new LineEndingCount(crlf, cr, lf);
 	}
 

@@ -15,9 +15,9 @@ public static class UiLocaleHelper
         // An empty code counts as not Japanese. Matching is by prefix, so "ja" and "ja-JP" both
         // match.
         var code = cultureCode ?? CultureInfo.CurrentUICulture.Name;
-        var orig = !string.IsNullOrEmpty(code) && code.StartsWith("ja", StringComparison.OrdinalIgnoreCase);
+        var isJapanese = !string.IsNullOrEmpty(code) && code.StartsWith("ja", StringComparison.OrdinalIgnoreCase);
         // The test switch flips the result, so every Pick call shows the other language.
-        return InvertForTesting ? !orig : orig;
+        return InvertForTesting ? !isJapanese : isJapanese;
     }
 
     public static string Pick(string ja, string en) => IsJapaneseUiLocale() ? ja : en;
@@ -51,24 +51,24 @@ public static class UiLocaleHelper
     {
         // Order of sources: test override first, then the startup snapshot, then
         // InstalledUICulture.
-        string two;
+        string isoLanguage;
         if (!string.IsNullOrEmpty(OsLocaleOverrideForTesting))
         {
             // If the name is not a valid culture, the raw string is used, so a bare "ja" still
             // matches.
-            try { two = new CultureInfo(OsLocaleOverrideForTesting).TwoLetterISOLanguageName; }
-            catch { two = OsLocaleOverrideForTesting; }
+            try { isoLanguage = new CultureInfo(OsLocaleOverrideForTesting).TwoLetterISOLanguageName; }
+            catch { isoLanguage = OsLocaleOverrideForTesting; }
         }
         else if (!string.IsNullOrEmpty(_osUiCultureSnapshot))
         {
-            try { two = new CultureInfo(_osUiCultureSnapshot).TwoLetterISOLanguageName; }
-            catch { two = _osUiCultureSnapshot; }
+            try { isoLanguage = new CultureInfo(_osUiCultureSnapshot).TwoLetterISOLanguageName; }
+            catch { isoLanguage = _osUiCultureSnapshot; }
         }
         else
         {
-            two = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
+            isoLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
         }
-        return string.Equals(two, "ja", StringComparison.OrdinalIgnoreCase);
+        return string.Equals(isoLanguage, "ja", StringComparison.OrdinalIgnoreCase);
     }
 
     // 検証用スイッチ: 日英判定を逆転させる。初期値は環境変数から取る。

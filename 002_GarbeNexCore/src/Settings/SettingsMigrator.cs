@@ -56,23 +56,23 @@ public static class SettingsMigrator
                 appearance["customTheme1"] is null)
             {
                 // textPrimary → textUi / textMono / textSearchReplace に継承
-                if (oldCustom["textPrimary"] is { } legTp)
+                if (oldCustom["textPrimary"] is { } textPrimaryNode)
                 {
                     // textPrimary is copied into each of the three split text keys, but only where
                     // that key is not already set, and is then removed.
-                    var tp = legTp.GetValue<string>();
-                    if (oldCustom["textUi"] is null)             oldCustom["textUi"] = tp;
-                    if (oldCustom["textMono"] is null)           oldCustom["textMono"] = tp;
-                    if (oldCustom["textSearchReplace"] is null)  oldCustom["textSearchReplace"] = tp;
+                    var textPrimary = textPrimaryNode.GetValue<string>();
+                    if (oldCustom["textUi"] is null)             oldCustom["textUi"] = textPrimary;
+                    if (oldCustom["textMono"] is null)           oldCustom["textMono"] = textPrimary;
+                    if (oldCustom["textSearchReplace"] is null)  oldCustom["textSearchReplace"] = textPrimary;
                     oldCustom.Remove("textPrimary");
                 }
 
                 // success → unsaved に継承
-                if (oldCustom["success"] is { } legSuc)
+                if (oldCustom["success"] is { } successNode)
                 {
                     // The old success colour carries over as unsaved, and success is dropped even
                     // when unsaved already existed.
-                    if (oldCustom["unsaved"] is null)  oldCustom["unsaved"]  = legSuc.GetValue<string>();
+                    if (oldCustom["unsaved"] is null)  oldCustom["unsaved"]  = successNode.GetValue<string>();
                     oldCustom.Remove("success");
                 }
 
@@ -111,8 +111,8 @@ public static class SettingsMigrator
         }
 
         // The retired editBinaryMedia double-click action is mapped to openInGarbeNex.
-        if (root["files"] is JsonObject filesV5 && filesV5["doubleClickAction"]?.GetValue<string>() == "editBinaryMedia")
-            filesV5["doubleClickAction"] = "openInGarbeNex";
+        if (root["files"] is JsonObject files && files["doubleClickAction"]?.GetValue<string>() == "editBinaryMedia")
+            files["doubleClickAction"] = "openInGarbeNex";
 
         // This check comes after the rewrites, so a version below 1 throws only once the DOM has
         // already been changed.
@@ -127,22 +127,22 @@ public static class SettingsMigrator
     {
         // Each extended key falls back to an existing main colour, for example textBoxFg to
         // textSearchReplace, then to textMono. If no source exists, the key stays unset.
-        string? GetParent(string k) => slot[k]?.GetValue<string>();
+        string? GetColor(string k) => slot[k]?.GetValue<string>();
         void Fill(string key, string? parentVal) { if (slot[key] is null && parentVal is not null) slot[key] = parentVal; }
 
-        Fill("textBoxBg",             GetParent("panel"));
-        Fill("textBoxFg",             GetParent("textSearchReplace") ?? GetParent("textMono"));
-        Fill("buttonBg",              GetParent("panel"));
-        Fill("buttonFg",              GetParent("textUi"));
+        Fill("textBoxBg",             GetColor("panel"));
+        Fill("textBoxFg",             GetColor("textSearchReplace") ?? GetColor("textMono"));
+        Fill("buttonBg",              GetColor("panel"));
+        Fill("buttonFg",              GetColor("textUi"));
         Fill("buttonColoredFg",       "#FFFFFF");
-        Fill("gridHeaderBg",          GetParent("background"));
-        Fill("gridHeaderFg",          GetParent("textSecondary"));
-        Fill("gridDataBg",            GetParent("panel"));
-        Fill("gridSelBg",             GetParent("selectionBackground"));
-        Fill("gridSelFg",             GetParent("textUi"));
-        Fill("gridLine",              GetParent("border"));
-        Fill("checkMark",             GetParent("accent"));
-        Fill("checkBorder",           GetParent("borderEmphasis"));
+        Fill("gridHeaderBg",          GetColor("background"));
+        Fill("gridHeaderFg",          GetColor("textSecondary"));
+        Fill("gridDataBg",            GetColor("panel"));
+        Fill("gridSelBg",             GetColor("selectionBackground"));
+        Fill("gridSelFg",             GetColor("textUi"));
+        Fill("gridLine",              GetColor("border"));
+        Fill("checkMark",             GetColor("accent"));
+        Fill("checkBorder",           GetColor("borderEmphasis"));
     }
 
     /// <summary>差分色 6 色の不足分を、panel 色の明暗に応じた既定値で補完する。</summary>

@@ -27,23 +27,23 @@ public static class PatternCsvSerializer
         // The flag is true when the UI locale is not Japanese, and true selects the English
         // header, method labels and option tags. Parse accepts both, so a serialized clipboard
         // round-trips whichever locale wrote it.
-        var ja = !UiLocaleHelper.IsJapaneseUiLocale(null);
+        var toEnglish = !UiLocaleHelper.IsJapaneseUiLocale(null);
         if (includeHeader)
         {
             // Header - Japanese or English per UI locale.
-            sb.Append(EscapeField(ja ? "Checkbox" : "チェックボックス"));
+            sb.Append(EscapeField(toEnglish ? "Checkbox" : "チェックボックス"));
             sb.Append('\t');
-            sb.Append(EscapeField(ja ? "Method" : "置換方法"));
+            sb.Append(EscapeField(toEnglish ? "Method" : "置換方法"));
             sb.Append('\t');
-            sb.Append(EscapeField(ja ? "Comment" : "コメント"));
+            sb.Append(EscapeField(toEnglish ? "Comment" : "コメント"));
             sb.Append('\t');
-            sb.Append(EscapeField(ja ? "Search String" : "検索文字列"));
+            sb.Append(EscapeField(toEnglish ? "Search String" : "検索文字列"));
             sb.Append('\t');
-            sb.Append(EscapeField(ja ? "Replace String" : "置換文字列"));
+            sb.Append(EscapeField(toEnglish ? "Replace String" : "置換文字列"));
             sb.Append('\t');
-            sb.Append(EscapeField(ja ? "Search Options" : "検索ｵﾌﾟｼｮﾝ"));
+            sb.Append(EscapeField(toEnglish ? "Search Options" : "検索ｵﾌﾟｼｮﾝ"));
             sb.Append('\t');
-            sb.Append(EscapeField(ja ? "Replace Options" : "置換ｵﾌﾟｼｮﾝ"));
+            sb.Append(EscapeField(toEnglish ? "Replace Options" : "置換ｵﾌﾟｼｮﾝ"));
         }
 
         // Without a header, the first pattern must not start with a line break. With a header,
@@ -59,7 +59,7 @@ public static class PatternCsvSerializer
             sb.Append(EscapeField(p.Run ? "ON" : "OFF"));
             sb.Append('\t');
             // 置換方法 - Japanese or English per UI locale; both are accepted on read.
-            sb.Append(EscapeField(ja ? TypeToEnLabel(p.Type) : TypeToVbLabel(p.Type)));
+            sb.Append(EscapeField(toEnglish ? TypeToEnLabel(p.Type) : TypeToVbLabel(p.Type)));
             sb.Append('\t');
             sb.Append(EscapeField(p.Comment));
             sb.Append('\t');
@@ -69,9 +69,9 @@ public static class PatternCsvSerializer
             sb.Append('\t');
             // Option tags are written in the same language as the header, so the whole output uses
             // one notation.
-            sb.Append(EscapeField(OptionTagMapping.Normalize(p.SearchOpt, ja)));
+            sb.Append(EscapeField(OptionTagMapping.Normalize(p.SearchOpt, toEnglish)));
             sb.Append('\t');
-            sb.Append(EscapeField(OptionTagMapping.Normalize(p.SubstOpt, ja)));
+            sb.Append(EscapeField(OptionTagMapping.Normalize(p.SubstOpt, toEnglish)));
             first = false;
         }
 
@@ -130,10 +130,9 @@ public static class PatternCsvSerializer
                     if (isJaHeader || isEnHeader) continue;
                 }
 
-                var firstNormalized = firstCell;
                 // A first row starting with "Run" (in any case) is taken as a header and also
                 // switches to the swapped column order for every following row.
-                if (string.Equals(firstNormalized, "Run", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(firstCell, "Run", StringComparison.OrdinalIgnoreCase))
                 {
                     optIndex = 4;
                     substIndex = 5;

@@ -135,11 +135,11 @@ public static class PatternValidator
                 // Binary row: the [16進数入力] option enables hex input per side; wildcards and templates are checked separately.
                 string searchOptJa = OptionTagMapping.Normalize(p.SearchOpt, toEnglish: false);
                 string substOptJa = OptionTagMapping.Normalize(p.SubstOpt, toEnglish: false);
-                bool searchModeWc = searchOptJa.Contains("[16進数入力]", StringComparison.Ordinal);
-                bool substModeWc = substOptJa.Contains("[16進数入力]", StringComparison.Ordinal);
-                bool searchIsWc = searchModeWc && BinaryWildcardConverter.ContainsWildcard(p.Search);
+                bool searchIsHex = searchOptJa.Contains("[16進数入力]", StringComparison.Ordinal);
+                bool substIsHex = substOptJa.Contains("[16進数入力]", StringComparison.Ordinal);
+                bool searchIsWc = searchIsHex && BinaryWildcardConverter.ContainsWildcard(p.Search);
                 // A template in the replacement only counts when both sides are in hex mode.
-                bool substIsTemplate = searchModeWc && substModeWc
+                bool substIsTemplate = searchIsHex && substIsHex
                     && BinaryWildcardConverter.ContainsTemplate(p.Subst);
 
                 if (searchIsWc || substIsTemplate)
@@ -148,8 +148,8 @@ public static class PatternValidator
                     // is not bare two-digit tokens.
                     var wcResult = ValidateBinaryWildcard(p.Search, p.Subst, searchOptJa, substIsTemplate, rowNumber);
                     if (!wcResult.Success) return wcResult;
-                    // v6.8.3-fix3: インテ時 substModeWc は検証を撤廃、ﾊﾞｲﾅﾘ時は従来通り独立検証する。
-                    if (!substIsTemplate && substModeWc)
+                    // v6.8.3-fix3: インテ時 substIsHex は検証を撤廃、ﾊﾞｲﾅﾘ時は従来通り独立検証する。
+                    if (!substIsTemplate && substIsHex)
                     {
                         // A template replacement is not checked here; its syntax is checked inside
                         // ValidateBinaryWildcard instead.
@@ -159,14 +159,14 @@ public static class PatternValidator
                 }
                 else
                 {
-                    if (searchModeWc)
+                    if (searchIsHex)
                     {
                         // A hex search must have at least one token; a hex replacement may be
                         // blank, which presumably means deletion.
                         var searchResult = ValidateHexInput(p.Search, rowNumber, isSearch: true, blankOk: false);
                         if (!searchResult.Success) return searchResult;
                     }
-                    if (substModeWc)
+                    if (substIsHex)
                     {
                         var substResult = ValidateHexInput(p.Subst, rowNumber, isSearch: false, blankOk: true);
                         if (!substResult.Success) return substResult;
@@ -221,9 +221,8 @@ public static class PatternValidator
     {
         try
         {
-            // This flag comes from the longest-match search option and is passed on as the backref
-            // switch.
-            bool wildcardBackref = searchOptJa.Contains("[WC最長ﾏｯﾁ]", StringComparison.Ordinal);
+            // This flag comes from the longest-match search option.
+            bool longest = searchOptJa.Contains("[WC最長ﾏｯﾁ]", StringComparison.Ordinal);
             BinaryWildcardConverter.ReplaceConversion replaceConv =
                 substIsTemplate
                     ? BinaryWildcardConverter.ConvertReplace(subst)
@@ -233,7 +232,7 @@ public static class PatternValidator
             BinaryWildcardConverter.SearchConversion searchConv =
                 BinaryWildcardConverter.ConvertSearch(
                     search,
-                    wildcardBackref,
+                    longest,
                     substIsTemplate ? replaceConv.NibbleSlots : null);
             // A backref number higher than the search's group count is rejected, e.g. $3 against
             // two groups.

@@ -246,11 +246,11 @@ public sealed class DocxReplacer : IDocumentReplacer
         var runs = EnumerateLogicalAtoms(p, settings).Select(a => a.Run).ToList();
         OfficeStructureGuard.EnsureAtomCountMatches(runs.Count, text.Length, false);
 
-        bool anyChained = false;
+        bool anyChanged = false;
         foreach (var (index, length, sub) in replacements.OrderByDescending(e => e.Index))
         {
             if (!string.Equals(text.Substring(index, length), sub, StringComparison.Ordinal))
-                anyChained = true;
+                anyChanged = true;
 
             if (sub.Length > 0)
             {
@@ -273,7 +273,7 @@ public sealed class DocxReplacer : IDocumentReplacer
             for (int i = index; i < index + length; i++) runs[i].Remove();
         }
         CoalesceRuns(p);
-        return (replacements.Count, anyChained);
+        return (replacements.Count, anyChanged);
     }
 
     private (int count, bool changed) ApplyEnhanceToParagraph(Paragraph p, PatternEntry pattern,

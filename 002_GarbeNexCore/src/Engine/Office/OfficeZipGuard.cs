@@ -26,7 +26,7 @@ namespace GarbeNex.Core.Engine.Office
         public static void ThrowIfDecompressionBomb(string path)
         {
             long total = 0;
-            long maxEntry = 0;
+            long totalCompressed = 0;
             try
             {
                 using ZipArchive archive = ZipFile.OpenRead(path);
@@ -34,7 +34,7 @@ namespace GarbeNex.Core.Engine.Office
                 {
                     // These are the sizes the central directory declares, summed over all entries.
                     total += entry.Length;
-                    maxEntry += entry.CompressedLength;   // total compressed size, not the max single entry (the name is historical)
+                    totalCompressed += entry.CompressedLength;
                 }
             }
             catch (System.Exception ex) when (ex is InvalidDataException or IOException or System.UnauthorizedAccessException)
@@ -46,7 +46,7 @@ namespace GarbeNex.Core.Engine.Office
 
             // Integer division: 400 MB over 2 MB gives exactly 200, which passes; the zero check
             // avoids dividing by zero when every entry is empty.
-            if (total > MaxUncompressedBytes || (maxEntry > 0 && total / maxEntry > MaxCompressionRatio))
+            if (total > MaxUncompressedBytes || (totalCompressed > 0 && total / totalCompressed > MaxCompressionRatio))
             {
                 long mb = MaxUncompressedBytes / (1024 * 1024);
                 throw new OfficeDecompressionBombException(UiLocaleHelper.Pick(

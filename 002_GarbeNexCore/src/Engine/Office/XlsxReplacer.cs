@@ -92,10 +92,9 @@ public sealed class XlsxReplacer(ReplaceEngine engine) : IDocumentReplacer
             // threadedComments parts directly.
             if (hasThreadedComments && (settings.ReplaceExcelComments))
             {
-                var commentPath = tempPath!;
                 // Raises the per-part character limit to 64 * 1024 * 1024, about 67 million
                 // characters, so large comment parts still load.
-                using (var doc = SpreadsheetDocument.Open(commentPath, true, new OpenSettings { MaxCharactersInPart = 64 * 1024 * 1024 }))
+                using (var doc = SpreadsheetDocument.Open(tempPath!, true, new OpenSettings { MaxCharactersInPart = 64 * 1024 * 1024 }))
                 {
                     for (var i = 0; i < textPatterns.Count; i++)
                     {
@@ -260,11 +259,11 @@ public sealed class XlsxReplacer(ReplaceEngine engine) : IDocumentReplacer
         {
             // Each of the three sections is checked for odd, even and first-page text, giving up
             // to nine strings for each header or footer.
-            var nx = new[] { XLHFOccurrence.OddPages, XLHFOccurrence.EvenPages, XLHFOccurrence.FirstPage };
+            var occurrences = new[] { XLHFOccurrence.OddPages, XLHFOccurrence.EvenPages, XLHFOccurrence.FirstPage };
             var items = new[] { x.Left, x.Center, x.Right };
             foreach (var item in items)
             {
-                foreach (var occ in nx)
+                foreach (var occ in occurrences)
                 {
                     var t = item.GetText(occ);
                     if (string.IsNullOrEmpty(t))

@@ -287,7 +287,7 @@ internal static class IsobmffMetaEditor
                 metaFound = true;
                 output.Add(MutateIlstMeta(child, edits, removeLocation));
             }
-            else if (childType == 0xA978797A && removeLocation) // 従来形式の ©xyz
+            else if (childType == GpsType && removeLocation) // 従来形式の ©xyz
             {
                 // The classic-form ©xyz sits directly under udta, not in ilst, and is dropped
                 // whenever location removal is asked.
@@ -478,7 +478,7 @@ internal static class IsobmffMetaEditor
             if (Math.Abs(meta.Location.Latitude) > 90 || Math.Abs(meta.Location.Longitude) > 180)
                 throw new MediaEditException(UiLocaleHelper.Pick($"緯度・経度が範囲外です ({meta.Location.Latitude}, {meta.Location.Longitude})", $"The latitude/longitude is out of range ({meta.Location.Latitude}, {meta.Location.Longitude})."));
 
-            AddText(edits, 0xA978797A, FormatIso6709(meta.Location));
+            AddText(edits, GpsType, FormatIso6709(meta.Location));
         }
 
         AddNumberPair(edits, 0x74726B6E, meta.Track, 2);  // trkn (末尾 2 バイト)
@@ -495,12 +495,12 @@ internal static class IsobmffMetaEditor
         if (value.Length == 0) { edits.Add((type, null)); return; } // 空文字は削除
         byte[] b = Encoding.UTF8.GetBytes(value);
         // data ペイロード: type=1 (UTF-8) + locale 0 + 本文
-        byte[] value_ = new byte[8 + b.Length];
+        byte[] payload = new byte[8 + b.Length];
         // Byte 3 is the low byte of the big-endian well-known type, which is 1 for UTF-8. Bytes 4
         // to 7 hold the locale, which stays 0.
-        value_[3] = 1;
-        b.CopyTo(value_, 8);
-        edits.Add((type, value_));
+        payload[3] = 1;
+        b.CopyTo(payload, 8);
+        edits.Add((type, payload));
     }
 
     /// <summary>番号ペア (trkn / disk)。"1/10" または "1" を受け付ける。</summary>
@@ -519,11 +519,11 @@ internal static class IsobmffMetaEditor
         // The payload has 8 bytes of type/locale, then 6 bytes of pair data, then trailing
         // padding. Example: "3/12" gives bytes 10-11 = 00 03 and 12-13 = 00 0C. Values above 65535
         // keep only their low 16 bits.
-        byte[] value_ = new byte[14 + trailingBytes];
-        value_[9] = 0;
-        value_[10] = (byte)(index >> 8); value_[11] = (byte)index;
-        value_[12] = (byte)(total >> 8); value_[13] = (byte)total;
-        edits.Add((type, value_));
+        byte[] payload = new byte[14 + trailingBytes];
+        payload[9] = 0;
+        payload[10] = (byte)(index >> 8); payload[11] = (byte)index;
+        payload[12] = (byte)(total >> 8); payload[13] = (byte)total;
+        edits.Add((type, payload));
     }
 
     private static byte[]? FindTopLevel(byte[] file, uint type)
@@ -617,8 +617,7 @@ internal static class IsobmffMetaEditor
                         {
                             if (TypeOf(data) == 0x64617461 && data.Length >= 8) // 'data'
                             {
-                                Span<byte> payload = data.AsSpan(8);
-                                return payload.ToArray();
+                                return data.AsSpan(8).ToArray();
                             }
                         }
                     }
@@ -652,7 +651,7 @@ internal static class IsobmffMetaEditor
 
     /// <summary>ilst 内の ©xyz の ISO 6709 文字列を返す</summary>
     public static string? ReadIlstXyz(byte[] file)
-        => ReadIlstText(file, 0xA978797A);
+        => ReadIlstText(file, GpsType);
 
     /// <summary>従来 QuickTime 形式の udta 配下 ©xyz (2 バイト長 + 2 バイト言語 + 文字列) を返す</summary>
     public static string? ReadClassicUdtaXyz(byte[] file)
@@ -665,7 +664,7 @@ internal static class IsobmffMetaEditor
             if (TypeOf(child) != 0x75647461) continue; // 'udta'
             foreach (byte[] gps in ParseChildren(child, 8))
             {
-                if (TypeOf(gps) != 0xA978797A) continue; // ©xyz
+                if (TypeOf(gps) != GpsType) continue; // ©xyz
                 if (gps.Length < 12) continue;
                 // The string length is the 16-bit big-endian value in bytes 8-9, and the language
                 // code takes bytes 10-11. The text starts at byte 12.
@@ -686,10 +685,10 @@ internal static class IsobmffMetaEditor
         foreach (byte[] child in ParseChildren(mov, 8))
         {
             if (TypeOf(child) != 0x6D657461) continue; // meta
-            int meta = MetaHeaderLength(child);
-            int keyIndex = FindKeyIndex(child, meta, "com.apple.quicktime.location.ISO6709");
+            int headerLen = MetaHeaderLength(child);
+            int keyIndex = FindKeyIndex(child, headerLen, "com.apple.quicktime.location.ISO6709");
             if (keyIndex <= 0) continue;
-            foreach (byte[] ils in ParseChildren(child, meta))
+            foreach (byte[] ils in ParseChildren(child, headerLen))
             {
                 if (TypeOf(ils) != 0x696C7374) continue; // ilst
                 foreach (byte[] item in ParseChildren(ils, 8))

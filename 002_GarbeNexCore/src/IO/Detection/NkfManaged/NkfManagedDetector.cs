@@ -619,16 +619,16 @@ namespace GarbeNex.Core.IO.Detection.NkfManaged
             int max = bytes.Length;
             while (ptr < max)
             {
-                int byte_ = bytes[ptr++];
+                int current = bytes[ptr++];
                 // ESC itself is not fed to the machines; the byte after it is read again as normal
                 // input.
-                if (byte_ == 0x1B)
+                if (current == 0x1B)
                 {
                     // ISO-2022-JP 系の開始シーケンス (ESC $ / ESC ( のみ)。
                     if (ptr < max)
                     {
-                        int byte_2 = bytes[ptr];
-                        if (byte_2 == '$' || byte_2 == '(')
+                        int next = bytes[ptr];
+                        if (next == '$' || next == '(')
                         {
                             _isJis = true;
                         }
@@ -638,7 +638,7 @@ namespace GarbeNex.Core.IO.Detection.NkfManaged
                 {
                     // After establishment, later bytes are still read, but only to look for ESC
                     // sequences.
-                    CodeStatus(byte_);
+                    CodeStatus(current);
                 }
             }
 
