@@ -39,12 +39,12 @@ namespace GarbeNex.App.Services
         /// Weak tables keyed by editor mark which editors are samples or already hooked; entries go
         /// away with the editor, so the flags never need clearing.
         /// </summary>
-        private static readonly ConditionalWeakTable<TextEditor, object> _sampleFaces =
+        private static readonly ConditionalWeakTable<TextEditor, object> _sampleEditors =
             new ConditionalWeakTable<TextEditor, object>();
 
-        private static readonly object SampleFaceMark = new object();
+        private static readonly object SampleEditorMark = new object();
 
-        private static bool IsSampleFace(TextEditor editor) => _sampleFaces.TryGetValue(editor, out _);
+        private static bool IsSampleEditor(TextEditor editor) => _sampleEditors.TryGetValue(editor, out _);
 
         private static readonly ConditionalWeakTable<TextEditor, object> _keyHandlerAttached =
             new ConditionalWeakTable<TextEditor, object>();
@@ -62,7 +62,7 @@ namespace GarbeNex.App.Services
         public static void RegisterAndApplyAsSample(TextEditor editor, Func<string>? textSource = null)
         {
             if (editor == null) return;
-            _sampleFaces.AddOrUpdate(editor, SampleFaceMark);
+            _sampleEditors.AddOrUpdate(editor, SampleEditorMark);
             RegisterAndApply(editor, textSource);
         }
 
@@ -437,7 +437,7 @@ namespace GarbeNex.App.Services
         private static void ApplyMarkerOptions(TextEditor editor)
         {
             if (editor?.Options == null) return;
-            bool sample = IsSampleFace(editor);
+            bool sample = IsSampleEditor(editor);
             // Sample editors always show markers so the preview stays visible regardless of the
             // user's display settings.
             editor.Options.ShowSpaces    = sample || AppServices.ShowHalfWidthSpacesEnabled;

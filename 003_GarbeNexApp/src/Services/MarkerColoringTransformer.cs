@@ -46,10 +46,10 @@ public sealed class MarkerColoringTransformer : DocumentColorizingTransformer
                 {
                     // 文字色を置き換え、太字にする
                     element.TextRunProperties.SetForegroundBrush(brush);
-                    var texType = element.TextRunProperties.Typeface;
+                    var typeface = element.TextRunProperties.Typeface;
                     element.TextRunProperties.SetTypeface(new Avalonia.Media.Typeface(
-                        texType.FontFamily, texType.Style,
-                        Avalonia.Media.FontWeight.Bold, texType.Stretch));
+                        typeface.FontFamily, typeface.Style,
+                        Avalonia.Media.FontWeight.Bold, typeface.Stretch));
                 });
             }
         }

@@ -218,7 +218,7 @@ public static class ColorThemeResolver
         // dark, because ContrastFgHex returns white text for anything it cannot parse. The
         // built-in palettes already define every diff, line-number, ruler and coord key, so these
         // TryAdd fallbacks only take effect for a custom-family dictionary.
-        bool darkBg = ContrastFgHex(dict.TryGetValue("Surface", out var srf) ? srf : "#FFFFFF") == "#FFFFFF";
+        bool darkBg = ContrastFgHex(dict.TryGetValue("Surface", out var surfaceHex) ? surfaceHex : "#FFFFFF") == "#FFFFFF";
         dict.TryAdd("DiffModifiedBg", darkBg ? "#55491A" : "#FBF0A8");
         dict.TryAdd("DiffInsertedBg", darkBg ? "#1F4426" : "#D8F0D8");
         dict.TryAdd("DiffDeletedBg", darkBg ? "#4A2626" : "#F5DADA");
@@ -237,7 +237,7 @@ public static class ColorThemeResolver
         dict.TryAdd("StateError", "#D13438");
         // This uses the same Surface test as darkBg above, so Neutral switches to the light grey
         // exactly when the diff fallbacks take their dark values.
-        bool neutralDark = ContrastFgHex(dict.TryGetValue("Surface", out var neutralSrf) ? neutralSrf : "#FFFFFF") == "#FFFFFF";
+        bool neutralDark = ContrastFgHex(dict.TryGetValue("Surface", out var neutralSurfaceHex) ? neutralSurfaceHex : "#FFFFFF") == "#FFFFFF";
         dict.TryAdd("Neutral", neutralDark ? "#A6A6A6" : "#5F5F5F");
 
         // This must run after the Saved, Unsaved, StateWarning and StateError fallbacks above.
@@ -248,20 +248,20 @@ public static class ColorThemeResolver
 
         // TextMono and TextSearchReplace follow the UI text colour unless a custom theme gives its
         // own.
-        string text = dict.TryGetValue("Text", out var mValue) ? mValue : "#1F1F1F";
+        string text = dict.TryGetValue("Text", out var textValue) ? textValue : "#1F1F1F";
         dict.TryAdd("TextMono", text);
         dict.TryAdd("TextSearchReplace", text);
 
-        string surface = dict.TryGetValue("Surface", out var tbSrf) ? tbSrf : "#FFFFFF";
-        string surfaceAlt = dict.TryGetValue("SurfaceAlt", out var hdrSrf) ? hdrSrf : "#FAFAFA";
+        string surface = dict.TryGetValue("Surface", out var surfaceValue) ? surfaceValue : "#FFFFFF";
+        string surfaceAlt = dict.TryGetValue("SurfaceAlt", out var surfaceAltValue) ? surfaceAltValue : "#FAFAFA";
         // This fallback grey applies only when TextSecondary is absent. Every palette shown here
         // defines it.
         string textSec = dict.TryGetValue("TextSecondary", out var textSecValue) ? textSecValue : "#5F5F5F";
         // The TryAdd above guarantees that TextMono exists by this point, so the fallback branch
         // here is not reached.
-        string textMono = dict.TryGetValue("TextMono", out var mValue2) ? mValue2 : text;
+        string textMono = dict.TryGetValue("TextMono", out var textMonoValue) ? textMonoValue : text;
         string border = dict.TryGetValue("Border", out var borderValue) ? borderValue : "#E5E5E5";
-        string borderEmphasis = dict.TryGetValue("BorderEmphasis", out var bemfValue) ? bemfValue : "#BDBDBD";
+        string borderEmphasis = dict.TryGetValue("BorderEmphasis", out var borderEmphasisValue) ? borderEmphasisValue : "#BDBDBD";
         string accent = dict.TryGetValue("Accent", out var accentValue) ? accentValue : "#0078D4";
         string selBg = dict.TryGetValue("SelectionBg", out var selBgValue) ? selBgValue : "#CCE6F7";
 

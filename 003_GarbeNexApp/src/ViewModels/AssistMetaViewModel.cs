@@ -185,12 +185,12 @@ public sealed partial class AssistMetaViewModel : ObservableObject
         {
             // grep 検索モードでは [ECMAScript]／[二重置換防止] は常にオフ、[改行合せ] は扱わない。
             // 行一致／非一致の行出力モードでは複数行モードをオンにしない。
-            bool grepLineT = def.GrepMode is GrepOutputMode.MatchedLines or GrepOutputMode.NonMatchedLines;
+            bool isGrepLineMode = def.GrepMode is GrepOutputMode.MatchedLines or GrepOutputMode.NonMatchedLines;
             Set("[英字大小区別無]", def.RequiresIgnoreCase);
             Set("[ﾋﾟﾘｵﾄﾞ変更]", def.RequiresSingleline);
             // The detail text uses the same rule, so the options it lists match what is applied
             // here.
-            Set("[複数行ﾓｰﾄﾞ]", def.RequiresMultiline && !grepLineT);
+            Set("[複数行ﾓｰﾄﾞ]", def.RequiresMultiline && !isGrepLineMode);
             Set("[ECMAScript]", false);
             Set("[二重置換防止]", false);
             return new RecipeApplication
@@ -232,7 +232,7 @@ public sealed partial class AssistMetaViewModel : ObservableObject
         var sb = new StringBuilder();
         bool grepMode = IsGrepRecipeMode;
         // grep 検索置換モードでは複数行モードも実際の効く／効かないと一致させる（適用式と同じ）
-        bool grepLineT = grepMode && def.GrepMode is GrepOutputMode.MatchedLines or GrepOutputMode.NonMatchedLines;
+        bool isGrepLineMode = grepMode && def.GrepMode is GrepOutputMode.MatchedLines or GrepOutputMode.NonMatchedLines;
         // Outside grep mode a replacement line is always shown. In grep mode it is shown only when
         // the output mode replaces the matched parts.
         bool hasReplace = !grepMode || def.GrepMode == GrepOutputMode.ReplaceMatchedParts;
@@ -244,7 +244,7 @@ public sealed partial class AssistMetaViewModel : ObservableObject
         // A line scope gets its own text in the grep line-output modes.
         string scope = def.LineScope switch
         {
-            RecipeLineScope.Line => grepLineT
+            RecipeLineScope.Line => isGrepLineMode
                 ? loc["AssistMetaWindow.RecipeScope.GrepLine.Text"]
                 : loc["AssistMetaWindow.RecipeScope.Line.Text"],
             RecipeLineScope.Text => loc["AssistMetaWindow.RecipeScope.Text.Text"],
@@ -274,7 +274,7 @@ public sealed partial class AssistMetaViewModel : ObservableObject
         var flagged = new List<string>();
         if (def.RequiresIgnoreCase) flagged.Add(Quote(loc["StringSetOption.CaseInsensitive.Content"]));
         if (def.RequiresSingleline) flagged.Add(Quote(loc["StringSetOption.RegexDotAll.Content"]));
-        if (def.RequiresMultiline && !grepLineT) flagged.Add(Quote(loc["StringSetOption.RegexMultiline.Content"]));  // grep 行モードはスキップ（効かないため）
+        if (def.RequiresMultiline && !isGrepLineMode) flagged.Add(Quote(loc["StringSetOption.RegexMultiline.Content"]));  // grep 行モードはスキップ（効かないため）
         // The line-ending option is listed only in regex mode, which matches BuildApplication.
         if (!grepMode && def.RequiresAutoCrlf) flagged.Add(Quote(loc["StringSetOption.MatchLineEnding.Content"]) + loc["AssistMetaWindow.RecipeOptions.BothSuffix.Text"]);
         string opts = flagged.Count == 0

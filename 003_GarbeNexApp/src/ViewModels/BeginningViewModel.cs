@@ -164,8 +164,8 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
     {
         // The error detail is itself a language key, and it is formatted only when arguments were
         // given.
-        Localization.Loc w = Localization.Loc.Instance;
-        string detail = w[result.ErrorDetail];
+        Localization.Loc loc = Localization.Loc.Instance;
+        string detail = loc[result.ErrorDetail];
         if (result.ErrorArgs is { Length: > 0 })
         {
             detail = string.Format(detail, result.ErrorArgs);
@@ -176,8 +176,8 @@ public sealed partial class BeginningViewModel : ObservableObject, IInquiryHandl
 
         string msg = result.IsWholeListError
             ? detail
-            : w["StringSet.MsgBox.PatternListError.Text"] +
-              string.Format(w["StringSet.PatternValidation.RowMessage.Format"], result.RowNumber, detail);
+            : loc["StringSet.MsgBox.PatternListError.Text"] +
+              string.Format(loc["StringSet.PatternValidation.RowMessage.Format"], result.RowNumber, detail);
 
         // A supplied resolver replaces the lookup. Otherwise the first visible BeginningWindow is
         // the owner.

@@ -239,11 +239,10 @@ public sealed partial class MainViewModel
         // 「バックアップファイル登録／追加時の設定」= ファイル登録時の初回バックアップ
         // (ファイル置換でなく、登録時に一度だけ作る既定の .bak)。
         // 設定が無効なら状態は「変更前」、有効なら「バックアップ済」。
-        var bkState = FileItemState.Before;
-        var bkIsSelected = true;
+        var state = FileItemState.Before;
         // Office, binary and media labels are shown as built. Only text-encoding labels go through
         // localization.
-        var bkDisplay = officeKind.HasValue || isBinary || isMedia ? encoding
+        var encodingDisplay = officeKind.HasValue || isBinary || isMedia ? encoding
             : LocalizeEncodingLabel(encoding);
         var bkDate = string.Empty;
         var bkError = string.Empty;
@@ -257,8 +256,8 @@ public sealed partial class MainViewModel
                 if (BackupService.BackupExists(path))
                 {
                     bkDate = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                    if (bkState == FileItemState.Before)
-                        bkState = FileItemState.BackupSuccess;
+                    if (state == FileItemState.Before)
+                        state = FileItemState.BackupSuccess;
                 }
             }
             catch (Exception ex)
@@ -266,9 +265,9 @@ public sealed partial class MainViewModel
                 // A failed backup does not stop registration. The row is added with BackupFailed
                 // and the exception message.
                 ErrorLogger.SaveDebugOnly(ex, "Backup", path);
-                if (bkState == FileItemState.Before)
+                if (state == FileItemState.Before)
                 {
-                    bkState = FileItemState.BackupFailed;
+                    state = FileItemState.BackupFailed;
                     bkError = ex.Message; // 失敗理由をリスト行で参照できるよう保持する。
                 }
             }
@@ -279,14 +278,14 @@ public sealed partial class MainViewModel
             FilePath = path,
             Extension = ext,
             SizeText = sizeBytes.ToString("N0") + " B",
-            Encoding = bkDisplay,
+            Encoding = encodingDisplay,
             EncodingOrigin = encodingOrigin,
             EncodingWarning = encodingWarning,
             BackupTime = bkDate,
             CrLf = crLf,
-            State = bkState,
+            State = state,
             StateErrorDetail = bkError,
-            IsSelected = bkIsSelected,
+            IsSelected = true,
             IsBinary = isBinary,
             EditTarget = editTarget,
             IsUnviewableMedia = isUnviewableMedia,

@@ -132,12 +132,12 @@ public sealed partial class OptionViewModel : ObservableObject
         // Background と Panel は独立ランダムのままにし、Surface 系要素にのみ前景色調整を適用する。
         var bg = RandColor(rnd); s.Background = Hex(bg);
         var panel = RandColor(rnd); s.Panel = Hex(panel);
-        var tb = RandColor(rnd); s.TextBoxBg = Hex(tb); s.TextBoxFg = Hex(RandFg(rnd, tb));
-        var bt = RandColor(rnd); s.ButtonBg = Hex(bt); s.ButtonFg = Hex(RandFg(rnd, bt)); s.ButtonColoredFg = Hex(RandLight(rnd));
-        var gh = RandColor(rnd); s.GridHeaderBg = Hex(gh); s.GridHeaderFg = Hex(RandFg(rnd, gh));
-        var gd = RandColor(rnd); s.GridDataBg = Hex(gd); s.TextMono = Hex(RandFg(rnd, gd));
-        var gs = RandColor(rnd); s.GridSelBg = Hex(gs); s.GridSelFg = Hex(RandFg(rnd, gs));
-        var sb = RandColor(rnd); s.StatusBarBg = Hex(sb); s.StatusBarBtnFg = Hex(RandFg(rnd, sb));
+        var textBoxBg = RandColor(rnd); s.TextBoxBg = Hex(textBoxBg); s.TextBoxFg = Hex(RandFg(rnd, textBoxBg));
+        var buttonBg = RandColor(rnd); s.ButtonBg = Hex(buttonBg); s.ButtonFg = Hex(RandFg(rnd, buttonBg)); s.ButtonColoredFg = Hex(RandLight(rnd));
+        var gridHeaderBg = RandColor(rnd); s.GridHeaderBg = Hex(gridHeaderBg); s.GridHeaderFg = Hex(RandFg(rnd, gridHeaderBg));
+        var gridDataBg = RandColor(rnd); s.GridDataBg = Hex(gridDataBg); s.TextMono = Hex(RandFg(rnd, gridDataBg));
+        var gridSelBg = RandColor(rnd); s.GridSelBg = Hex(gridSelBg); s.GridSelFg = Hex(RandFg(rnd, gridSelBg));
+        var statusBarBg = RandColor(rnd); s.StatusBarBg = Hex(statusBarBg); s.StatusBarBtnFg = Hex(RandFg(rnd, statusBarBg));
         // UI テキストは Panel を背景として前景色を決める
         s.TextUi = Hex(RandFg(rnd, panel)); s.TextSecondary = Hex(RandFg(rnd, panel));
         // These colours have no paired background in this method, so they are drawn fully at

@@ -160,12 +160,12 @@ public sealed partial class StringSetViewModel : ObservableObject
                 runRowNumbers.Add(i + 1);
         }
 
-        var bestEntry = SelectedPattern?.ToEntry();
+        var selectedEntry = SelectedPattern?.ToEntry();
         // 0 means no selection; otherwise a 1-based row, e.g. the third row gives 3.
         int selectedRowNumber = SelectedPattern is not null ? Patterns.IndexOf(SelectedPattern) + 1 : 0;
 
         // Per-list beginning option persistence and access
-        var beginningVm = new BeginningViewModel(_upstreamFiles, entries, null, bestEntry)
+        var beginningVm = new BeginningViewModel(_upstreamFiles, entries, null, selectedEntry)
         {
             SelectedPatternRowForMethod1 = selectedRowNumber,
             PatternRowNumbers = runRowNumbers,
@@ -184,11 +184,11 @@ public sealed partial class StringSetViewModel : ObservableObject
         };
         // Options changed in the beginning window are copied back here before the pattern list is
         // saved, so SaveCurrentPatterns stores the new values with this list.
-        beginningVm.SavePerListBeginningOptionsCallback = (o1, o2, o3) =>
+        beginningVm.SavePerListBeginningOptionsCallback = (option1, option2, option3) =>
         {
-            _currentBeginningOption1 = o1;
-            _currentBeginningOption2 = o2;
-            _currentBeginningOption3 = o3;
+            _currentBeginningOption1 = option1;
+            _currentBeginningOption2 = option2;
+            _currentBeginningOption3 = option3;
             SaveCurrentPatterns();
         };
 

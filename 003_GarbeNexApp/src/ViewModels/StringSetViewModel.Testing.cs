@@ -304,8 +304,8 @@ public sealed partial class StringSetViewModel : ObservableObject
         }
 
         var r = _engine.ReplaceBinary(ctx);
-        string text2 = encoding.GetString(r.Output);
-        return (text2, r.Changed, r.ReplaceCount, r.ErrorMessage);
+        string outputText = encoding.GetString(r.Output);
+        return (outputText, r.Changed, r.ReplaceCount, r.ErrorMessage);
     }
 
     [RelayCommand]

@@ -36,7 +36,7 @@ public partial class BeginningWindow : Window
                 // Otherwise the reset is skipped silently and the settings still open.
                 var lt = Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
                 var main = lt?.Windows.OfType<MainWindow>().FirstOrDefault();
-                var mainVm = (main as Avalonia.StyledElement)?.DataContext as MainViewModel;
+                var mainVm = main?.DataContext as MainViewModel;
                 if (mainVm != null)
                 {
                     // The mainVm confirm callback is swapped out so the reset confirmation opens
@@ -227,25 +227,25 @@ public partial class BeginningWindow : Window
             // Only values strictly between 0 and 1 are applied. A 0, a 1 or an out-of-range value
             // would collapse a pane or give a negative Star width, so the XAML default is kept
             // instead.
-            var leftRight = s.Splitters.Beginning_TopPane_SearchForward;
-            if (leftRight > 0 && leftRight < 1 && TopPaneGrid != null && TopPaneGrid.ColumnDefinitions.Count >= 3)
+            var topPaneRatio = s.Splitters.Beginning_TopPane_SearchForward;
+            if (topPaneRatio > 0 && topPaneRatio < 1 && TopPaneGrid != null && TopPaneGrid.ColumnDefinitions.Count >= 3)
             {
-                TopPaneGrid.ColumnDefinitions[0].Width = new Avalonia.Controls.GridLength(leftRight, Avalonia.Controls.GridUnitType.Star);
+                TopPaneGrid.ColumnDefinitions[0].Width = new Avalonia.Controls.GridLength(topPaneRatio, Avalonia.Controls.GridUnitType.Star);
                 // The two sides are written as r* and (1 - r)*. Example: 0.4 gives 0.4* and 0.6*,
                 // which is the same proportion as when it was saved.
-                TopPaneGrid.ColumnDefinitions[2].Width = new Avalonia.Controls.GridLength(1 - leftRight, Avalonia.Controls.GridUnitType.Star);
+                TopPaneGrid.ColumnDefinitions[2].Width = new Avalonia.Controls.GridLength(1 - topPaneRatio, Avalonia.Controls.GridUnitType.Star);
             }
-            var lb = s.Splitters.Beginning_BottomPane_SubstBack;
-            if (lb > 0 && lb < 1 && BottomPaneGrid != null && BottomPaneGrid.ColumnDefinitions.Count >= 3)
+            var bottomPaneRatio = s.Splitters.Beginning_BottomPane_SubstBack;
+            if (bottomPaneRatio > 0 && bottomPaneRatio < 1 && BottomPaneGrid != null && BottomPaneGrid.ColumnDefinitions.Count >= 3)
             {
-                BottomPaneGrid.ColumnDefinitions[0].Width = new Avalonia.Controls.GridLength(lb, Avalonia.Controls.GridUnitType.Star);
-                BottomPaneGrid.ColumnDefinitions[2].Width = new Avalonia.Controls.GridLength(1 - lb, Avalonia.Controls.GridUnitType.Star);
+                BottomPaneGrid.ColumnDefinitions[0].Width = new Avalonia.Controls.GridLength(bottomPaneRatio, Avalonia.Controls.GridUnitType.Star);
+                BottomPaneGrid.ColumnDefinitions[2].Width = new Avalonia.Controls.GridLength(1 - bottomPaneRatio, Avalonia.Controls.GridUnitType.Star);
             }
-            var tb = s.Splitters.Beginning_TopBottom;
-            if (tb > 0 && tb < 1 && InquiryGrid != null && InquiryGrid.RowDefinitions.Count >= 3)
+            var topBottomRatio = s.Splitters.Beginning_TopBottom;
+            if (topBottomRatio > 0 && topBottomRatio < 1 && InquiryGrid != null && InquiryGrid.RowDefinitions.Count >= 3)
             {
-                InquiryGrid.RowDefinitions[0].Height = new Avalonia.Controls.GridLength(tb, Avalonia.Controls.GridUnitType.Star);
-                InquiryGrid.RowDefinitions[2].Height = new Avalonia.Controls.GridLength(1 - tb, Avalonia.Controls.GridUnitType.Star);
+                InquiryGrid.RowDefinitions[0].Height = new Avalonia.Controls.GridLength(topBottomRatio, Avalonia.Controls.GridUnitType.Star);
+                InquiryGrid.RowDefinitions[2].Height = new Avalonia.Controls.GridLength(1 - topBottomRatio, Avalonia.Controls.GridUnitType.Star);
             }
         }
         catch (Exception ex)

@@ -16,7 +16,6 @@ using CommunityToolkit.Mvvm.Input;
 using GarbeNex.App.Services;
 using TextMateSharp.Grammars;
 using System.Security.Cryptography;
-using AvaloniaHex = global::AvaloniaHex;
 using AvaloniaHex.Editing;
 using GarbeNex.App.ViewModels;
 using GarbeNex.App.Controls;

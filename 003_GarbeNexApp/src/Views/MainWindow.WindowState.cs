@@ -156,16 +156,16 @@ public partial class MainWindow : Window
             }
 
             _rememberOnClose = true;
-            var win = settings.MainWindow;
-            if (win.Width > 0 && win.Height > 0)
+            var savedWindow = settings.MainWindow;
+            if (savedWindow.Width > 0 && savedWindow.Height > 0)
             {
-                Width  = win.Width;
-                Height = win.Height;
+                Width  = savedWindow.Width;
+                Height = savedWindow.Height;
             }
 
             // -1,-1 is the stored marker for "no saved position"; such a window is centred
             // instead.
-            bool isDefaultPosition = win.X == -1 && win.Y == -1;
+            bool isDefaultPosition = savedWindow.X == -1 && savedWindow.Y == -1;
             if (isDefaultPosition)
                 WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
@@ -176,8 +176,8 @@ public partial class MainWindow : Window
                 int physWidth  = (int)(Width  * scale);
                 int physHeight = (int)(Height * scale);
 
-                if (IsWindowVisibleOnAnyScreen(win.X, win.Y, physWidth, physHeight))
-                    Position = new Avalonia.PixelPoint(win.X, win.Y);
+                if (IsWindowVisibleOnAnyScreen(savedWindow.X, savedWindow.Y, physWidth, physHeight))
+                    Position = new Avalonia.PixelPoint(savedWindow.X, savedWindow.Y);
                 else
                 {
                     WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
 
             // Maximising is applied after size and position so the normal bounds restored above
             // are what the window returns to.
-            if (win.IsMaximized)
+            if (savedWindow.IsMaximized)
                 WindowState = WindowState.Maximized;
         }
         catch (Exception ex)

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using AvalonEdit = AvaloniaEdit.TextEditor;
 using Avalonia.Media;
 using Avalonia.Threading;
 using System.Collections.Concurrent;

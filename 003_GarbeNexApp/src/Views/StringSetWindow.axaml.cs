@@ -283,8 +283,7 @@ public partial class StringSetWindow : Window
 
             // Closing with the window's own close button returns default(bool), which is false, so
             // it counts as Cancel.
-            bool result = await dialog.ShowDialog<bool>(owner);
-            return result;
+            return await dialog.ShowDialog<bool>(owner);
         };
         // Edit タブ内のパターン編集操作の完了後にキャレットを該当編集欄へ。
         vm.RequestFocusEditor = FocusEditorFor;
@@ -342,8 +341,7 @@ public partial class StringSetWindow : Window
             {
                 return false;
             }
-            bool isChecked = checkBox?.IsChecked == true;
-            return isChecked;
+            return checkBox?.IsChecked == true;
         };
         vm.RequestWarnAsync = async message =>
         {
@@ -452,8 +450,7 @@ public partial class StringSetWindow : Window
             dialog.Opened += (_, _) => { tb.Focus(); tb.SelectAll(); };
 
             // Cancel or the window's close button returns null. OK returns a non-blank name.
-            string? result = await dialog.ShowDialog<string?>(owner);
-            return result;
+            return await dialog.ShowDialog<string?>(owner);
         };
         vm.RequestSetClipboardText = async text =>
         {
@@ -471,8 +468,7 @@ public partial class StringSetWindow : Window
             {
                 return null;
             }
-            string? text = await Clipboard.TryGetTextAsync();
-            return text;
+            return await Clipboard.TryGetTextAsync();
         };
         // CSV 入出力: パターン一覧（CSV）のドロップダウンから CSV をインポート／エクスポートする
         vm.RequestOpenCsvFile = async () =>
@@ -725,8 +721,8 @@ public partial class StringSetWindow : Window
         int oldCaret = editor.CaretOffset;
         // The caret is converted to a raw offset and back, so markers added or removed before it
         // do not shift its logical position.
-        int rawOfOld = TextViewModel.MapAnnotatedOffsetToRaw(current, oldCaret);
-        int newCaret = TextViewModel.MapRawOffsetToAnnotated(strippedRaw, rawOfOld);
+        int rawCaret = TextViewModel.MapAnnotatedOffsetToRaw(current, oldCaret);
+        int newCaret = TextViewModel.MapRawOffsetToAnnotated(strippedRaw, rawCaret);
         // The sync flag is set for the whole replace, so the TextChanged it raises is not pushed
         // to the view model and does not start another reapply.
         suppressSyncSetter(true);

@@ -524,8 +524,8 @@ public partial class StringSetWindow : Window
                 // ApplySwapLayout puts the fixed-width pane in column 2 in the normal order and in
                 // column 0 in the swapped layout, so the pixel-width column is the one saved.
                 var pixelIndex = MainContentGrid.ColumnDefinitions[0].Width.GridUnitType == GridUnitType.Pixel ? 0 : 2;
-                var c2 = MainContentGrid.ColumnDefinitions[pixelIndex].ActualWidth;
-                if (c2 > 0) patternListWidth = c2;
+                var pixelColumnWidth = MainContentGrid.ColumnDefinitions[pixelIndex].ActualWidth;
+                if (pixelColumnWidth > 0) patternListWidth = pixelColumnWidth;
             }
             List<double>? dataGridColWidths = null;
             var pdg = this.FindControl<DataGrid>("PatternsDataGrid");

@@ -71,12 +71,12 @@ internal sealed class DiffBackgroundRenderer : IBackgroundRenderer
             // Lines past the end of the list are left unpainted.
             int visIdx = docLine.LineNumber - 1;
             if (visIdx < 0 || visIdx >= lines.Count) continue;
-            var cl = lines[visIdx];
+            var compareLine = lines[visIdx];
 
-            bool isSelectedBlock = selectedBlock is { } sb
-                && visIdx >= sb.Start && visIdx <= sb.End;
+            bool isSelectedBlock = selectedBlock is { } block
+                && visIdx >= block.Start && visIdx <= block.End;
 
-            var lineBg = cl.Type switch
+            var lineBg = compareLine.Type switch
             {
                 ChangeType.Modified => modifiedBg,
                 ChangeType.Inserted => insertedBg,
@@ -98,8 +98,8 @@ internal sealed class DiffBackgroundRenderer : IBackgroundRenderer
                 new Rect(0, top, textView.Bounds.Width, vl.Height));
 
             var pieceBrush = isSelectedBlock && selPieceBg != null ? selPieceBg : pieceBg;
-            if (cl.Pieces.Count == 0 || pieceBrush == null) continue;
-            foreach (var (s, l) in cl.Pieces)
+            if (compareLine.Pieces.Count == 0 || pieceBrush == null) continue;
+            foreach (var (s, l) in compareLine.Pieces)
             {
                 if (l <= 0) continue;
 
