@@ -568,18 +568,9 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                 var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
                 try
                 {
-                    if (options.CreateBackup)
-                    {
-                        GarbeNex.Core.IO.FileWriter.CreateBackup(file);
-                    }
-
-                    if (options.MoveOldFileToTrashAsync is not null && File.Exists(file))
-                    {
-                        ThrowIfReadOnlyBeforeTrash(file);
-                        // Blocks on the async trash move because this method runs synchronously on
-                        // a pool thread.
-                        options.MoveOldFileToTrashAsync(file).GetAwaiter().GetResult();
-                    }
+                    // Blocks on the async trash move because this method runs synchronously on a
+                    // pool thread.
+                    BackupAndMoveOldFileToTrashAsync(file, options).GetAwaiter().GetResult();
 
                     File.WriteAllBytes(file, loadBytes);
                     TryWriteTimestamps(file, origCreate, origWrite, origAccess);
@@ -781,16 +772,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
                 var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
                 try
                 {
-                    if (options.CreateBackup)
-                    {
-                        GarbeNex.Core.IO.FileWriter.CreateBackup(file);
-                    }
-
-                    if (options.MoveOldFileToTrashAsync is not null && File.Exists(file))
-                    {
-                        ThrowIfReadOnlyBeforeTrash(file);
-                        options.MoveOldFileToTrashAsync(file).GetAwaiter().GetResult();
-                    }
+                    BackupAndMoveOldFileToTrashAsync(file, options).GetAwaiter().GetResult();
                     FileWriter.Write(file, loadText, finalCp, writeOpts);
                     TryWriteTimestamps(file, origCreate, origWrite, origAccess);
                 }
@@ -1198,16 +1180,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
             var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
             try
             {
-                if (options.CreateBackup)
-                {
-                    GarbeNex.Core.IO.FileWriter.CreateBackup(file);
-                }
-
-                if (options.MoveOldFileToTrashAsync is not null && File.Exists(file))
-                {
-                    ThrowIfReadOnlyBeforeTrash(file);
-                    await options.MoveOldFileToTrashAsync(file).ConfigureAwait(false);
-                }
+                await BackupAndMoveOldFileToTrashAsync(file, options).ConfigureAwait(false);
 
                 // CreateBackup is false here because the backup was already made above, so
                 // FileWriter does not make a second one.
@@ -1320,6 +1293,24 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
         }
     }
 
+    /// <summary>
+    /// Every write path makes the backup before the original goes to the trash, so the backup is
+    /// taken from the file as it was.
+    /// </summary>
+    private static async Task BackupAndMoveOldFileToTrashAsync(string file, ReplaceOptions options)
+    {
+        if (options.CreateBackup)
+        {
+            FileWriter.CreateBackup(file);
+        }
+
+        if (options.MoveOldFileToTrashAsync is not null && File.Exists(file))
+        {
+            ThrowIfReadOnlyBeforeTrash(file);
+            await options.MoveOldFileToTrashAsync(file).ConfigureAwait(false);
+        }
+    }
+
     // ReadOnly ファイルをゴミ箱移動に渡す前に検出し、ユーザー向けメッセージ付きの IOException を投げる。
     internal static void ThrowIfReadOnlyBeforeTrash(string file)
     {
@@ -1357,16 +1348,7 @@ public sealed partial class ReplaceCoordinator(ReplaceEngine engine, IDocumentRe
             var suspendedAttrs = TrySuspendHiddenAttributes(file, options.ReplaceHiddenFiles);
             try
             {
-                if (options.CreateBackup)
-                {
-                    GarbeNex.Core.IO.FileWriter.CreateBackup(file);
-                }
-
-                if (options.MoveOldFileToTrashAsync is not null && File.Exists(file))
-                {
-                    ThrowIfReadOnlyBeforeTrash(file);
-                    await options.MoveOldFileToTrashAsync(file).ConfigureAwait(false);
-                }
+                await BackupAndMoveOldFileToTrashAsync(file, options).ConfigureAwait(false);
 
                 // CancellationToken.None keeps a cancelled run from truncating a file in the
                 // middle of writing it.
