@@ -254,21 +254,14 @@ public sealed class DocxReplacer : IDocumentReplacer
 
             if (sub.Length > 0)
             {
-                var srcRpr = runs[Math.Min(index, runs.Count - 1)].RunProperties?.CloneNode(true) as RunProperties;
-                var newRun = new Run();
-                if (srcRpr is not null) newRun.AppendChild(srcRpr);
-                var parts = sub.Split('\n');
-                for (int k = 0; k < parts.Length; k++)
-                {
-                    if (k > 0) newRun.AppendChild(new Break());
-                    if (parts[k].Length == 0) continue;
-                    var textEl = new DocumentFormat.OpenXml.Wordprocessing.Text(parts[k]);
-                    if (HasEdgeWhitespace(parts[k]))
-                        textEl.Space = SpaceProcessingModeValues.Preserve;
-                    newRun.AppendChild(textEl);
-                }
-                if (index < runs.Count) runs[index].InsertBeforeSelf(newRun);
-                else runs[index - 1].InsertAfterSelf(newRun);
+                // An empty match at the end of the paragraph is inserted after the last run.
+                bool atEnd = index >= runs.Count;
+                var anchor = runs[atEnd ? runs.Count - 1 : index];
+                var content = MakeTextRuns(anchor.RunProperties, sub).ToList();
+                if (atEnd)
+                    foreach (var r in Enumerable.Reverse(content)) anchor.InsertAfterSelf(r);
+                else
+                    foreach (var r in content) anchor.InsertBeforeSelf(r);
             }
             for (int i = index; i < index + length; i++) runs[i].Remove();
         }
@@ -373,22 +366,7 @@ public sealed class DocxReplacer : IDocumentReplacer
         RunProperties? rpr = first.RunProperties;
         OpenXmlElement firstTop = TopLevelChildUnder(first, p);
 
-        if (newText.Length > 0)
-        {
-            var lines = newText.Split('\n');
-            for (int i = 0; i < lines.Length; i++)
-            {
-                if (i > 0) firstTop.InsertBeforeSelf(MakeRun(rpr, new Break()));
-                if (lines[i].Length > 0)
-                {
-                    var tEl = new DocumentFormat.OpenXml.Wordprocessing.Text(lines[i]);
-                    if (char.IsWhiteSpace(lines[i][0]) || char.IsWhiteSpace(lines[i][lines[i].Length - 1]))
-                        tEl.Space = SpaceProcessingModeValues.Preserve;
-
-                    firstTop.InsertBeforeSelf(MakeRun(rpr, tEl));
-                }
-            }
-        }
+        foreach (var run in MakeTextRuns(rpr, newText)) firstTop.InsertBeforeSelf(run);
 
         var parentHyperlinks = new List<Hyperlink>();
         foreach (var run in textRuns)
@@ -531,6 +509,24 @@ public sealed class DocxReplacer : IDocumentReplacer
                 foreach (var nr in newRuns) run.InsertBeforeSelf(nr);
                 run.Remove();
             }
+        }
+    }
+
+    /// <summary>
+    /// Runs carrying <paramref name="rpr"/> for <paramref name="text"/>: each line feed becomes a
+    /// Break, since Word shows a line feed inside a text element as no line break.
+    /// </summary>
+    private static IEnumerable<Run> MakeTextRuns(RunProperties? rpr, string text)
+    {
+        var lines = text.Split('\n');
+        for (int i = 0; i < lines.Length; i++)
+        {
+            if (i > 0) yield return MakeRun(rpr, new Break());
+            if (lines[i].Length == 0) continue;
+            var tEl = new DocumentFormat.OpenXml.Wordprocessing.Text(lines[i]);
+            if (HasEdgeWhitespace(lines[i]))
+                tEl.Space = SpaceProcessingModeValues.Preserve;
+            yield return MakeRun(rpr, tEl);
         }
     }
 
