@@ -100,6 +100,18 @@ internal static class CompareDisplayBuilder
         sb.Append(last == '\r' ? '\r' : '\n');
     }
 
+    /// <summary>
+    /// The last non-padding line when padding lines end the display, since its line ending exists
+    /// only in the display; -1 otherwise.
+    /// </summary>
+    private static int SyntheticEolLine(int lineCount, Func<int, bool> isPadding)
+    {
+        if (lineCount == 0 || !isPadding(lineCount - 1)) return -1;
+        for (var j = lineCount - 1; j >= 0; j--)
+            if (!isPadding(j)) return j;
+        return -1;
+    }
+
     public static int MapDisplayOffsetToRaw(string displayText, IReadOnlyCollection<int> paddingLineIndexes, int displayOffset)
     {
         var displayParts = SplitLinesKeepEol(displayText);
@@ -110,10 +122,7 @@ internal static class CompareDisplayBuilder
         // The offset is clamped to the text, so a negative offset maps to raw 0.
         var targetPos = Math.Clamp(displayOffset, 0, displayText.Length);
         // 末尾が余白行なら、最後の非余白行の改行は表示用に合成されたものなので数えない。
-        var lastNonPaddingAtEof = displayParts.Count > 0 && paddingSet.Contains(displayParts.Count - 1);
-        var lastRealContentIndex = -1;
-        for (var j = displayParts.Count - 1; j >= 0; j--)
-            if (!paddingSet.Contains(j)) { lastRealContentIndex = j; break; }
+        var syntheticEolLine = SyntheticEolLine(displayParts.Count, paddingSet.Contains);
         for (var displayIndex = 0; displayIndex < displayParts.Count && displayPos < targetPos; displayIndex++)
         {
             var (content, eol) = displayParts[displayIndex];
@@ -130,7 +139,7 @@ internal static class CompareDisplayBuilder
                 var c = i < content.Length ? content[i] : eol[i - content.Length];
                 // Marker glyphs exist only in the display, so they are not counted as raw
                 // characters.
-                var isSyntheticEol = lastNonPaddingAtEof && displayIndex == lastRealContentIndex && i >= content.Length;
+                var isSyntheticEol = displayIndex == syntheticEolLine && i >= content.Length;
                 if (!isSyntheticEol && c != '↵' && c != '↓' && c != '←')
                     rawLen++;
             }
@@ -181,12 +190,9 @@ internal static class CompareDisplayBuilder
                 drop[idx] = true;
 
         // 末尾が余白行なら、最後の非余白行の改行は表示用に合成されたものなので付けない。
-        var lastNonPaddingAtEof = parts.Count > 0 && drop[^1];
+        var syntheticEolLine = SyntheticEolLine(parts.Count, i => drop[i]);
 
         var sb = new System.Text.StringBuilder(displayText.Length);
-        var lastRealContentIndex = -1;
-        for (var j = parts.Count - 1; j >= 0; j--)
-            if (!drop[j]) { lastRealContentIndex = j; break; }
 
         for (var i = 0; i < parts.Count; i++)
         {
@@ -194,7 +200,7 @@ internal static class CompareDisplayBuilder
             sb.Append(parts[i].Content);
             // This keeps the raw text from gaining a trailing newline that only the display
             // needed.
-            if (!lastNonPaddingAtEof || i != lastRealContentIndex)
+            if (i != syntheticEolLine)
                 sb.Append(parts[i].Eol);
         }
         // Any marker glyphs left in the content are stripped as the last step.
