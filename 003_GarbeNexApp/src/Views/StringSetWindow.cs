@@ -340,6 +340,13 @@ public partial class StringSetWindow : Window
     private void ApplySwapLayoutBestEffort() => ApplySwapLayout();
 
     /// <summary>
+    /// The pixel-width column of the pattern list pane: ApplySwapLayout puts it at index 2 in the
+    /// normal order and at index 0 in the swapped layout.
+    /// </summary>
+    private ColumnDefinition PatternListColumn => MainContentGrid.ColumnDefinitions[
+        MainContentGrid.ColumnDefinitions[0].Width.GridUnitType == GridUnitType.Pixel ? 0 : 2];
+
+    /// <summary>
     /// Adds file drag-over and drop handlers to the Search, Subst and Test editors.
     /// The test result editor gets none.
     /// </summary>
@@ -521,10 +528,7 @@ public partial class StringSetWindow : Window
             double? patternListWidth = null;
             if (MainContentGrid != null && MainContentGrid.ColumnDefinitions.Count >= 3)
             {
-                // ApplySwapLayout puts the fixed-width pane in column 2 in the normal order and in
-                // column 0 in the swapped layout, so the pixel-width column is the one saved.
-                var pixelIndex = MainContentGrid.ColumnDefinitions[0].Width.GridUnitType == GridUnitType.Pixel ? 0 : 2;
-                var pixelColumnWidth = MainContentGrid.ColumnDefinitions[pixelIndex].ActualWidth;
+                var pixelColumnWidth = PatternListColumn.ActualWidth;
                 if (pixelColumnWidth > 0) patternListWidth = pixelColumnWidth;
             }
             List<double>? dataGridColWidths = null;
@@ -610,10 +614,7 @@ public partial class StringSetWindow : Window
             var patternListWidth = loaded.Splitters.StringSet_MainContent_PatternList;
             if (patternListWidth > 0 && MainContentGrid != null && MainContentGrid.ColumnDefinitions.Count >= 3)
             {
-                // Like the save step, this targets the pixel-width column, which ApplySwapLayout
-                // places at index 0 when swapped and at index 2 otherwise.
-                var pixelIndex = MainContentGrid.ColumnDefinitions[0].Width.GridUnitType == GridUnitType.Pixel ? 0 : 2;
-                MainContentGrid.ColumnDefinitions[pixelIndex].Width = new GridLength(patternListWidth, GridUnitType.Pixel);
+                PatternListColumn.Width = new GridLength(patternListWidth, GridUnitType.Pixel);
             }
         }
         catch (Exception ex)
