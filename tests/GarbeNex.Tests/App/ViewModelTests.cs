@@ -92,47 +92,61 @@ public class ViewModelTests
     /// The replace run in ask mode stops at every hit; Yes replaces it, No leaves it, and the
     /// files are written with only the accepted replacements.
     /// </summary>
+    private static readonly PatternEntry CatToDog = new()
+    {
+        No = 1, Run = true, Type = PatternType.Normal,
+        Search = "cat", Subst = "dog", SearchOpt = "", SubstOpt = "",
+    };
+
+    /// <summary>
+    /// Runs the replace screen as the user would: each hit shown is answered by <paramref name="answer"/>
+    /// (given how many were asked before), and each message box is read and closed with its OK.
+    /// </summary>
+    private static async Task<(int Asked, List<string?> Messages)> RunAnswering(BeginningViewModel vm, Action<int> answer)
+    {
+        var window = new BeginningWindow { DataContext = vm };
+        window.Show();
+        vm.OwnerResolverOverrideForTest = () => window;
+
+        var asked = 0;
+        var messages = new List<string?>();
+        var run = vm.StartCommand.ExecuteAsync(null);
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !run.IsCompleted && DateTime.UtcNow < deadline;)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (vm.IsInquiryActive)
+                answer(asked++);
+            foreach (var dialog in window.OwnedWindows.OfType<MessageDialog>().ToList())
+            {
+                messages.Add(dialog.MessageText.Text);
+                dialog.Close();
+            }
+            await Task.Delay(10);
+        }
+        Assert.True(run.IsCompleted, $"the run did not finish: {vm.StatusMessage}");
+        await run;
+        window.Close();
+        return (asked, messages);
+    }
+
     [AvaloniaFact]
     public async Task Replace_run_writes_only_the_hits_answered_yes()
     {
         using var dir = new TempDir();
         var first = dir.File("a.txt", Encoding.UTF8.GetBytes("cat cat\n"));
         var second = dir.File("b.txt", Encoding.UTF8.GetBytes("a cat\n"));
-        var pattern = new PatternEntry
-        {
-            No = 1, Run = true, Type = PatternType.Normal,
-            Search = "cat", Subst = "dog", SearchOpt = "", SubstOpt = "",
-        };
-        var vm = new BeginningViewModel([first, second], [pattern]);
+        var vm = new BeginningViewModel([first, second], [CatToDog]);
         Assert.True(vm.ConfirmShow);
         Assert.True(vm.SaveYes);
-        var window = new BeginningWindow { DataContext = vm };
-        window.Show();
-        vm.OwnerResolverOverrideForTest = () => window;
 
-        var answers = new Queue<bool>([true, false, true]);
-        var asked = 0;
-        var run = vm.StartCommand.ExecuteAsync(null);
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!run.IsCompleted && DateTime.UtcNow < deadline)
+        bool[] answers = [true, false, true];
+        var (asked, _) = await RunAnswering(vm, n =>
         {
-            Dispatcher.UIThread.RunJobs();
-            if (vm.IsInquiryActive)
-            {
-                asked++;
-                if (answers.Dequeue())
-                    vm.YesCommand.Execute(null);
-                else
-                    vm.NoCommand.Execute(null);
-            }
-            // The completion message waits for its OK; it is closed as the user would.
-            foreach (var dialog in window.OwnedWindows.OfType<MessageDialog>().ToList())
-                dialog.Close();
-            await Task.Delay(10);
-        }
-        Assert.True(run.IsCompleted, $"the run did not finish: {vm.StatusMessage}");
-        await run;
-        window.Close();
+            if (answers[n])
+                vm.YesCommand.Execute(null);
+            else
+                vm.NoCommand.Execute(null);
+        });
 
         Assert.Equal(3, asked);
         Assert.Equal("dog cat\n", File.ReadAllText(first));
@@ -145,40 +159,16 @@ public class ViewModelTests
     {
         using var dir = new TempDir();
         var file = dir.File("a.txt", Encoding.UTF8.GetBytes("cat cat\n"));
-        var pattern = new PatternEntry
-        {
-            No = 1, Run = true, Type = PatternType.Normal,
-            Search = "cat", Subst = "dog", SearchOpt = "", SubstOpt = "",
-        };
-        var vm = new BeginningViewModel([file], [pattern]);
-        var window = new BeginningWindow { DataContext = vm };
-        window.Show();
-        vm.OwnerResolverOverrideForTest = () => window;
+        var vm = new BeginningViewModel([file], [CatToDog]);
 
-        var asked = 0;
-        var messages = new List<string?>();
-        var run = vm.StartCommand.ExecuteAsync(null);
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); !run.IsCompleted && DateTime.UtcNow < deadline;)
+        // Yes to the first hit, then Cancel all at the second.
+        var (asked, messages) = await RunAnswering(vm, n =>
         {
-            Dispatcher.UIThread.RunJobs();
-            if (vm.IsInquiryActive)
-            {
-                // Yes to the first hit, then Cancel all at the second.
-                if (asked++ == 0)
-                    vm.YesCommand.Execute(null);
-                else
-                    vm.AllCancelCommand.Execute(null);
-            }
-            foreach (var dialog in window.OwnedWindows.OfType<MessageDialog>().ToList())
-            {
-                messages.Add(dialog.MessageText.Text);
-                dialog.Close();
-            }
-            await Task.Delay(10);
-        }
-        Assert.True(run.IsCompleted, $"the run did not finish: {vm.StatusMessage}");
-        await run;
-        window.Close();
+            if (n == 0)
+                vm.YesCommand.Execute(null);
+            else
+                vm.AllCancelCommand.Execute(null);
+        });
 
         Assert.Equal(2, asked);
         Assert.Equal("cat cat\n", File.ReadAllText(file));
